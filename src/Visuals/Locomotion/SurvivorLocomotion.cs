@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using PrivateModelAsset;
+using Data = RiskOfInvincible.Visuals.PrivateModelAsset.Data;
 using RoR2;
 using UnityEngine;
 

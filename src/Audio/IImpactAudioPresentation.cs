@@ -1,0 +1,5 @@
+using UnityEngine;
+
+namespace RiskOfInvincible.Audio;
+
+public interface IImpactAudioPresentation { void PlayImpact(Vector3 position, bool local); }
