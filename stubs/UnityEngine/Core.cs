@@ -30,7 +30,11 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (obj) Engine.ScheduleDestroy(obj, Time.time + t); }
         public static void DestroyImmediate(Object obj) { if (obj) obj.DestroyNow(); }
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go) go.transform.root.gameObject.persistent = true;
+        }
 
         // Game objects and components destroy their hierarchy; plain assets are only marked.
         internal virtual void DestroyNow() => destroyed = true;
@@ -126,7 +130,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new();
         bool activeSelf_ = true;
-        internal bool awakened;
+        internal bool awakened, persistent;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Scene scene => SceneManager.GetActiveScene();
@@ -600,6 +604,8 @@ namespace UnityEngine
         // Runs one frame of the given length: fixed steps, Update, coroutines, LateUpdate, OnGUI, destroys.
         public static void Step(float deltaTime = 1f / 60f)
         {
+            // What was destroyed between frames is gone before this frame starts anything.
+            ProcessDestroys();
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
@@ -648,11 +654,12 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Step(deltaTime);
         }
 
-        // Destroys everything and rewinds time, for a fresh host.
-        public static void Reset()
+        // Destroys every object (or, like a scene change, all but DontDestroyOnLoad ones) and rewinds time.
+        public static void Reset(bool keepPersistent = false)
         {
-            foreach (var o in Objects.ToArray()) if (o && o.transform.parent == null) o.DestroyNow();
-            Objects.Clear(); behaviours.Clear(); pendingDestroys.Clear(); Assets.Clear();
+            foreach (var o in Objects.ToArray()) if (o && o.transform.parent == null && !(keepPersistent && o.persistent)) o.DestroyNow();
+            if (!keepPersistent) { Objects.Clear(); behaviours.Clear(); Assets.Clear(); }
+            pendingDestroys.Clear();
             Time.time = Time.fixedTime = Time.unscaledTime = 0f; Time.frameCount = 0; Time.timeScale = 1f; fixedAccumulator = 0f;
         }
     }
