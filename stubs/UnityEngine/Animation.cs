@@ -543,8 +543,12 @@ namespace UnityEngine
             foreach (var o in states) o.enabled = false;
             s.enabled = true; s.time = 0f;
             Sample();
+            if (!live.Contains(this)) live.Add(this);
             return true;
         }
+        // Playing components advance once per frame, as Unity's do.
+        static readonly List<Animation> live = Hook();
+        static List<Animation> Hook() { Engine.BeforeUpdate += () => { live.RemoveAll(a => !a); foreach (var a in live.ToArray()) if (a.isActiveAndEnabled) a.Update(Time.deltaTime); }; return new(); }
         AnimationState AddDefault() { AddClip(clip, clip.name); return this[clip.name]; }
         public void Stop() { foreach (var s in states) { s.enabled = false; s.time = 0f; } }
         public void Stop(string name) { var s = this[name]; if (s != null) { s.enabled = false; s.time = 0f; } }
