@@ -31,6 +31,7 @@ namespace RoR2
 
             var aimOrigin = Child("AimOrigin", root.transform, new Vector3(0f, 0.5f, 0f)).transform;
             var body = root.AddComponent<CharacterBody>();
+            body.bodyIndex = BodyCatalog.FindBodyIndex(name); // a catalogued prefab's index
             body.baseNameToken = name.ToUpperInvariant() + "_BODY_NAME";
             body.coreTransform = root.transform;
             body.aimOriginTransform = aimOrigin;
