@@ -17,5 +17,6 @@ public static class GameAssets
             "_BumpMap", "_MaskTex", "_Magnitude", "_NearFadeZeroDistance", "_NearFadeOneDistance"));
         Addressables.Register("RoR2/Base/Shaders/HGStandard.shader", Shader.Register("HGStandard",
             "_Color", "_MainTex", "_NormalTex", "_NormalStrength", "_Cull"));
+        GameAssetsLocomotion.Register();
     }
 }
