@@ -22,6 +22,8 @@ namespace RiskOfInvincible.Combat {
             // The initial stun is 2.5 s; while held it is refreshed to 0.6 s every 0.4 s.
             if (victim.characterMotor) victim.GetComponent<SetStateOnHurt>()?.SetStun(2.5f); }
         private void FixedUpdate() {
+            // A released grab waits for its deferred destroy; it must not snap or stun the thrown victim.
+            if (restored) return;
             stunRefresh-=Time.fixedDeltaTime;
             // Where no server is active, this cancels itself on its first tick.
             if (!NetworkServer.active || !holder || !holder.healthComponent.alive || !victim || !victim.healthComponent.alive) { Cancel(); return; }
