@@ -30,16 +30,12 @@ namespace Rewired
         public float GetAxis(string actionName) => GetAxis(ReInput.ActionId(actionName));
         public float GetAxisRaw(int actionId) => GetAxis(actionId);
         public float GetAxisRaw(string actionName) => GetAxis(actionName);
-        public float GetAxisPrev(int actionId) => GetAxis(actionId);
-        public Vector2 GetAxis2D(int xAxisActionId, int yAxisActionId) => new Vector2(GetAxis(xAxisActionId), GetAxis(yAxisActionId));
         public bool GetButton(int actionId) => Latch(actionId).latched || axes.TryGetValue(actionId, out var v) && v != 0f;
         public bool GetButton(string actionName) => GetButton(ReInput.ActionId(actionName));
         public bool GetButtonDown(int actionId) { var b = Latch(actionId); return b.latched && !b.previous; }
         public bool GetButtonDown(string actionName) => GetButtonDown(ReInput.ActionId(actionName));
         public bool GetButtonUp(int actionId) { var b = Latch(actionId); return !b.latched && b.previous; }
         public bool GetButtonUp(string actionName) => GetButtonUp(ReInput.ActionId(actionName));
-        public bool GetNegativeButton(int actionId) => axes.TryGetValue(actionId, out var v) && v < 0f;
-        public bool GetAnyButton() => buttons.Keys.Any(GetButton);
 
         Button Get(int id) => buttons.TryGetValue(id, out var b) ? b : buttons[id] = new Button();
 
@@ -60,14 +56,9 @@ namespace Rewired
         public sealed class PlayerHelper
         {
             readonly List<Player> list = new();
-            public int playerCount => list.Count;
-            public IList<Player> Players => list.AsReadOnly();
-            public IList<Player> AllPlayers => list.AsReadOnly();
-            public Player SystemPlayer => GetPlayer(9999999);
             // Unknown ids get a fresh player, so a host need not register them first.
             public Player GetPlayer(int playerId) => list.FirstOrDefault(p => p.id == playerId) ?? Add(new Player(playerId, "Player" + playerId));
             public Player GetPlayer(string name) => list.FirstOrDefault(p => p.name == name);
-            public IList<Player> GetPlayers(bool includeSystemPlayer = false) => list.Where(p => includeSystemPlayer || p.id != 9999999).ToList();
             public Player Add(Player player) { list.Add(player); return player; }
             public void Clear() => list.Clear();
         }

@@ -30,8 +30,6 @@ namespace RoR2
             RequestEventualSave();
         }
 
-        public void ClearViewedViewables() { viewedViewables.Clear(); RequestEventualSave(); }
-
         public void RequestEventualSave() { if (canSave) saveRequestPending = true; }
 
         // Harmony target: the game calls it when a run's stats reach the profile; it adds the delta into the sheet.
@@ -73,10 +71,7 @@ namespace RoR2
         }
 
         public CharacterMaster cachedMaster { get { var u = currentNetworkUser; return u ? u.master : null; } }
-        public GameObject cachedMasterObject { get { var m = cachedMaster; return m ? m.gameObject : null; } }
-        public PlayerCharacterMasterController cachedMasterController { get { var m = cachedMaster; return m ? m.GetComponent<PlayerCharacterMasterController>() : null; } }
         public CharacterBody cachedBody { get { var m = cachedMaster; return m ? m.GetBody() : null; } }
-        public GameObject cachedBodyObject { get { var b = cachedBody; return b ? b.gameObject : null; } }
 
         // The rig this user views through: the one assigned, else a live rig whose localUserViewer is this user.
         public CameraRigController cameraRigController
@@ -99,7 +94,6 @@ namespace RoR2
         public static event Action<LocalUser> onUserSignOut;
         public static event Action onLocalUsersUpdated;
 
-        public static bool isAnyUserSignedIn => localUsersList.Count > 0;
         public static LocalUser GetFirstLocalUser() => localUsersList.Count > 0 ? localUsersList[0] : null;
         public static LocalUser FindLocalUser(int localUserId) => localUsersList.Find(u => u.id == localUserId);
 

@@ -2,7 +2,6 @@
 // a missing token reads as the token itself. R2API's LanguageAPI stand-in feeds it through Language.SetString.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace RoR2
 {
@@ -14,10 +13,7 @@ namespace RoR2
         public const string englishLanguageName = "en";
         public readonly string name;
         public static Language english { get; } = GetOrCreateLanguage(englishLanguageName);
-        public static Language currentLanguage { get; private set; } = english;
-        public static string currentLanguageName => currentLanguage.name;
-        public static IEnumerable<Language> GetAllLanguages() => languagesByName.Values;
-        public static event Action onCurrentLanguageChanged;
+        public static Language currentLanguage { get; } = english;
 
         Language(string name) { this.name = name; }
 
@@ -33,13 +29,6 @@ namespace RoR2
             return language;
         }
 
-        public static void SetCurrentLanguage(string languageName)
-        {
-            currentLanguage = GetOrCreateLanguage(languageName);
-            onCurrentLanguageChanged?.Invoke();
-        }
-
-        public bool TokenIsRegistered(string token) => token != null && stringsByToken.ContainsKey(token);
         public void SetStringByToken(string token, string localizedString) { if (token != null) stringsByToken[token] = localizedString ?? ""; }
 
         // The token's text in this language, else English, else the token itself.
@@ -51,13 +40,8 @@ namespace RoR2
             return token;
         }
 
-        public string GetLocalizedFormattedStringByToken(string token, params object[] args) =>
-            string.Format(CultureInfo.InvariantCulture, GetLocalizedStringByToken(token), args);
-
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
         public static string GetString(string token, string language) => GetOrCreateLanguage(language).GetLocalizedStringByToken(token);
-        public static string GetStringFormatted(string token, params object[] args) => currentLanguage.GetLocalizedFormattedStringByToken(token, args);
-        public static bool IsTokenInvalid(string token) => !currentLanguage.TokenIsRegistered(token) && !english.TokenIsRegistered(token);
 
         // Stand-in entry point for LanguageAPI: sets the token's text in `language` (default English).
         public static void SetString(string token, string text, string language = null) =>

@@ -18,22 +18,16 @@ namespace TMPro
         MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, MidlineJustified = 4104,
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, Converted = 65535
     }
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
 
     public abstract class TMP_Asset : ScriptableObject
     {
-        public int hashCode;
         public Material material;
     }
 
-    public class TMP_FontAsset : TMP_Asset
-    {
-        public string familyName = "";
-    }
+    public class TMP_FontAsset : TMP_Asset { }
 
     public class TMP_StyleSheet : ScriptableObject { }
 
@@ -45,14 +39,10 @@ namespace TMPro
         bool autoSize;
         bool layoutDone;
         bool overflowing;
-        int lines;
-        Vector2 renderedSize;
 
         public virtual string text { get => m_text; set { value ??= ""; if (m_text == value) return; m_text = value; Changed(); } }
-        public void SetText(string sourceText) => text = sourceText;
         public TMP_FontAsset font { get; set; }
         public virtual Material fontSharedMaterial { get; set; }
-        public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public TMP_StyleSheet styleSheet { get; set; }
         public float fontSize { get => fontSize_; set { if (fontSize_ == value) return; fontSize_ = value; Changed(); } }
         public float fontSizeMin { get; set; } = 18f;
@@ -61,22 +51,12 @@ namespace TMPro
         public FontStyles fontStyle { get; set; }
         public bool richText { get; set; } = true;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public HorizontalAlignmentOptions horizontalAlignment { get => (HorizontalAlignmentOptions)((int)alignment & 0xFF); set => alignment = (TextAlignmentOptions)((int)value | ((int)alignment & 0xFF00)); }
-        public VerticalAlignmentOptions verticalAlignment { get => (VerticalAlignmentOptions)((int)alignment & 0xFF00); set => alignment = (TextAlignmentOptions)((int)horizontalAlignment | (int)value); }
         public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
         TextWrappingModes wrapping = TextWrappingModes.Normal;
         public TextWrappingModes textWrappingMode { get => wrapping; set { wrapping = value; Changed(); } }
         public bool enableWordWrapping { get => wrapping == TextWrappingModes.Normal || wrapping == TextWrappingModes.PreserveWhitespace; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         public Vector4 margin { get; set; }
-        public float characterSpacing { get; set; }
-        public float lineSpacing { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
         public bool isTextOverflowing { get { EnsureLayout(); return overflowing; } }
-        public int lineCount => lines;
-        public Vector2 renderedValues => renderedSize;
-        public float renderedWidth => renderedSize.x;
-        public float renderedHeight => renderedSize.y;
-        public Color32 faceColor { get => color; set => color = value; }
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public bool havePropertiesChanged { get; set; }
 
@@ -149,7 +129,7 @@ namespace TMPro
             return m.y <= r.height + 0.01f && (enableWordWrapping || m.x <= r.width + 0.01f);
         }
 
-        // Lays the text out in the rect: picks the auto size, counts lines and decides whether it overflows.
+        // Lays the text out in the rect: picks the auto size and decides whether it overflows.
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
             var r = rectTransform ? rectTransform.rect : new Rect(0f, 0f, float.PositiveInfinity, float.PositiveInfinity);
@@ -165,9 +145,7 @@ namespace TMPro
                 }
             }
             var measured = Measure(m_text, fontSize_, r.width);
-            lines = string.IsNullOrEmpty(m_text) ? 0 : Wrap(m_text, fontSize_, r.width - margin.x - margin.z).Count;
             overflowing = measured.y > r.height + 0.01f || (!enableWordWrapping && measured.x > r.width + 0.01f);
-            renderedSize = new Vector2(Mathf.Min(measured.x, r.width), overflowMode == TextOverflowModes.Overflow ? measured.y : Mathf.Min(measured.y, r.height));
             layoutDone = true;
             havePropertiesChanged = false;
         }

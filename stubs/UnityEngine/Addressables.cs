@@ -73,11 +73,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             }
         }
         public event Action<AsyncOperationHandle<TObject>> Completed { add => Op.AddCompleted(value); remove => Op.completed -= value; }
-        public event Action<AsyncOperationHandle> CompletedTypeless
-        {
-            add { var cb = value; Op.AddCompleted(h => cb(h)); }
-            remove { }
-        }
         public TObject WaitForCompletion() { Op.Finish(); return op.result; }
         public void Release() { if (IsValid()) op.released = true; }
 
@@ -144,8 +139,6 @@ namespace UnityEngine.AddressableAssets
         // Stand-in registry: the host maps addressable keys to assets.
         public static void Register(string key, Object asset) => registry[key] = asset;
         public static bool Unregister(string key) => registry.Remove(key);
-        public static void ClearRegistry() { registry.Clear(); RoR2.GameAssets.Register(); }
-        public static bool IsRegistered(string key) => registry.ContainsKey(key);
         // Stand-in read-back: every key asked for, in order.
         public static readonly List<string> RequestedKeys = new();
 

@@ -28,31 +28,12 @@ namespace UnityEngine
         UpperChest, LastBone
     }
 
-    public struct HumanBone { public string humanName; public string boneName; }
-    public struct HumanDescription { public HumanBone[] human; }
-
     public class Avatar : Object
     {
         internal readonly Dictionary<HumanBodyBones, string> bones = new();
-        public bool isHuman => bones.Count > 0;
-        public bool isValid { get; set; } = true;
-        public HumanDescription humanDescription => new HumanDescription
-        { human = bones.Select(p => new HumanBone { humanName = HumanName(p.Key), boneName = p.Value }).ToArray() };
 
         // Stand-in: placeholder assets name the transform that plays a human bone.
         public void SetHumanBone(HumanBodyBones bone, string boneName) { if (boneName == null) bones.Remove(bone); else bones[bone] = boneName; }
-        public string GetHumanBoneName(HumanBodyBones bone) => bones.TryGetValue(bone, out var n) ? n : null;
-
-        internal static string HumanName(HumanBodyBones bone)
-        {
-            var s = bone.ToString();
-            foreach (var f in new[] { "Thumb", "Index", "Middle", "Ring", "Little" })
-            {
-                int i = s.IndexOf(f, StringComparison.Ordinal);
-                if (i > 0) return s.Substring(0, i) + " " + f + " " + s.Substring(i + f.Length);
-            }
-            return s;
-        }
 
         internal override Object CloneAsset()
         {
@@ -62,34 +43,9 @@ namespace UnityEngine
         }
     }
 
-    public static class AvatarBuilder
-    {
-        public static Avatar BuildHumanAvatar(GameObject go, HumanDescription humanDescription)
-        {
-            var avatar = new Avatar { name = go ? go.name : "" };
-            var names = go ? go.GetComponentsInChildren<Transform>(true).Select(t => t.name).ToList() : new List<string>();
-            foreach (var hb in humanDescription.human ?? Array.Empty<HumanBone>())
-            {
-                var key = Enum.GetValues(typeof(HumanBodyBones)).Cast<HumanBodyBones>()
-                    .FirstOrDefault(b => string.Equals(Avatar.HumanName(b).Replace(" ", ""), (hb.humanName ?? "").Replace(" ", ""), StringComparison.OrdinalIgnoreCase));
-                if (key == HumanBodyBones.Hips && !string.Equals((hb.humanName ?? "").Replace(" ", ""), "Hips", StringComparison.OrdinalIgnoreCase)) continue;
-                avatar.bones[key] = hb.boneName;
-                if (!names.Contains(hb.boneName)) avatar.isValid = false;
-            }
-            if (!avatar.bones.ContainsKey(HumanBodyBones.Hips)) avatar.isValid = false;
-            return avatar;
-        }
-        public static Avatar BuildGenericAvatar(GameObject go, string rootMotionTransformName) => new Avatar { name = go ? go.name : "" };
-    }
-
     public class AnimationEvent
     {
         public float time;
-        public string functionName = "";
-        public string stringParameter = "";
-        public float floatParameter;
-        public int intParameter;
-        public Object objectReferenceParameter;
     }
 
     public class AnimationClip : Object
@@ -98,12 +54,10 @@ namespace UnityEngine
         List<Binding> bindings = new();
         List<AnimationEvent> events_ = new();
         float? length_;
-        public float frameRate { get; set; } = 60f;
         public bool legacy { get; set; }
         public WrapMode wrapMode { get; set; }
         public bool isLooping => wrapMode == WrapMode.Loop;
         public bool empty => bindings.Count == 0;
-        public bool humanMotion => false;
         public Bounds localBounds { get; set; }
         // Unity: the last key time of the curves; a stand-in clip without curves may be given a length.
         public float length
@@ -112,15 +66,12 @@ namespace UnityEngine
             set => length_ = value;
         }
         public AnimationEvent[] events { get => events_.ToArray(); set => events_ = new List<AnimationEvent>(value ?? Array.Empty<AnimationEvent>()); }
-        public void AddEvent(AnimationEvent evt) { if (evt != null) events_.Add(evt); }
 
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {
             bindings.RemoveAll(b => b.path == (relativePath ?? "") && b.type == type && b.property == propertyName);
             if (curve != null) bindings.Add(new Binding { path = relativePath ?? "", type = type, property = propertyName, curve = curve });
         }
-        public void ClearCurves() => bindings.Clear();
-        public void EnsureQuaternionContinuity() { }
 
         // Stand-in read-back of the curve bindings: (path, type, property, curve).
         public IEnumerable<(string path, Type type, string propertyName, AnimationCurve curve)> GetCurves() =>
@@ -260,24 +211,6 @@ namespace UnityEngine
         }
     }
 
-    public struct AnimatorStateInfo
-    {
-        internal int m_Name, m_Path, m_Tag;
-        internal float m_Length, m_Time, m_Speed;
-        internal bool m_Loop;
-        public int fullPathHash => m_Path;
-        public int shortNameHash => m_Name;
-        public int nameHash => m_Path;
-        public int tagHash => m_Tag;
-        public float normalizedTime => m_Time;
-        public float length => m_Length;
-        public float speed => m_Speed;
-        public float speedMultiplier => 1f;
-        public bool loop => m_Loop;
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == m_Name || h == m_Path; }
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
-    }
-
     public class Animator : Behaviour
     {
         sealed class Layer
@@ -298,20 +231,9 @@ namespace UnityEngine
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
         public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
-        public bool writeDefaultValuesOnDisable { get; set; }
-        public bool isHuman => avatar && avatar.isHuman;
-        public bool hasBoundPlayables => playableOutputs > 0;
         internal int playableOutputs;
-        public bool isInitialized => controller;
-        public float humanScale => 1f;
-        public Vector3 deltaPosition { get; private set; }
-        public Quaternion deltaRotation { get; private set; } = Quaternion.identity;
         public Vector3 velocity => Vector3.zero;
-        public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
-        public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }
         // Stand-in read-back: total time this animator has been updated.
         public float updatedTime { get; private set; }
 
@@ -320,8 +242,6 @@ namespace UnityEngine
             get => controller;
             set { controller = value; Rebind(); if (value) Track(); }
         }
-        public int layerCount => controller ? controller.layerNames.Length : 0;
-        public int parameterCount => parameters.Length;
         public AnimatorControllerParameter[] parameters
         {
             get
@@ -337,7 +257,6 @@ namespace UnityEngine
                 return list.ToArray();
             }
         }
-        public AnimatorControllerParameter GetParameter(int index) => parameters[index];
 
         public static int StringToHash(string name)
         {
@@ -376,10 +295,6 @@ namespace UnityEngine
         public void ResetTrigger(int id) => bools[id] = false;
         AnimatorControllerParameter Default(int id) => controller ? controller.parameters.FirstOrDefault(p => p.nameHash == id) : null;
 
-        public int GetLayerIndex(string layerName) => controller ? Array.IndexOf(controller.layerNames, layerName) : -1;
-        public string GetLayerName(int layerIndex) => controller && layerIndex >= 0 && layerIndex < controller.layerNames.Length ? controller.layerNames[layerIndex] : null;
-        public float GetLayerWeight(int layerIndex) => Valid(layerIndex) ? layers[layerIndex].weight : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) { if (Valid(layerIndex)) layers[layerIndex].weight = weight; }
         bool Valid(int layer) => layer >= 0 && layer < layers.Length;
 
         public void Rebind()
@@ -390,12 +305,6 @@ namespace UnityEngine
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => PlayState(stateName, layer, normalizedTime, 0f, false);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => PlayState(StateName(stateNameHash), layer, normalizedTime, 0f, false);
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) => PlayState(stateName, layer, fixedTime, 0f, true);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            var clip = controller ? controller.FindClip(stateName) : null;
-            PlayState(stateName, layer, normalizedTimeOffset, normalizedTransitionDuration * (clip ? clip.length : 0f), false);
-        }
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) =>
             PlayState(stateName, layer, fixedTimeOffset, fixedTransitionDuration, true);
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) =>
@@ -415,27 +324,6 @@ namespace UnityEngine
             bool keep = float.IsNegativeInfinity(time) && l.state == state;
             l.state = state; l.clip = clip;
             if (!keep) l.time = float.IsNegativeInfinity(time) ? 0f : fixedTime || !clip ? time : time * clip.length;
-        }
-
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-        {
-            if (!Valid(layerIndex) || layers[layerIndex].state == null) return default;
-            var l = layers[layerIndex];
-            float len = l.clip ? l.clip.length : 0f;
-            return new AnimatorStateInfo
-            {
-                m_Name = StringToHash(l.state), m_Path = StringToHash(GetLayerName(layerIndex) + "." + l.state),
-                m_Length = len, m_Time = len > 0f ? l.time / len : 0f, m_Speed = 1f, m_Loop = l.clip && l.clip.isLooping
-            };
-        }
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
-        public bool IsInTransition(int layerIndex) => Valid(layerIndex) && layers[layerIndex].fromClip && layers[layerIndex].fade < layers[layerIndex].fadeDuration;
-
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
-        {
-            if (!isHuman) return null;
-            var boneName = avatar.GetHumanBoneName(humanBoneId);
-            return boneName == null ? null : gameObject.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == boneName);
         }
 
         // Advances the playing states and poses the bones from their clips.
@@ -523,13 +411,9 @@ namespace UnityEngine
     {
         readonly List<AnimationState> states = new();
         public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
-        public bool animatePhysics { get; set; }
-        public AnimationCullingType cullingType { get; set; }
         public bool isPlaying => states.Any(s => s.enabled);
         public AnimationState this[string name] => states.FirstOrDefault(s => s.name == name);
-        public int GetClipCount() => states.Count;
         public IEnumerator GetEnumerator() => states.ToList().GetEnumerator();
         public void AddClip(AnimationClip clip, string newName) { RemoveClip(newName); states.Add(new AnimationState(clip, newName) { wrapMode = clip ? clip.wrapMode : WrapMode.Default }); }
         public void RemoveClip(string clipName) => states.RemoveAll(s => s.name == clipName);
@@ -569,6 +453,4 @@ namespace UnityEngine
             Sample();
         }
     }
-
-    public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
 }

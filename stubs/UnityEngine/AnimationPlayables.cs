@@ -11,7 +11,6 @@ namespace UnityEngine.Playables
 
     internal sealed class GraphData
     {
-        public string name;
         public bool valid = true, playing;
         public DirectorUpdateMode mode = DirectorUpdateMode.GameTime;
         public readonly List<PlayableNode> nodes = new();
@@ -28,7 +27,6 @@ namespace UnityEngine.Playables
         public bool footIK = true, playableIK;
         public readonly List<PlayableNode> inputs = new();
         public readonly List<float> weights = new();
-        public readonly List<PlayableNode> outputs = new();
 
         public void Advance(double dt)
         {
@@ -95,7 +93,7 @@ namespace UnityEngine.Playables
         public static PlayableGraph Create() => Create(null);
         public static PlayableGraph Create(string name)
         {
-            var graph = new PlayableGraph { data = new GraphData { name = name } };
+            var graph = new PlayableGraph { data = new GraphData() };
             if (!hooked)
             {
                 hooked = true;
@@ -112,18 +110,11 @@ namespace UnityEngine.Playables
         }
 
         public bool IsValid() => data != null && data.valid;
-        public string GetEditorName() => data?.name;
         public void SetTimeUpdateMode(DirectorUpdateMode value) { Check(); data.mode = value; }
-        public DirectorUpdateMode GetTimeUpdateMode() { Check(); return data.mode; }
         public void Play() { Check(); data.playing = true; }
         public void Stop() { Check(); data.playing = false; }
         public bool IsPlaying() => IsValid() && data.playing;
         public bool IsDone() => IsValid() && data.nodes.All(n => n.time >= n.duration);
-        public int GetOutputCount() { Check(); return data.outputs.Count; }
-        public int GetPlayableCount() { Check(); return data.nodes.Count(n => n.valid); }
-        public int GetRootPlayableCount() { Check(); return data.nodes.Count(n => n.valid && n.outputs.Count == 0); }
-        public Playable GetRootPlayable(int index) { Check(); return new Playable(new PlayableHandle { node = data.nodes.Where(n => n.valid && n.outputs.Count == 0).ElementAt(index) }); }
-        public PlayableOutput GetOutput(int index) { Check(); return new PlayableOutput(new PlayableOutputHandle { output = data.outputs[index], graph = data }); }
 
         public void Evaluate() => Evaluate(0f);
         // Advances the playing playables by deltaTime, then poses every output's animator from its source.
@@ -144,14 +135,12 @@ namespace UnityEngine.Playables
             if (s == null || d == null) return false;
             while (d.inputs.Count <= destinationInputPort) { d.inputs.Add(null); d.weights.Add(0f); }
             d.inputs[destinationInputPort] = s;
-            s.outputs.Add(d);
             return true;
         }
         public void Disconnect<U>(U input, int inputPort) where U : struct, IPlayable
         {
             var d = input.GetHandle().node;
             if (d == null || inputPort >= d.inputs.Count || d.inputs[inputPort] == null) return;
-            d.inputs[inputPort].outputs.Remove(d);
             d.inputs[inputPort] = null;
         }
         public void DestroyPlayable<U>(U playable) where U : struct, IPlayable { var n = playable.GetHandle().node; if (n != null) n.valid = false; }
@@ -276,11 +265,8 @@ namespace UnityEngine.Animations
         AnimationClipPlayable(PlayableHandle handle) => this.handle = handle;
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new(new PlayableHandle { node = graph.AddNode(clip) });
         public PlayableHandle GetHandle() => handle;
-        public AnimationClip GetAnimationClip() => handle.node?.clip;
         public void SetApplyFootIK(bool value) => handle.node.footIK = value;
-        public bool GetApplyFootIK() => handle.node.footIK;
         public void SetApplyPlayableIK(bool value) => handle.node.playableIK = value;
-        public bool GetApplyPlayableIK() => handle.node.playableIK;
         public static implicit operator Playable(AnimationClipPlayable playable) => new(playable.handle);
         public static explicit operator AnimationClipPlayable(Playable playable) => new(playable.GetHandle());
     }
@@ -303,14 +289,6 @@ namespace UnityEngine.Animations
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) =>
             new(new PlayableOutputHandle { output = graph.AddOutput(name, target), graph = graph.data });
         public PlayableOutputHandle GetHandle() => handle;
-        public Animator GetTarget() => handle.output?.target;
-        public void SetTarget(Animator value)
-        {
-            var o = handle.output;
-            if (o.target) o.target.playableOutputs--;
-            o.target = value;
-            if (value) value.playableOutputs++;
-        }
         // Instance form so `output.SetSourcePlayable(playable)` reads as in Unity.
         public void SetSourcePlayable<V>(V value) where V : struct, IPlayable => PlayableOutputExtensions.SetSourcePlayable(this, value, 0);
         public static implicit operator PlayableOutput(AnimationPlayableOutput output) => new(output.handle);

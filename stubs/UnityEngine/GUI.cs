@@ -7,24 +7,11 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 96f;
-        public static bool fullScreen { get; set; } = true;
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
     }
 
     public static class ColorUtility
     {
         public static string ToHtmlStringRGB(Color color) { Color32 c = color; return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2"); }
-        public static string ToHtmlStringRGBA(Color color) { Color32 c = color; return ToHtmlStringRGB(color) + c.a.ToString("X2"); }
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = new Color(0f, 0f, 0f, 1f);
-            var s = htmlString?.TrimStart('#') ?? "";
-            if ((s.Length != 6 && s.Length != 8) || !uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out var v)) return false;
-            if (s.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
     }
 
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
@@ -33,9 +20,7 @@ namespace UnityEngine
     {
         public static Event current { get; set; }
         public EventType type { get; set; }
-        public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
-        public KeyCode keyCode { get; set; }
         public int button { get; set; }
         public Event() { }
         public Event(EventType type) { this.type = type; }
@@ -50,7 +35,6 @@ namespace UnityEngine
     {
         public string text { get; set; } = "";
         public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
         public GUIContent(Texture image) { this.image = image; }
@@ -78,18 +62,11 @@ namespace UnityEngine
             alignment = other.alignment; fontSize = other.fontSize; fontStyle = other.fontStyle; wordWrap = other.wordWrap; richText = other.richText;
         }
         public static GUIStyle none => new();
-        public Vector2 CalcSize(GUIContent content)
-        {
-            float size = fontSize > 0 ? fontSize : 13f;
-            return new Vector2((content.text ?? "").Length * size * 0.5f, size * 1.2f);
-        }
     }
 
     public static class GUIUtility
     {
         public static Matrix4x4 GUIMatrix { get; set; } = Matrix4x4.identity;
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
     }
 
     public static class GUI
@@ -111,7 +88,6 @@ namespace UnityEngine
         public static readonly List<Call> Calls = new();
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
         public static Matrix4x4 matrix { get => GUIUtility.GUIMatrix; set => GUIUtility.GUIMatrix = value; }

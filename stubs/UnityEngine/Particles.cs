@@ -24,7 +24,6 @@ public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Paus
 public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
 public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
 public enum ParticleSystemCollisionMode { Collision3D = 0, Collision2D = 1 }
-public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
 public enum ParticleSystemNoiseQuality { Low = 0, Medium = 1, High = 2 }
 public enum ParticleSystemTrailMode { PerParticle = 0, Ribbon = 1 }
 public enum ParticleSystemTrailTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
@@ -68,24 +67,20 @@ public sealed partial class ParticleSystem : Component
         public bool sizeEnabled, sizeSeparateAxes;
         public MinMaxCurve size = new(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f)), sizeY = 1f, sizeZ = 1f;
 
-        public bool rotationEnabled, rotationSeparateAxes;
-        public MinMaxCurve rotationX = 0f, rotationY = 0f, rotationZ = 45f * Mathf.Deg2Rad;
-
         public bool noiseEnabled, noiseDamping = true, noiseSeparateAxes;
-        public MinMaxCurve noiseStrength = 1f, noiseScrollSpeed = 0f, noisePositionAmount = 1f;
+        public MinMaxCurve noiseStrength = 1f;
         public float noiseFrequency = 0.5f;
-        public int noiseOctaves = 1;
         public ParticleSystemNoiseQuality noiseQuality = ParticleSystemNoiseQuality.High;
 
-        public bool trailsEnabled, trailsWorldSpace, trailsDieWithParticles = true, trailsInheritColor = true, trailsSizeAffectsWidth = true, trailsSizeAffectsLifetime;
+        public bool trailsEnabled;
         public ParticleSystemTrailMode trailsMode;
         public float trailsRatio = 1f, trailsMinVertexDistance = 0.2f;
-        public MinMaxCurve trailsLifetime = 1f, trailsWidth = 1f;
-        public MinMaxGradient trailsColor = Color.white, trailsColorOverTrail = Color.white;
+        public MinMaxCurve trailsLifetime = 1f;
+        public MinMaxGradient trailsColor = Color.white;
         public ParticleSystemTrailTextureMode trailsTextureMode;
 
         public bool sheetEnabled;
-        public int tilesX = 1, tilesY = 1, sheetCycles = 1, sheetRow;
+        public int tilesX = 1, tilesY = 1, sheetCycles = 1;
         public ParticleSystemAnimationType sheetAnimation;
         public MinMaxCurve frameOverTime = new(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f)), startFrame = 0f;
 
@@ -118,16 +113,12 @@ public sealed partial class ParticleSystem : Component
     public VelocityOverLifetimeModule velocityOverLifetime => new(this);
     public ColorOverLifetimeModule colorOverLifetime => new(this);
     public SizeOverLifetimeModule sizeOverLifetime => new(this);
-    public RotationOverLifetimeModule rotationOverLifetime => new(this);
     public NoiseModule noise => new(this);
     public TrailModule trails => new(this);
     public TextureSheetAnimationModule textureSheetAnimation => new(this);
     public CollisionModule collision => new(this);
 
     public bool isPlaying { get { EnsureAwake(); return playing; } }
-    public bool isEmitting { get { EnsureAwake(); return playing && emitting; } }
-    public bool isPaused { get { EnsureAwake(); return paused; } }
-    public bool isStopped { get { EnsureAwake(); return !playing && !paused && particles.Count == 0; } }
     public int particleCount => particles.Count;
     public float time { get => playTime; set => playTime = Mathf.Clamp(value, 0f, s.duration); }
     public bool useAutoRandomSeed { get; set; } = true;
@@ -457,8 +448,6 @@ public sealed partial class ParticleSystem : Component
             }
             p.animatedVelocity = animated;
             p.position += (p.velocity * (s.velocityEnabled ? s.speedModifier.Evaluate(age, r) : 1f) + animated) * dt;
-            if (s.rotationEnabled)
-                p.angularVelocity3D = (s.rotationSeparateAxes ? new Vector3(s.rotationX.Evaluate(age, r), s.rotationY.Evaluate(age, r), s.rotationZ.Evaluate(age, r)) : new Vector3(0f, 0f, s.rotationZ.Evaluate(age, r))) * Mathf.Rad2Deg;
             p.rotation3D += p.angularVelocity3D * dt;
             particles[i] = p;
         }
@@ -485,22 +474,10 @@ public class ParticleSystemRenderer : Renderer
     Mesh[] meshes = Array.Empty<Mesh>();
     public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
     public ParticleSystemRenderSpace alignment { get; set; } = ParticleSystemRenderSpace.View;
-    public ParticleSystemSortMode sortMode { get; set; }
     public float velocityScale { get; set; }
     public float lengthScale { get; set; } = 2f;
-    public float cameraVelocityScale { get; set; }
-    public float normalDirection { get; set; } = 1f;
-    public float sortingFudge { get; set; }
-    public float minParticleSize { get; set; }
-    public float maxParticleSize { get; set; } = 0.5f;
     public Vector3 pivot { get; set; }
-    public Vector3 flip { get; set; }
-    public bool allowRoll { get; set; } = true;
-    public Material trailMaterial { get; set; }
     public Mesh mesh { get => meshes.Length > 0 ? meshes[0] : null; set => meshes = value ? new[] { value } : Array.Empty<Mesh>(); }
-    public int meshCount => meshes.Length;
-    public void SetMeshes(Mesh[] meshes) => this.meshes = (Mesh[])(meshes ?? Array.Empty<Mesh>()).Clone();
-    public int GetMeshes(Mesh[] meshes) { int n = Math.Min(meshes.Length, this.meshes.Length); Array.Copy(this.meshes, meshes, n); return n; }
 
     internal override Bounds WorldBounds() { var ps = GetComponent<ParticleSystem>(); return ps ? ps.ParticleBounds() : base.WorldBounds(); }
 }

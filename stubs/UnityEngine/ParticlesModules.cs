@@ -21,9 +21,6 @@ public sealed partial class ParticleSystem
         }
 
         public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
-        public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
-        public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
-        public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
         public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
         public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
         public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
@@ -60,10 +57,6 @@ public sealed partial class ParticleSystem
         public MinMaxGradient(Gradient min, Gradient max) : this() { m_Mode = ParticleSystemGradientMode.TwoGradients; m_GradientMin = min; m_GradientMax = max; }
 
         public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
-        public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
-        public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
-        public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
-        public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
         public Color color { get => m_ColorMax; set => m_ColorMax = value; }
         public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
 
@@ -107,7 +100,7 @@ public sealed partial class ParticleSystem
 
     public struct Particle
     {
-        Vector3 m_Position, m_Velocity, m_AnimatedVelocity, m_StartSize, m_Rotation, m_AngularVelocity, m_AxisOfRotation;
+        Vector3 m_Position, m_Velocity, m_AnimatedVelocity, m_StartSize, m_Rotation, m_AngularVelocity;
         float m_Lifetime, m_StartLifetime;
         Color32 m_StartColor;
         uint m_RandomSeed;
@@ -115,7 +108,6 @@ public sealed partial class ParticleSystem
         public Vector3 position { get => m_Position; set => m_Position = value; }
         public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
         public Vector3 animatedVelocity { get => m_AnimatedVelocity; internal set => m_AnimatedVelocity = value; }
-        public Vector3 totalVelocity => m_Velocity + m_AnimatedVelocity;
         public float remainingLifetime { get => m_Lifetime; set => m_Lifetime = value; }
         public float startLifetime { get => m_StartLifetime; set => m_StartLifetime = value; }
         public Color32 startColor { get => m_StartColor; set => m_StartColor = value; }
@@ -126,7 +118,6 @@ public sealed partial class ParticleSystem
         public Vector3 rotation3D { get => m_Rotation; set => m_Rotation = value; }
         public float angularVelocity { get => m_AngularVelocity.z; set => m_AngularVelocity = new Vector3(0f, 0f, value); }
         public Vector3 angularVelocity3D { get => m_AngularVelocity; set => m_AngularVelocity = value; }
-        public Vector3 axisOfRotation { get => m_AxisOfRotation; set => m_AxisOfRotation = value; }
 
         // A per-particle random factor in 0..1 that stays the same over its life.
         internal float Random(int salt)
@@ -145,14 +136,6 @@ public sealed partial class ParticleSystem
             float r = Random(2), x = s.size.Evaluate(Age, r);
             var scale = s.sizeSeparateAxes ? new Vector3(x, s.sizeY.Evaluate(Age, r), s.sizeZ.Evaluate(Age, r)) : new Vector3(x, x, x);
             return Vector3.Scale(m_StartSize, scale);
-        }
-        public Color32 GetCurrentColor(ParticleSystem system)
-        {
-            var s = system.s;
-            Color start = m_StartColor;
-            if (!s.colorEnabled) return start;
-            var tint = s.colorOverLifetime.Evaluate(Age, Random(3));
-            return new Color(start.r * tint.r, start.g * tint.g, start.b * tint.b, start.a * tint.a);
         }
     }
 
@@ -173,11 +156,6 @@ public sealed partial class ParticleSystem
         public uint randomSeed { get => m_RandomSeed; set { m_RandomSeed = value; randomSeedSet = true; } }
         public float rotation { get => m_Rotation; set { m_Rotation = value; rotationSet = true; } }
         public float angularVelocity { get => m_AngularVelocity; set { m_AngularVelocity = value; angularVelocitySet = true; } }
-        public void ResetPosition() => positionSet = false;
-        public void ResetVelocity() => velocitySet = false;
-        public void ResetStartColor() => startColorSet = false;
-        public void ResetStartSize() => startSizeSet = startSize3DSet = false;
-        public void ResetStartLifetime() => startLifetimeSet = false;
     }
 
     public struct MainModule
@@ -205,27 +183,21 @@ public sealed partial class ParticleSystem
         public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
         public bool useUnscaledTime { get => s.useUnscaledTime; set => s.useUnscaledTime = value; }
         public MinMaxCurve startDelay { get => s.startDelay; set => s.startDelay = value; }
-        public float startDelayMultiplier { get => s.startDelay.Multiplier; set => s.startDelay.Multiplier = value; }
         public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
-        public float startLifetimeMultiplier { get => s.startLifetime.Multiplier; set => s.startLifetime.Multiplier = value; }
         public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
-        public float startSpeedMultiplier { get => s.startSpeed.Multiplier; set => s.startSpeed.Multiplier = value; }
         public bool startSize3D { get => s.startSize3D; set => s.startSize3D = value; }
         public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
-        public float startSizeMultiplier { get => s.startSize.Multiplier; set => s.startSize.Multiplier = value; }
         public MinMaxCurve startSizeX { get => s.startSizeX; set => s.startSizeX = value; }
         public MinMaxCurve startSizeY { get => s.startSizeY; set => s.startSizeY = value; }
         public MinMaxCurve startSizeZ { get => s.startSizeZ; set => s.startSizeZ = value; }
         public bool startRotation3D { get => s.startRotation3D; set => s.startRotation3D = value; }
         public MinMaxCurve startRotation { get => s.startRotation; set => s.startRotation = value; }
-        public float startRotationMultiplier { get => s.startRotation.Multiplier; set => s.startRotation.Multiplier = value; }
         public MinMaxCurve startRotationX { get => s.startRotationX; set => s.startRotationX = value; }
         public MinMaxCurve startRotationY { get => s.startRotationY; set => s.startRotationY = value; }
         public MinMaxCurve startRotationZ { get => s.startRotationZ; set => s.startRotationZ = value; }
         public float flipRotation { get => s.flipRotation; set => s.flipRotation = value; }
         public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
         public MinMaxCurve gravityModifier { get => s.gravityModifier; set => s.gravityModifier = value; }
-        public float gravityModifierMultiplier { get => s.gravityModifier.Multiplier; set => s.gravityModifier.Multiplier = value; }
         public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
         public Transform customSimulationSpace { get => s.customSimulationSpace; set => s.customSimulationSpace = value; }
         public float simulationSpeed { get => s.simulationSpeed; set => s.simulationSpeed = value; }
@@ -244,7 +216,6 @@ public sealed partial class ParticleSystem
         public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
         public float rateOverTimeMultiplier { get => s.rateOverTime.Multiplier; set => s.rateOverTime.Multiplier = value; }
         public MinMaxCurve rateOverDistance { get => s.rateOverDistance; set => s.rateOverDistance = value; }
-        public float rateOverDistanceMultiplier { get => s.rateOverDistance.Multiplier; set => s.rateOverDistance.Multiplier = value; }
         public int burstCount { get => s.bursts.Length; set => Array.Resize(ref s.bursts, Math.Max(0, value)); }
         public void SetBursts(Burst[] bursts) => SetBursts(bursts, bursts?.Length ?? 0);
         public void SetBursts(Burst[] bursts, int size)
@@ -253,8 +224,6 @@ public sealed partial class ParticleSystem
             if (copy.Length > 0) Array.Copy(bursts, copy, copy.Length);
             s.bursts = copy;
         }
-        public int GetBursts(Burst[] bursts) { int n = Math.Min(bursts.Length, s.bursts.Length); Array.Copy(s.bursts, bursts, n); return n; }
-        public void SetBurst(int index, Burst burst) => s.bursts[index] = burst;
         public Burst GetBurst(int index) => s.bursts[index];
     }
 
@@ -287,9 +256,6 @@ public sealed partial class ParticleSystem
         public MinMaxCurve x { get => s.velocityX; set => s.velocityX = value; }
         public MinMaxCurve y { get => s.velocityY; set => s.velocityY = value; }
         public MinMaxCurve z { get => s.velocityZ; set => s.velocityZ = value; }
-        public float xMultiplier { get => s.velocityX.Multiplier; set => s.velocityX.Multiplier = value; }
-        public float yMultiplier { get => s.velocityY.Multiplier; set => s.velocityY.Multiplier = value; }
-        public float zMultiplier { get => s.velocityZ.Multiplier; set => s.velocityZ.Multiplier = value; }
         public MinMaxCurve orbitalX { get => s.orbitalX; set => s.orbitalX = value; }
         public MinMaxCurve orbitalY { get => s.orbitalY; set => s.orbitalY = value; }
         public MinMaxCurve orbitalZ { get => s.orbitalZ; set => s.orbitalZ = value; }
@@ -315,23 +281,9 @@ public sealed partial class ParticleSystem
         public bool enabled { get => s.sizeEnabled; set => s.sizeEnabled = value; }
         public bool separateAxes { get => s.sizeSeparateAxes; set => s.sizeSeparateAxes = value; }
         public MinMaxCurve size { get => s.size; set => s.size = value; }
-        public float sizeMultiplier { get => s.size.Multiplier; set => s.size.Multiplier = value; }
         public MinMaxCurve x { get => s.size; set => s.size = value; }
         public MinMaxCurve y { get => s.sizeY; set => s.sizeY = value; }
         public MinMaxCurve z { get => s.sizeZ; set => s.sizeZ = value; }
-    }
-
-    public struct RotationOverLifetimeModule
-    {
-        readonly ParticleSystem ps;
-        internal RotationOverLifetimeModule(ParticleSystem ps) => this.ps = ps;
-        Settings s => ps.s;
-        public bool enabled { get => s.rotationEnabled; set => s.rotationEnabled = value; }
-        public bool separateAxes { get => s.rotationSeparateAxes; set => s.rotationSeparateAxes = value; }
-        public MinMaxCurve x { get => s.rotationX; set => s.rotationX = value; }
-        public MinMaxCurve y { get => s.rotationY; set => s.rotationY = value; }
-        public MinMaxCurve z { get => s.rotationZ; set => s.rotationZ = value; }
-        public float zMultiplier { get => s.rotationZ.Multiplier; set => s.rotationZ.Multiplier = value; }
     }
 
     public struct NoiseModule
@@ -342,12 +294,8 @@ public sealed partial class ParticleSystem
         public bool enabled { get => s.noiseEnabled; set => s.noiseEnabled = value; }
         public bool separateAxes { get => s.noiseSeparateAxes; set => s.noiseSeparateAxes = value; }
         public MinMaxCurve strength { get => s.noiseStrength; set => s.noiseStrength = value; }
-        public float strengthMultiplier { get => s.noiseStrength.Multiplier; set => s.noiseStrength.Multiplier = value; }
         public float frequency { get => s.noiseFrequency; set => s.noiseFrequency = value; }
-        public MinMaxCurve scrollSpeed { get => s.noiseScrollSpeed; set => s.noiseScrollSpeed = value; }
-        public MinMaxCurve positionAmount { get => s.noisePositionAmount; set => s.noisePositionAmount = value; }
         public bool damping { get => s.noiseDamping; set => s.noiseDamping = value; }
-        public int octaveCount { get => s.noiseOctaves; set => s.noiseOctaves = value; }
         public ParticleSystemNoiseQuality quality { get => s.noiseQuality; set => s.noiseQuality = value; }
     }
 
@@ -360,16 +308,8 @@ public sealed partial class ParticleSystem
         public ParticleSystemTrailMode mode { get => s.trailsMode; set => s.trailsMode = value; }
         public float ratio { get => s.trailsRatio; set => s.trailsRatio = value; }
         public MinMaxCurve lifetime { get => s.trailsLifetime; set => s.trailsLifetime = value; }
-        public float lifetimeMultiplier { get => s.trailsLifetime.Multiplier; set => s.trailsLifetime.Multiplier = value; }
         public float minVertexDistance { get => s.trailsMinVertexDistance; set => s.trailsMinVertexDistance = value; }
-        public bool worldSpace { get => s.trailsWorldSpace; set => s.trailsWorldSpace = value; }
-        public bool dieWithParticles { get => s.trailsDieWithParticles; set => s.trailsDieWithParticles = value; }
-        public bool inheritParticleColor { get => s.trailsInheritColor; set => s.trailsInheritColor = value; }
-        public bool sizeAffectsWidth { get => s.trailsSizeAffectsWidth; set => s.trailsSizeAffectsWidth = value; }
-        public bool sizeAffectsLifetime { get => s.trailsSizeAffectsLifetime; set => s.trailsSizeAffectsLifetime = value; }
         public MinMaxGradient colorOverLifetime { get => s.trailsColor; set => s.trailsColor = value; }
-        public MinMaxGradient colorOverTrail { get => s.trailsColorOverTrail; set => s.trailsColorOverTrail = value; }
-        public MinMaxCurve widthOverTrail { get => s.trailsWidth; set => s.trailsWidth = value; }
         public ParticleSystemTrailTextureMode textureMode { get => s.trailsTextureMode; set => s.trailsTextureMode = value; }
     }
 
@@ -382,11 +322,8 @@ public sealed partial class ParticleSystem
         public int numTilesX { get => s.tilesX; set => s.tilesX = Math.Max(1, value); }
         public int numTilesY { get => s.tilesY; set => s.tilesY = Math.Max(1, value); }
         public ParticleSystemAnimationType animation { get => s.sheetAnimation; set => s.sheetAnimation = value; }
-        public int rowIndex { get => s.sheetRow; set => s.sheetRow = value; }
         public MinMaxCurve frameOverTime { get => s.frameOverTime; set => s.frameOverTime = value; }
-        public float frameOverTimeMultiplier { get => s.frameOverTime.Multiplier; set => s.frameOverTime.Multiplier = value; }
         public MinMaxCurve startFrame { get => s.startFrame; set => s.startFrame = value; }
-        public float startFrameMultiplier { get => s.startFrame.Multiplier; set => s.startFrame.Multiplier = value; }
         public int cycleCount { get => s.sheetCycles; set => s.sheetCycles = value; }
     }
 

@@ -9,10 +9,7 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
 }
 
 namespace UnityEngine
@@ -27,11 +24,6 @@ namespace UnityEngine
         Shader(string name, IEnumerable<string> properties) { this.name = name; this.properties = properties.Distinct().ToList(); }
 
         public int renderQueue { get; } = 2000;
-        public bool isSupported => true;
-        public int GetPropertyCount() => properties.Count;
-        public string GetPropertyName(int propertyIndex) => properties[propertyIndex];
-        public int GetPropertyNameId(int propertyIndex) => PropertyToID(properties[propertyIndex]);
-        public int FindPropertyIndex(string propertyName) => properties.IndexOf(propertyName);
         internal bool Declares(string propertyName) => properties.Contains(propertyName);
 
         // Stand-in only: the host registers the shaders the game would ship, with their property names.
@@ -77,14 +69,9 @@ namespace UnityEngine
         public bool enableInstancing { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get { var st = ST(); return new Vector2(st.x, st.y); } set { var st = ST(); SetVector("_MainTex_ST", new Vector4(value.x, value.y, st.z, st.w)); } }
-        public Vector2 mainTextureOffset { get { var st = ST(); return new Vector2(st.z, st.w); } set { var st = ST(); SetVector("_MainTex_ST", new Vector4(st.x, st.y, value.x, value.y)); } }
-        Vector4 ST() => values.TryGetValue("_MainTex_ST", out var v) ? (Vector4)v : new Vector4(1f, 1f, 0f, 0f);
 
-        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = (value ?? Array.Empty<string>()).Distinct().ToList(); }
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public bool HasProperty(string name) => shader && shader.Declares(name);
         public bool HasProperty(int nameID) => HasProperty(Shader.IDToName(nameID));
@@ -113,9 +100,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => values.TryGetValue(name, out var v) && v is Texture t ? t : null;
         public Texture GetTexture(int nameID) => GetTexture(Shader.IDToName(nameID));
 
-        // Stand-in only: the names of the properties this material holds a value for.
-        public string[] GetPropertyNames() => values.Keys.ToArray();
-
         public void CopyPropertiesFromMaterial(Material mat)
         {
             values = new Dictionary<string, object>(mat.values);
@@ -136,7 +120,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal Dictionary<string, object> values = new();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IDToName(nameID), value);
@@ -158,8 +141,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         public Texture GetTexture(int nameID) => GetTexture(Shader.IDToName(nameID));
         public bool HasProperty(string name) => values.ContainsKey(name);
-        public bool HasColor(string name) => values.TryGetValue(name, out var v) && v is Color;
-        public bool HasFloat(string name) => values.TryGetValue(name, out var v) && v is float;
         internal void CopyFrom(MaterialPropertyBlock other) => values = new Dictionary<string, object>(other.values);
     }
 
@@ -180,10 +161,7 @@ namespace UnityEngine
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual bool isReadable => false;
-        public Vector2 texelSize => new(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f);
     }
 
     // Pixels are kept row by row from the bottom row (y = 0) upwards, as Unity addresses them.
@@ -191,7 +169,7 @@ namespace UnityEngine
     {
         Color[] pixels;
         bool readable = true;
-        static Texture2D white, black;
+        static Texture2D white;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -205,13 +183,11 @@ namespace UnityEngine
         readonly bool mipChainWanted;
         public TextureFormat format { get; private set; }
         public bool isLinear { get; }
-        public int mipmapCount => mipChainWanted ? 1 + (int)Math.Floor(Math.Log(Math.Max(width, height), 2)) : 1;
         public override bool isReadable => readable;
         // Stand-in only: how many times Apply uploaded the pixels.
         public int ApplyCount { get; private set; }
 
         public static Texture2D whiteTexture => white ? white : white = Solid("UnityWhite", Color.white);
-        public static Texture2D blackTexture => black ? black : black = Solid("UnityBlack", Color.black);
         static Texture2D Solid(string name, Color color)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
@@ -376,10 +352,8 @@ namespace UnityEngine
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
         public int depth { get; set; }
-        public bool IsCreated() => created;
-        bool created;
-        public bool Create() => created = true;
-        public void Release() => created = false;
+        public bool Create() => true;
+        public void Release() { }
         public static RenderTexture active { get; set; }
     }
 

@@ -15,16 +15,10 @@ public class Renderer : Component
     MaterialPropertyBlock block = new();
 
     public bool enabled { get; set; } = true;
-    public bool forceRenderingOff { get; set; }
     public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
     public bool receiveShadows { get; set; } = true;
     public int sortingOrder { get; set; }
     public int sortingLayerID { get; set; }
-    public string sortingLayerName { get; set; } = "Default";
-    public uint renderingLayerMask { get; set; } = 1;
-    public bool allowOcclusionWhenDynamic { get; set; } = true;
-    public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-    public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
     public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
     public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
@@ -58,7 +52,6 @@ public class Renderer : Component
     public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
     public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(block);
     public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
-    public bool HasPropertyBlock() => !block.isEmpty;
 
     public Bounds bounds => WorldBounds();
     internal virtual Bounds WorldBounds() => new(transform.position, Vector3.zero);
@@ -112,7 +105,6 @@ public sealed class MeshFilter : Component
 
 public class MeshRenderer : Renderer
 {
-    public Mesh additionalVertexStreams { get; set; }
     internal override Bounds WorldBounds()
     {
         var filter = GetComponent<MeshFilter>();
@@ -135,7 +127,6 @@ public class SkinnedMeshRenderer : Renderer
     public Transform[] bones { get => (Transform[])boneArray.Clone(); set => boneArray = (Transform[])(value ?? Array.Empty<Transform>()).Clone(); }
     public Transform rootBone { get; set; }
     public bool updateWhenOffscreen { get; set; }
-    public bool skinnedMotionVectors { get; set; } = true;
     public Bounds localBounds { get; set; }
     public SkinQuality quality { get; set; }
 
@@ -223,20 +214,14 @@ public sealed class Cloth : Component
     public float bendingStiffness { get; set; }
     public float damping { get; set; }
     public float friction { get; set; } = 0.5f;
-    public float collisionMassScale { get; set; }
     public bool useGravity { get; set; } = true;
     public bool useTethers { get; set; } = true;
     public float worldVelocityScale { get; set; } = 0.5f;
     public float worldAccelerationScale { get; set; } = 1f;
     public bool enableContinuousCollision { get; set; } = true;
-    public float useContinuousCollision { get; set; }
     public float clothSolverFrequency { get; set; } = 120f;
     public float useVirtualParticles { get; set; } = 1f;
-    public float sleepThreshold { get; set; } = 0.1f;
-    public float selfCollisionDistance { get; set; }
-    public float selfCollisionStiffness { get; set; } = 0.2f;
     public Vector3 externalAcceleration { get; set; }
-    public Vector3 randomAcceleration { get; set; }
     // Stand-in only: how many times ClearTransformMotion was called.
     public int ClearTransformMotionCount { get; private set; }
 
@@ -287,7 +272,6 @@ public sealed class Cloth : Component
     }
     public void GetVirtualParticleIndices(List<uint> indicesOutList) { indicesOutList.Clear(); indicesOutList.AddRange(virtualIndices); }
     public void SetVirtualParticleWeights(List<Vector3> weights) => virtualWeights = new List<Vector3>(weights ?? new List<Vector3>());
-    public void GetVirtualParticleWeights(List<Vector3> weightsOutList) { weightsOutList.Clear(); weightsOutList.AddRange(virtualWeights); }
 
     internal override Component CloneComponent()
     {
@@ -341,7 +325,6 @@ public class LineRenderer : Renderer
     public int numCapVertices { get; set; }
     public int numCornerVertices { get; set; }
     public bool generateLightingData { get; set; }
-    public float shadowBias { get; set; } = 0.5f;
     public float widthMultiplier { get => look.multiplier; set => look.multiplier = value; }
     public AnimationCurve widthCurve { get => new(look.curve.keys); set => look.curve = new AnimationCurve((value ?? new AnimationCurve(new Keyframe(0f, 1f))).keys); }
     public float startWidth { get => look.Start; set => look.Start = value; }
@@ -416,7 +399,6 @@ public class TrailRenderer : Renderer
     public void SetPosition(int index, Vector3 position) => points[index] = (position, points[index].born);
     public void SetPositions(Vector3[] positions) { for (int i = 0; i < Math.Min(positions.Length, points.Count); i++) SetPosition(i, positions[i]); }
     public void AddPosition(Vector3 position) { points.Add((position, Time.time)); hadPoints = true; }
-    public void AddPositions(Vector3[] positions) { foreach (var p in positions) AddPosition(p); }
     public void Clear() => points.Clear();
 
     static void Tick()
@@ -446,8 +428,6 @@ public class TrailRenderer : Renderer
     }
 }
 
-public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-
 // Projects with Unity's conventions: camera space looks down -z, the projection is OpenGL-style, screen pixels start
 // at the bottom left and cover Screen.width x Screen.height (or the target texture).
 public sealed class Camera : Behaviour
@@ -461,25 +441,17 @@ public sealed class Camera : Behaviour
     public bool orthographic { get; set; }
     public float orthographicSize { get; set; } = 5f;
     public float depth { get; set; }
-    public int cullingMask { get; set; } = -1;
     public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
-    public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
     public RenderTexture targetTexture { get; set; }
-    public bool allowHDR { get; set; } = true;
     public int pixelWidth => targetTexture ? targetTexture.width : Screen.width;
     public int pixelHeight => targetTexture ? targetTexture.height : Screen.height;
-    public Rect pixelRect => new(0f, 0f, pixelWidth, pixelHeight);
     public float aspect { get => aspectOverride ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => aspectOverride = value; }
-    public void ResetAspect() => aspectOverride = null;
 
     public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
     public static Camera current { get; set; }
-    public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
-    public static int allCamerasCount => allCameras.Length;
 
     public Matrix4x4 worldToCameraMatrix =>
         Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-    public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
     public Matrix4x4 projectionMatrix
     {
@@ -503,7 +475,6 @@ public sealed class Camera : Behaviour
         }
         set => projectionOverride = value;
     }
-    public void ResetProjectionMatrix() => projectionOverride = null;
 
     // Normalised device x, y (-1..1) and the distance in front of the camera.
     Vector3 Project(Vector3 world)
@@ -517,26 +488,6 @@ public sealed class Camera : Behaviour
         return new Vector3(x / w, y / w, -view.z);
     }
 
-    Vector3 Unproject(float ndcX, float ndcY, float distance)
-    {
-        var p = projectionMatrix;
-        float vz = -distance;
-        float w = p.m32 * vz + p.m33;
-        var view = new Vector3((ndcX * w - p.m02 * vz - p.m03) / p.m00, (ndcY * w - p.m12 * vz - p.m13) / p.m11, vz);
-        return cameraToWorldMatrix.MultiplyPoint3x4(view);
-    }
-
     public Vector3 WorldToViewportPoint(Vector3 position) { var ndc = Project(position); return new Vector3((ndc.x + 1f) * 0.5f, (ndc.y + 1f) * 0.5f, ndc.z); }
     public Vector3 WorldToScreenPoint(Vector3 position) { var v = WorldToViewportPoint(position); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-    public Vector3 ViewportToWorldPoint(Vector3 position) => Unproject(position.x * 2f - 1f, position.y * 2f - 1f, position.z);
-    public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-    public Vector3 ScreenToViewportPoint(Vector3 position) => new(position.x / pixelWidth, position.y / pixelHeight, position.z);
-    public Vector3 ViewportToScreenPoint(Vector3 position) => new(position.x * pixelWidth, position.y * pixelHeight, position.z);
-    public Ray ViewportPointToRay(Vector3 position)
-    {
-        var near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-        var further = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane + 1f));
-        return new Ray(near, further - near);
-    }
-    public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
 }

@@ -72,17 +72,14 @@ public class Gradient : IEquatable<Gradient>
     public override int GetHashCode() => colors.Length ^ (alphas.Length << 4) ^ (int)mode;
 }
 
-public enum WeightedMode { None = 0, In = 1, Out = 2, Both = 3 }
-
 public struct Keyframe
 {
     float m_Time, m_Value, m_InTangent, m_OutTangent, m_InWeight, m_OutWeight;
-    int m_WeightedMode;
     public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
     public Keyframe(float time, float value, float inTangent, float outTangent)
     {
         m_Time = time; m_Value = value; m_InTangent = inTangent; m_OutTangent = outTangent;
-        m_InWeight = m_OutWeight = 1f / 3f; m_WeightedMode = 0;
+        m_InWeight = m_OutWeight = 1f / 3f;
     }
     public Keyframe(float time, float value, float inTangent, float outTangent, float inWeight, float outWeight) : this(time, value, inTangent, outTangent)
     {
@@ -94,7 +91,6 @@ public struct Keyframe
     public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
     public float inWeight { get => m_InWeight; set => m_InWeight = value; }
     public float outWeight { get => m_OutWeight; set => m_OutWeight = value; }
-    public WeightedMode weightedMode { get => (WeightedMode)m_WeightedMode; set => m_WeightedMode = (int)value; }
 }
 
 // Keys sorted by time; evaluation holds the end values outside the keyed range.
@@ -120,9 +116,6 @@ public class AnimationCurve : IEquatable<AnimationCurve>
         return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
     }
     public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-    public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-        timeStart == timeEnd ? new AnimationCurve(new Keyframe(timeStart, valueStart))
-                             : new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
 
     public float Evaluate(float time)
     {
@@ -160,9 +153,6 @@ public class AnimationCurve : IEquatable<AnimationCurve>
         list.Insert(index, key);
         return index;
     }
-    public int MoveKey(int index, Keyframe key) { list.RemoveAt(index); return AddKey(key); }
-    public void RemoveKey(int index) => list.RemoveAt(index);
-    public void ClearKeys() => list.Clear();
 
     // Tangents from the neighbouring keys' slope (flattened at the ends), blended toward flat by weight.
     public void SmoothTangents(int index, float weight)

@@ -46,9 +46,8 @@ public sealed class Mesh : Object
     public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
     public bool isReadable => readable;
     public int vertexCount => positions.Length;
-    // Stand-in only: whether MarkDynamic was called, and how often the data was uploaded.
+    // Stand-in only: whether MarkDynamic was called.
     public bool IsDynamic { get; private set; }
-    public int UploadCount { get; private set; }
 
     bool CanRead(string channel)
     {
@@ -138,7 +137,6 @@ public sealed class Mesh : Object
     public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
     public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
     public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
-    public Vector2[] uv4 { get => GetUV(3); set => SetUV(3, value); }
 
     public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
     public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
@@ -152,14 +150,6 @@ public sealed class Mesh : Object
     public void SetUVs(int channel, List<Vector2> uvs) => SetUV(Channel(channel), uvs?.ToArray());
     public void SetUVs(int channel, Vector2[] uvs) => SetUV(Channel(channel), uvs);
     static int Channel(int channel) => channel >= 0 && channel < 8 ? channel : throw new ArgumentOutOfRangeException(nameof(channel), "The uv index is invalid. Must be in the range 0 to 7.");
-
-    public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(this.vertices); }
-    public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(this.normals); }
-    public void GetTangents(List<Vector4> tangents) { tangents.Clear(); tangents.AddRange(this.tangents); }
-    public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(this.colors); }
-    public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(GetUV(Channel(channel))); }
-    public void GetBoneWeights(List<BoneWeight> boneWeights) { boneWeights.Clear(); boneWeights.AddRange(this.boneWeights); }
-    public void GetBindposes(List<Matrix4x4> bindposes) { bindposes.Clear(); bindposes.AddRange(bindposeArray); }
 
     public int subMeshCount
     {
@@ -233,10 +223,8 @@ public sealed class Mesh : Object
     public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
     public int[] GetIndices(int submesh) => (int[])SubMesh(submesh).Clone();
     public MeshTopology GetTopology(int submesh) { SubMesh(submesh); return subMeshes[submesh].topology; }
-    public uint GetIndexCount(int submesh) => (uint)SubMesh(submesh).Length;
 
     public void MarkDynamic() => IsDynamic = true;
-    public void UploadMeshData(bool markNoLongerReadable) { UploadCount++; if (markNoLongerReadable) readable = false; }
 
     public void Clear() => Clear(true);
     public void Clear(bool keepVertexLayout)

@@ -6,7 +6,6 @@ using UnityEngine;
 [DisallowMultipleComponent]
 public class AkGameObj : MonoBehaviour
 {
-    public bool isEnvironmentAware = true;
     Vector3 lastPosition;
 
     void Awake() { AkSoundEngine.RegisterGameObj(gameObject, gameObject.name); lastPosition = transform.position; }
@@ -55,15 +54,6 @@ public class AkAudioListener : MonoBehaviour
     public static BaseListenerList DefaultListeners => defaultListeners;
     public bool isDefaultListener = true;
 
-    public void StartListeningToEmitter(AkGameObj emitter) { }
-    public void StopListeningToEmitter(AkGameObj emitter) { }
-    public void SetIsDefaultListener(bool isDefault)
-    {
-        if (isDefaultListener == isDefault) return;
-        isDefaultListener = isDefault;
-        if (!isActiveAndEnabled) return;
-        if (isDefault) DefaultListeners.Add(this); else DefaultListeners.Remove(this);
-    }
     public ulong GetAkGameObjectID() => AkSoundEngine.GetAkGameObjectID(gameObject);
 
     void OnEnable() { if (isDefaultListener) DefaultListeners.Add(this); }

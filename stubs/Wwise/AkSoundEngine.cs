@@ -27,7 +27,6 @@ public enum AkCurveInterpolation
 public static class AkSoundEngine
 {
     public const uint AK_INVALID_PLAYING_ID = 0;
-    public const uint AK_INVALID_UNIQUE_ID = 0;
 
     // A posted event instance and what was done to it.
     public sealed class PlayingEvent
@@ -85,8 +84,6 @@ public static class AkSoundEngine
         Marshal.Copy(in_pInMemoryBankPtr, bytes, 0, bytes.Length);
         return LoadBank(bytes, out out_bankID);
     }
-    public static AKRESULT LoadBankMemoryView(IntPtr in_pInMemoryBankPtr, uint in_uInMemoryBankSize, out uint out_bankID) =>
-        LoadBankMemoryCopy(in_pInMemoryBankPtr, in_uInMemoryBankSize, out out_bankID);
 
     public static AKRESULT LoadBank(byte[] bytes, out uint out_bankID)
     {

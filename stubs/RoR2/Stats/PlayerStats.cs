@@ -17,9 +17,6 @@ namespace RoR2.Stats
         public CharacterMaster characterMaster { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
 
-        public static PlayerStatsComponent FindMasterStatsComponent(CharacterMaster master) => master ? master.GetComponent<PlayerStatsComponent>() : null;
-        public static PlayerStatsComponent FindBodyStatsComponent(CharacterBody body) => body ? FindMasterStatsComponent(body.master) : null;
-
         void Awake()
         {
             characterMaster = GetComponent<CharacterMaster>();

@@ -104,7 +104,6 @@ namespace RoR2.Stats
 
         public StatRecordType recordType => statDef.recordType;
         public StatDataType dataType => statDef.dataType;
-        public bool IsDefault() => ulongValue == 0ul && doubleValue == 0.0;
 
         public void PushStatValue(ulong value)
         {
@@ -173,14 +172,6 @@ namespace RoR2.Stats
             return statDef.dataType == StatDataType.ULong ? field.ulongValue : (ulong)Math.Max(0.0, field.doubleValue);
         }
 
-        public double GetStatValueDouble(StatDef statDef)
-        {
-            ref var field = ref Field(statDef);
-            return statDef.dataType == StatDataType.Double ? field.doubleValue : field.ulongValue;
-        }
-
-        public string GetStatValueString(StatDef statDef) => Field(statDef).ToString();
-
         public void PushStatValue(StatDef statDef, ulong statValue) => Field(statDef).PushStatValue(statValue);
         public void PushStatValue(StatDef statDef, double statValue) => Field(statDef).PushStatValue(statValue);
         public void PushStatValue(PerBodyStatDef perBodyStatDef, BodyIndex bodyIndex, ulong statValue)
@@ -188,20 +179,6 @@ namespace RoR2.Stats
             var def = perBodyStatDef?.FindStatDef(bodyIndex);
             if (def != null) PushStatValue(def, statValue);
         }
-
-        // Sets the value as stored text (profile loading); unknown stats and bad text are ignored.
-        public void SetStatValueFromString(StatDef statDef, string value)
-        {
-            if (statDef == null || value == null) return;
-            ref var field = ref Field(statDef);
-            if (statDef.dataType == StatDataType.ULong)
-            {
-                if (ulong.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var u)) field.ulongValue = u;
-            }
-            else if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) field.doubleValue = d;
-        }
-
-        public void SetAllFieldsToZero() { EnsureFields(); for (var i = 0; i < fields.Length; i++) fields[i].ulongValue = 0ul; for (var i = 0; i < fields.Length; i++) fields[i].doubleValue = 0.0; }
 
         public static void ApplyDelta(StatSheet target, StatSheet delta)
         {

@@ -22,8 +22,6 @@ namespace RoR2.UI
         MPEventSystemLocator eventSystemLocator;
         SurvivorDef pendingSurvivorDef;
 
-        public SurvivorDef selectedSurvivorDef => currentSurvivorDef;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         void Awake()
         {
@@ -219,12 +217,6 @@ namespace RoR2.UI
             return ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerClickHandler) != null;
         }
         public static bool Click(Component target) => Click(target.gameObject);
-
-        public static void Hover(GameObject target, bool inside = true)
-        {
-            if (inside) ExecuteEvents.ExecuteHierarchy(target, Pointer(target), ExecuteEvents.pointerEnterHandler);
-            else ExecuteEvents.ExecuteHierarchy(target, Pointer(target), ExecuteEvents.pointerExitHandler);
-        }
 
         // A mouse-wheel turn over the object: positive y scrolls up, as Unity reports it.
         public static bool Scroll(GameObject target, Vector2 scrollDelta)

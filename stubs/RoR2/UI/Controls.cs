@@ -13,8 +13,6 @@ namespace RoR2.UI
     {
         public static readonly List<MPEventSystem> instancesList = new();
         public LocalUser localUser;
-        public int playerSlot = -1;
-        public bool isCursorVisible { get; set; } = true;
         protected override void OnEnable() { base.OnEnable(); instancesList.Add(this); }
         protected override void OnDisable() { instancesList.Remove(this); base.OnDisable(); }
     }
@@ -36,22 +34,15 @@ namespace RoR2.UI
 
     public class MPButton : Button
     {
-        public bool allowAllEventSystems;
         public bool submitOnPointerUp;
         public bool disablePointerClick;
         public bool disableGamepadClick;
         public bool selectOnPointerEnter = true;
-        public Selectable defaultFallbackButton;
         public UnityEvent onSelect = new();
         public UnityEvent onDeselect = new();
         public UnityEvent onFindSelectableLeft = new();
         public UnityEvent onFindSelectableRight = new();
         public UnityEvent onDebugSelect = new();
-
-        MPEventSystemLocator locator;
-        public MPEventSystem eventSystem => (locator ? locator : locator = GetComponent<MPEventSystemLocator>()) ? locator.eventSystem : null;
-
-        protected override void Awake() { base.Awake(); locator = GetComponent<MPEventSystemLocator>(); }
 
         public override void OnPointerClick(PointerEventData eventData)
         {
@@ -77,7 +68,6 @@ namespace RoR2.UI
         public override void OnDeselect(BaseEventData eventData) { base.OnDeselect(eventData); onDeselect.Invoke(); }
         public override Selectable FindSelectableOnLeft() { onFindSelectableLeft.Invoke(); return base.FindSelectableOnLeft(); }
         public override Selectable FindSelectableOnRight() { onFindSelectableRight.Invoke(); return base.FindSelectableOnRight(); }
-        public bool InputModuleIsAllowed(BaseInputModule inputModule) => allowAllEventSystems || inputModule == null || eventSystem == null || inputModule == eventSystem.currentInputModule;
     }
 
     public class HGButton : MPButton
@@ -85,9 +75,6 @@ namespace RoR2.UI
         public Image imageOnInteractable;
         public Image imageOnHover;
         public bool showImageOnHover;
-        public TextMeshProUGUI hoverLanguageTextMeshController;
-        public string hoverToken;
-        public string uiClickSoundOverride;
 
         // Shows imageOnInteractable while the button can be used and imageOnHover while hovered.
         protected virtual void Update()
@@ -97,25 +84,19 @@ namespace RoR2.UI
         }
     }
 
-    public class HGTextMeshProUGUI : TextMeshProUGUI
-    {
-        public bool useLanguageDefaultFont = true;
-    }
+    public class HGTextMeshProUGUI : TextMeshProUGUI { }
 
     // Puts the language string of its token on the text component beside it.
     public class LanguageTextMeshController : MonoBehaviour
     {
         [SerializeField] string _token = "";
-        object[] formatArgs = System.Array.Empty<object>();
         TMP_Text textMeshPro;
         string resolvedString = "";
         public string token { get => _token; set { if (value == _token) return; _token = value; ResolveString(); UpdateLabel(); } }
         public TMP_Text textMeshProComponent => textMeshPro ? textMeshPro : textMeshPro = GetComponent<TMP_Text>();
-        public void SetTokenAndFormatArgs(string token, object[] formatArgs) { _token = token; this.formatArgs = formatArgs ?? System.Array.Empty<object>(); ResolveString(); UpdateLabel(); }
         public void ResolveString()
         {
-            var s = string.IsNullOrEmpty(_token) ? "" : Language.GetString(_token);
-            resolvedString = formatArgs.Length > 0 ? string.Format(s, formatArgs) : s;
+            resolvedString = string.IsNullOrEmpty(_token) ? "" : Language.GetString(_token);
         }
         void UpdateLabel() { if (enabled && textMeshProComponent) textMeshProComponent.text = resolvedString; }
         void Awake() => textMeshPro = GetComponent<TMP_Text>();

@@ -49,11 +49,6 @@ namespace RoR2.UI
             RebuildHeaders();
         }
 
-        public Header GetCurrentHeader() => headers[currentHeaderIndex];
-
-        public void MoveHeaderLeft() { if (headers.Count > 0) { currentHeaderIndex = (currentHeaderIndex - 1 + headers.Count) % headers.Count; RebuildHeaders(); } }
-        public void MoveHeaderRight() { if (headers.Count > 0) { currentHeaderIndex = (currentHeaderIndex + 1) % headers.Count; RebuildHeaders(); } }
-
         // The chosen header's root is shown and its caption lit; every other root is hidden.
         public void RebuildHeaders()
         {

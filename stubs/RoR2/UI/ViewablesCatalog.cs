@@ -14,7 +14,6 @@ namespace RoR2
             public readonly bool isFolder;
             readonly List<Node> children = new();
             public Node parent { get; private set; }
-            public IReadOnlyList<Node> childNodes => children;
             public Func<UserProfile, bool> shouldShowUnviewed;
 
             public Node(string name, bool isFolder, Node parent = null)
@@ -70,7 +69,5 @@ namespace RoR2
             if (fullName == rootNode.fullName) return rootNode;
             return rootNode.Descendants().FirstOrDefault(n => n.fullName == fullName);
         }
-
-        public static IEnumerable<Node> allNodes => rootNode.Descendants();
     }
 }

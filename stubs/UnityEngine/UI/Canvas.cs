@@ -8,22 +8,14 @@ using UnityEngine.UI;
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
-        public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-        public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) if (t.GetComponent<Canvas>() is Canvas p && p) c = p; return c; } }
         public static event Action willRenderCanvases;
 
         // Runs the pending layout rebuilds, then rebuilds the dirty graphics (as Unity does before rendering).
@@ -35,7 +27,6 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
     }
 
@@ -46,22 +37,15 @@ namespace UnityEngine
         public readonly List<int> indices = new();
         Color color_ = Color.white;
         public bool cull { get; set; }
-        public bool hasMoved { get; set; }
-        public int materialCount { get; set; } = 1;
-        public int absoluteDepth => 0;
         public Material material { get; private set; }
         public Texture texture { get; private set; }
         public Mesh mesh { get; private set; }
         public int rebuildCount { get; internal set; }
         public void SetColor(Color color) => color_ = color;
         public Color GetColor() => color_;
-        public void SetAlpha(float alpha) { var c = color_; c.a = alpha; color_ = c; }
-        public float GetAlpha() => color_.a;
         public void SetMaterial(Material material, Texture texture) { this.material = material; this.texture = texture; }
         public void SetMaterial(Material material, int index) => this.material = material;
-        public Material GetMaterial() => material;
         public void SetTexture(Texture texture) => this.texture = texture;
-        public void SetMesh(Mesh mesh) => this.mesh = mesh;
         public void Clear() { vertices.Clear(); indices.Clear(); mesh = null; }
         internal void SetGeometry(VertexHelper helper)
         {
@@ -104,8 +88,6 @@ namespace UnityEngine.UI
 
         internal static void QueueLayout(RectTransform root) { Hook(); if (!layoutQueue.Contains(root)) layoutQueue.Add(root); }
         internal static void QueueGraphic(Graphic graphic) { Hook(); if (!graphicQueue.Contains(graphic)) graphicQueue.Add(graphic); }
-        public static bool IsRebuildingLayout() => updating;
-        public static bool IsRebuildingGraphics() => updating;
 
         internal static void PerformUpdate()
         {

@@ -8,17 +8,11 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-    public enum PersistentListenerMode { EventDefined, Void, Object, Int, Float, String, Bool }
-    public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
-
     public abstract class UnityEventBase
     {
         // Persistent listeners stand for the ones set in a prefab; they survive Instantiate, runtime ones do not.
         internal readonly List<Delegate> persistent = new();
         internal readonly List<Delegate> runtime = new();
-        public int GetPersistentEventCount() => persistent.Count;
-        public int listenerCount => persistent.Count + runtime.Count;
-        public void RemoveAllListeners() => runtime.Clear();
         internal UnityEventBase CloneSerialized()
         {
             var copy = (UnityEventBase)Activator.CreateInstance(GetType(), true);

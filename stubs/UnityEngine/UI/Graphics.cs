@@ -30,15 +30,12 @@ namespace UnityEngine.UI
         public VertexHelper(Mesh m) { }
 
         public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
         public IReadOnlyList<UIVertex> Vertices => verts;
         public IReadOnlyList<int> Indices => indices;
         public UIVertex GetVertex(int i) => verts[i];
 
         public void Clear() { verts.Clear(); indices.Clear(); }
         public void Dispose() => Clear();
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => verts[i] = vertex;
 
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => AddVert(position, color, new Vector4(uv0.x, uv0.y, 0f, 0f));
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
@@ -54,34 +51,6 @@ namespace UnityEngine.UI
         public void AddVert(UIVertex v) => verts.Add(v);
 
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
-
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++) AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
-        {
-            if (verts != null) this.verts.AddRange(verts);
-            if (indices != null) this.indices.AddRange(indices);
-        }
-
-        public void AddUIVertexTriangleStream(List<UIVertex> verts)
-        {
-            if (verts == null) return;
-            int start = currentVertCount;
-            this.verts.AddRange(verts);
-            for (int i = 0; i < verts.Count; i++) indices.Add(start + i);
-        }
-
-        public void GetUIVertexStream(List<UIVertex> stream)
-        {
-            stream.Clear();
-            foreach (var i in indices) stream.Add(verts[i]);
-        }
     }
 
     public interface IMaskable { void RecalculateMasking(); }
@@ -102,7 +71,6 @@ namespace UnityEngine.UI
         public static Material defaultGraphicMaterial => defaultMaterial_;
         public virtual Color color { get => m_Color; set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); } }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public Vector4 raycastPadding { get; set; }
         public virtual Material defaultMaterial => defaultGraphicMaterial;
         public virtual Material material { get => m_Material ? m_Material : defaultMaterial; set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); } }
         public virtual Material materialForRendering => material;
@@ -111,7 +79,6 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
         public int depth => 0;
-        public bool useLegacyMeshGeneration { get; set; }
 
         public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
         public virtual void SetLayoutDirty() { if (IsActive() && rectTransform) LayoutRebuilder.MarkLayoutForRebuild(rectTransform); }
@@ -169,7 +136,6 @@ namespace UnityEngine.UI
         }
 
         public Rect GetPixelAdjustedRect() => rectTransform ? rectTransform.rect : new Rect(0f, 0f, 0f, 0f);
-        public Vector2 PixelAdjustPoint(Vector2 point) => point;
         public virtual void SetNativeSize() { }
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled && raycastTarget;
 
@@ -181,7 +147,6 @@ namespace UnityEngine.UI
             if (useAlpha) c.a = targetColor.a;
             canvasRenderer.SetColor(c);
         }
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
 
         protected override void OnEnable()
         {
@@ -206,14 +171,8 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic, IMaskable, IClippable
     {
-        [Serializable] public class CullStateChangedEvent : UnityEvent<bool> { }
-        public CullStateChangedEvent onCullStateChanged = new();
-        public bool maskable { get; set; } = true;
-        public bool isMaskingGraphic { get; set; }
         public virtual void RecalculateMasking() { }
         public virtual void RecalculateClipping() { }
-        public virtual void Cull(Rect clipRect, bool validRect) { }
-        public virtual void SetClipRect(Rect clipRect, bool validRect) { }
     }
 
     public interface ILayoutElement
@@ -233,29 +192,19 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
 
         Sprite sprite_, overrideSprite_;
         Type type_;
         FillMethod fillMethod_ = FillMethod.Radial360;
         float fillAmount_ = 1f;
-        bool preserveAspect_, fillClockwise_ = true, fillCenter_ = true;
+        bool preserveAspect_, fillClockwise_ = true;
         int fillOrigin_;
 
         public Sprite sprite { get => sprite_; set { if (sprite_ == value) return; sprite_ = value; SetAllDirty(); } }
         public Sprite overrideSprite { get => overrideSprite_ ? overrideSprite_ : sprite_; set { overrideSprite_ = value; SetAllDirty(); } }
         public Type type { get => type_; set { if (type_ == value) return; type_ = value; SetVerticesDirty(); } }
-        public FillMethod fillMethod { get => fillMethod_; set { if (fillMethod_ == value) return; fillMethod_ = value; SetVerticesDirty(); } }
         public float fillAmount { get => fillAmount_; set { var v = Mathf.Clamp01(value); if (fillAmount_ == v) return; fillAmount_ = v; SetVerticesDirty(); } }
-        public bool fillClockwise { get => fillClockwise_; set { fillClockwise_ = value; SetVerticesDirty(); } }
-        public int fillOrigin { get => fillOrigin_; set { fillOrigin_ = value; SetVerticesDirty(); } }
-        public bool fillCenter { get => fillCenter_; set { fillCenter_ = value; SetVerticesDirty(); } }
         public bool preserveAspect { get => preserveAspect_; set { if (preserveAspect_ == value) return; preserveAspect_ = value; SetVerticesDirty(); } }
-        public bool useSpriteMesh { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float alphaHitTestMinimumThreshold { get; set; }
-        public bool hasBorder => false;
         public override Texture mainTexture => overrideSprite ? overrideSprite.texture : null;
 
         public float pixelsPerUnit
@@ -352,7 +301,6 @@ namespace UnityEngine.UI
         Texture texture_;
         Rect uvRect_ = new(0f, 0f, 1f, 1f);
         public Texture texture { get => texture_; set { if (texture_ == value) return; texture_ = value; SetVerticesDirty(); SetMaterialDirty(); } }
-        public Rect uvRect { get => uvRect_; set { uvRect_ = value; SetVerticesDirty(); } }
         public override Texture mainTexture => texture_;
 
         public override void SetNativeSize()
@@ -373,20 +321,15 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour
     {
-        public bool showMaskGraphic { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
         public Graphic graphic => GetComponent<Graphic>();
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
         public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Rect canvasRect => rectTransform.rect;
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => isActiveAndEnabled;
-        public void PerformClipping() { }
     }
 }

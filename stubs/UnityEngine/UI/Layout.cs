@@ -49,7 +49,6 @@ namespace UnityEngine.UI
         protected readonly List<RectTransform> m_RectChildren = new();
 
         public RectOffset padding { get => padding_; set { padding_ = value; SetDirty(); } }
-        public TextAnchor childAlignment { get => childAlignment_; set { childAlignment_ = value; SetDirty(); } }
         protected RectTransform rectTransform => transform as RectTransform;
         protected List<RectTransform> rectChildren => m_RectChildren;
 
@@ -132,11 +131,6 @@ namespace UnityEngine.UI
         public float spacing { get => spacing_; set => SetProperty(ref spacing_, value); }
         public bool childForceExpandWidth { get => forceExpandWidth; set => SetProperty(ref forceExpandWidth, value); }
         public bool childForceExpandHeight { get => forceExpandHeight; set => SetProperty(ref forceExpandHeight, value); }
-        public bool childControlWidth { get => controlWidth; set => SetProperty(ref controlWidth, value); }
-        public bool childControlHeight { get => controlHeight; set => SetProperty(ref controlHeight, value); }
-        public bool childScaleWidth { get => scaleWidth; set => SetProperty(ref scaleWidth, value); }
-        public bool childScaleHeight { get => scaleHeight; set => SetProperty(ref scaleHeight, value); }
-        public bool reverseArrangement { get => reverse; set => SetProperty(ref reverse, value); }
 
         void GetChildSizes(RectTransform child, int axis, bool controlSize, bool childForceExpand, out float min, out float preferred, out float flexible)
         {
@@ -259,12 +253,7 @@ namespace UnityEngine.UI
         public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
         Vector2 cellSize_ = new(100f, 100f), spacing_;
         Corner startCorner_; Axis startAxis_; Constraint constraint_; int constraintCount_ = 2;
-        public Corner startCorner { get => startCorner_; set => SetProperty(ref startCorner_, value); }
-        public Axis startAxis { get => startAxis_; set => SetProperty(ref startAxis_, value); }
-        public Vector2 cellSize { get => cellSize_; set => SetProperty(ref cellSize_, value); }
         public Vector2 spacing { get => spacing_; set => SetProperty(ref spacing_, value); }
-        public Constraint constraint { get => constraint_; set => SetProperty(ref constraint_, value); }
-        public int constraintCount { get => constraintCount_; set => SetProperty(ref constraintCount_, Mathf.Max(1, value)); }
 
         int Columns()
         {
@@ -325,7 +314,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         FitMode horizontalFit_, verticalFit_;
-        public FitMode horizontalFit { get => horizontalFit_; set { horizontalFit_ = value; SetDirty(); } }
         public FitMode verticalFit { get => verticalFit_; set { verticalFit_ = value; SetDirty(); } }
         RectTransform rectTransform => transform as RectTransform;
 
@@ -378,8 +366,6 @@ namespace UnityEngine.UI
 
         public virtual void SetLayoutHorizontal() { }
         public virtual void SetLayoutVertical() { }
-        public bool IsComponentValidOnObject() => true;
-        public bool IsAspectModeValid() => true;
         protected override void OnEnable() { base.OnEnable(); UpdateRect(); }
         protected override void OnRectTransformDimensionsChange() => UpdateRect();
         protected virtual void Update() => UpdateRect();

@@ -1,5 +1,4 @@
 // Stand-in for Unity's RectTransform (not Unity's code): anchors, pivot, offsets and the rect they give inside the parent's rect.
-using System;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
@@ -7,15 +6,12 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
 
         Vector2 anchorMin_ = new(0.5f, 0.5f), anchorMax_ = new(0.5f, 0.5f), pivot_ = new(0.5f, 0.5f);
         Vector2 anchoredPosition_, sizeDelta_ = new(100f, 100f);
         Vector3 syncedLocal;
         Vector2 lastSize = new(float.NaN, float.NaN);
         bool synced;
-
-        public static event Action<RectTransform> reapplyDrivenProperties;
 
         public Vector2 anchorMin { get => anchorMin_; set { var p = anchoredPosition; anchorMin_ = value; Changed(p, true); } }
         public Vector2 anchorMax { get => anchorMax_; set { var p = anchoredPosition; anchorMax_ = value; Changed(p, true); } }
@@ -35,11 +31,6 @@ namespace UnityEngine
                 return anchoredPosition_;
             }
             set => Changed(value, false);
-        }
-        public Vector3 anchoredPosition3D
-        {
-            get { var p = anchoredPosition; return new Vector3(p.x, p.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); var l = localPosition; localPosition = new Vector3(l.x, l.y, value.z); syncedLocal = localPosition; }
         }
 
         public Vector2 offsetMin
@@ -152,27 +143,6 @@ namespace UnityEngine
             if (axis == Axis.Horizontal) d.x = size - parentSize.x * (anchorMax_.x - anchorMin_.x);
             else d.y = size - parentSize.y * (anchorMax_.y - anchorMin_.y);
             sizeDelta = d;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            bool vertical = edge == Edge.Top || edge == Edge.Bottom;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float a = end ? 1f : 0f;
-            var p = anchoredPosition;
-            Vector2 min = anchorMin_, max = anchorMax_, d = sizeDelta_;
-            if (vertical)
-            {
-                min.y = max.y = a; d.y = size;
-                p.y = end ? -inset - size * (1f - pivot_.y) : inset + size * pivot_.y;
-            }
-            else
-            {
-                min.x = max.x = a; d.x = size;
-                p.x = end ? -inset - size * (1f - pivot_.x) : inset + size * pivot_.x;
-            }
-            anchorMin_ = min; anchorMax_ = max; sizeDelta_ = d;
-            Changed(p, true);
         }
 
         public void GetLocalCorners(Vector3[] fourCornersArray)

@@ -1,6 +1,5 @@
 // Stand-in for Unity's UI controls (not Unity's code): Selectable, Button, Navigation, ColorBlock, Scrollbar and ScrollRect.
 using System;
-using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -44,23 +43,10 @@ namespace UnityEngine.UI
         public bool Equals(Navigation o) => mode == o.mode && wrapAround == o.wrapAround && selectOnUp == o.selectOnUp && selectOnDown == o.selectOnDown && selectOnLeft == o.selectOnLeft && selectOnRight == o.selectOnRight;
     }
 
-    [Serializable]
-    public struct SpriteState
-    {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
-    }
-
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
-
-        static readonly List<Selectable> all = new();
-        public static Selectable[] allSelectablesArray => all.ToArray();
-        public static int allSelectableCount => all.Count;
 
         Navigation navigation_ = Navigation.defaultNavigation;
         ColorBlock colors_ = ColorBlock.defaultColorBlock;
@@ -74,7 +60,6 @@ namespace UnityEngine.UI
         public Navigation navigation { get => navigation_; set => navigation_ = value; }
         public Transition transition { get => transition_; set { transition_ = value; OnSetProperty(); } }
         public ColorBlock colors { get => colors_; set { colors_ = value; OnSetProperty(); } }
-        public SpriteState spriteState { get; set; }
         public Graphic targetGraphic { get => targetGraphic_; set { targetGraphic_ = value; OnSetProperty(); } }
         public bool interactable { get => interactable_; set { if (interactable_ == value) return; interactable_ = value; if (!value && EventSystem.current && EventSystem.current.currentSelectedGameObject == gameObject) EventSystem.current.SetSelectedGameObject(null); OnSetProperty(); } }
         public Image image { get => targetGraphic_ as Image; set => targetGraphic_ = value; }
@@ -101,8 +86,8 @@ namespace UnityEngine.UI
         }
 
         protected override void Awake() { if (targetGraphic_ == null) targetGraphic_ = GetComponent<Graphic>(); }
-        protected override void OnEnable() { base.OnEnable(); all.Add(this); DoStateTransition(currentSelectionState, true); }
-        protected override void OnDisable() { all.Remove(this); isPointerInside = isPointerDown = hasSelection = false; DoStateTransition(SelectionState.Normal, true); base.OnDisable(); }
+        protected override void OnEnable() { base.OnEnable(); DoStateTransition(currentSelectionState, true); }
+        protected override void OnDisable() { isPointerInside = isPointerDown = hasSelection = false; DoStateTransition(SelectionState.Normal, true); base.OnDisable(); }
 
         void OnSetProperty() { if (isActiveAndEnabled) DoStateTransition(currentSelectionState, true); }
 
@@ -192,18 +177,16 @@ namespace UnityEngine.UI
         RectTransform handleRect_;
         Direction direction_;
         float value_, size_ = 0.2f;
-        int numberOfSteps_;
         ScrollEvent m_OnValueChanged = new();
 
         public RectTransform handleRect { get => handleRect_; set { handleRect_ = value; UpdateVisuals(); } }
         public Direction direction { get => direction_; set { direction_ = value; UpdateVisuals(); } }
         public float value
         {
-            get { float v = value_; if (numberOfSteps_ > 1) v = Mathf.Round(v * (numberOfSteps_ - 1)) / (numberOfSteps_ - 1); return v; }
+            get => value_;
             set => Set(value, true);
         }
         public float size { get => size_; set { size_ = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public int numberOfSteps { get => numberOfSteps_; set { numberOfSteps_ = value; Set(value_, true); } }
         public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
@@ -240,11 +223,10 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         RectTransform content_, viewport_;
-        Scrollbar horizontalScrollbar_, verticalScrollbar_;
+        Scrollbar verticalScrollbar_;
         ScrollRectEvent m_OnValueChanged = new();
         Vector2 velocity_, prevPosition;
         bool dragging;
@@ -256,28 +238,13 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
         public bool inertia { get; set; } = true;
         public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float horizontalScrollbarSpacing { get; set; }
-        public float verticalScrollbarSpacing { get; set; }
         public Vector2 velocity { get => velocity_; set => velocity_ = value; }
         public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public RectTransform viewRect => viewport_ ? viewport_ : transform as RectTransform;
 
-        public Scrollbar horizontalScrollbar
-        {
-            get => horizontalScrollbar_;
-            set
-            {
-                if (horizontalScrollbar_) horizontalScrollbar_.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                horizontalScrollbar_ = value;
-                if (horizontalScrollbar_) horizontalScrollbar_.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-            }
-        }
         public Scrollbar verticalScrollbar
         {
             get => verticalScrollbar_;
@@ -296,7 +263,6 @@ namespace UnityEngine.UI
         }
         public float horizontalNormalizedPosition { get => GetNormalizedPosition(0); set => SetNormalizedPosition(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalizedPosition(1); set => SetNormalizedPosition(value, 1); }
-        void SetHorizontalNormalizedPosition(float value) => SetNormalizedPosition(value, 0);
         void SetVerticalNormalizedPosition(float value) => SetNormalizedPosition(value, 1);
 
         public virtual void StopMovement() => velocity_ = Vector2.zero;
@@ -448,12 +414,6 @@ namespace UnityEngine.UI
         void UpdateScrollbars()
         {
             UpdateBounds();
-            if (horizontalScrollbar_)
-            {
-                float cs = contentMaxX - contentMinX;
-                horizontalScrollbar_.size = cs > 0f ? Mathf.Clamp01((viewMaxX - viewMinX - Mathf.Abs(CalculateOffset(Vector2.zero).x)) / cs) : 1f;
-                horizontalScrollbar_.SetValueWithoutNotify(horizontalNormalizedPosition);
-            }
             if (verticalScrollbar_)
             {
                 float cs = contentMaxY - contentMinY;
