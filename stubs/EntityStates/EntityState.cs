@@ -73,10 +73,6 @@ namespace EntityStates
         protected ModelLocator modelLocator => outer.commonComponents.modelLocator;
         protected SkillLocator skillLocator => outer.commonComponents.skillLocator;
         protected TeamComponent teamComponent => outer.commonComponents.teamComponent;
-
-        protected Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
-        protected Animator GetModelAnimator() { var model = GetModelTransform(); return model ? model.GetComponent<Animator>() : null; }
-        protected ChildLocator GetModelChildLocator() { var model = GetModelTransform(); return model ? model.GetComponent<ChildLocator>() : null; }
     }
 
     public class Uninitialized : EntityState { }
@@ -103,14 +99,6 @@ namespace EntityStates
         protected bool isGrounded => characterMotor && characterMotor.isGrounded;
         protected Ray GetAimRay() =>
             inputBank ? new Ray(inputBank.aimOrigin, inputBank.aimDirection) : new Ray(transform.position, transform.forward);
-        protected void SmallHop(CharacterMotor characterMotor, float smallHopVelocity)
-        {
-            if (!characterMotor) return;
-            characterMotor.Motor.ForceUnground();
-            var velocity = characterMotor.velocity;
-            velocity.y = smallHopVelocity;
-            characterMotor.velocity = velocity;
-        }
     }
 
     public interface ISkillState
@@ -121,19 +109,6 @@ namespace EntityStates
     public class BaseSkillState : BaseState, ISkillState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-
-        protected bool IsKeyDownAuthority()
-        {
-            if (!activatorSkillSlot || !inputBank || !skillLocator) return false;
-            return skillLocator.FindSkillSlot(activatorSkillSlot) switch
-            {
-                SkillSlot.Primary => inputBank.skill1.down,
-                SkillSlot.Secondary => inputBank.skill2.down,
-                SkillSlot.Utility => inputBank.skill3.down,
-                SkillSlot.Special => inputBank.skill4.down,
-                _ => false,
-            };
-        }
     }
 
     // The body's main state: reads the input bank each fixed step, moves, sprints, jumps and fires skills.
@@ -212,7 +187,6 @@ namespace EntityStates
     {
         public float stunDuration = 0.35f;
         float duration;
-        public float timeRemaining => Mathf.Max(0f, duration - fixedAge);
 
         public override void OnEnter()
         {
@@ -221,7 +195,6 @@ namespace EntityStates
             if (characterMotor) characterMotor.moveDirection = Vector3.zero;
             if (characterBody) characterBody.isSprinting = false;
         }
-        public void ExtendStun(float durationDelta) { duration += durationDelta; stunDuration += durationDelta; }
         public override void FixedUpdate()
         {
             base.FixedUpdate();

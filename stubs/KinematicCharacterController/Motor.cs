@@ -66,7 +66,6 @@ namespace KinematicCharacterController
         public LayerMask CollidableLayers = -1;
         public float MaxStableSlopeAngle = 60f;
         public float GroundDetectionExtraDistance;
-        public bool StableGroundLayersEnabled;
         public Vector3 BaseVelocity;
         public CharacterGroundingReport GroundingStatus;
         public CharacterTransientGroundingReport LastGroundingStatus;
@@ -90,29 +89,14 @@ namespace KinematicCharacterController
         }
 
         public Vector3 TransientPosition => transform.position;
-        public Quaternion TransientRotation => transform.rotation;
-        public Vector3 InitialSimulationPosition => transform.position;
         public Vector3 CharacterUp => transform.rotation * Vector3.up;
-        public Vector3 CharacterForward => transform.rotation * Vector3.forward;
-        public Vector3 CharacterRight => transform.rotation * Vector3.right;
         public Vector3 Velocity => BaseVelocity;
         public float CapsuleRadius => EnsureCapsule().radius;
         public float CapsuleHeight => EnsureCapsule().height;
 
-        public void SetCapsuleDimensions(float radius, float height, float yOffset)
-        {
-            var capsule = EnsureCapsule();
-            capsule.radius = radius;
-            capsule.height = Mathf.Max(height, radius * 2f);
-            capsule.center = new Vector3(0f, yOffset, 0f);
-        }
-
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) => transform.rotation = rotation;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true) =>
             transform.SetPositionAndRotation(position, rotation);
-        public void MoveCharacter(Vector3 toPosition) => transform.position = toPosition;
-        public void RotateCharacter(Quaternion toRotation) => transform.rotation = toRotation;
 
         // Leaves the ground now and keeps the ground probe from grounding again for the given time.
         public void ForceUnground(float time = 0.1f)

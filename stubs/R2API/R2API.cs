@@ -2,7 +2,6 @@
 // and PrefabAPI.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 
 namespace R2API
@@ -10,8 +9,6 @@ namespace R2API
     public static class R2API
     {
         public const string PluginGUID = "com.bepis.r2api";
-        public const string PluginName = "R2API";
-        public const string PluginVersion = "5.0.0";
     }
 
     public static class LanguageAPI
@@ -62,7 +59,6 @@ namespace R2API
             return clone;
         }
 
-        public static bool IsPrefabHashed(GameObject prefabToCheck) => NetworkedPrefabs.Contains(prefabToCheck);
         public static void RegisterNetworkPrefab(GameObject prefab) { if (prefab && !NetworkedPrefabs.Contains(prefab)) NetworkedPrefabs.Add(prefab); }
     }
 }

@@ -27,14 +27,12 @@ namespace RoR2
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = new(instancesList);
 
         public string baseNameToken = "";
-        public string subtitleNameToken = "";
         public BodyIndex bodyIndex = (BodyIndex)(-1);
         public Color bodyColor = new Color(0f, 0f, 0f, 0f);
         public BodyFlags bodyFlags;
         public HullClassification hullClassification;
         public Transform coreTransform;
         public Transform aimOriginTransform;
-        public GameObject preferredPodPrefab;
 
         public float baseMaxHealth = 100f, levelMaxHealth = 30f;
         public float baseMaxShield, levelMaxShield;
@@ -114,20 +112,11 @@ namespace RoR2
                 return capsule ? capsule.radius * Mathf.Max(Mathf.Abs(capsule.transform.lossyScale.x), Mathf.Abs(capsule.transform.lossyScale.z)) : 1f;
             }
         }
-        public float bestFitRadius
-        {
-            get
-            {
-                var capsule = characterMotor ? characterMotor.capsuleCollider : GetComponent<CapsuleCollider>();
-                return capsule ? Mathf.Max(radius, capsule.height * 0.5f * Mathf.Abs(capsule.transform.lossyScale.y)) : radius;
-            }
-        }
 
         public event Action<GenericSkill> onSkillActivatedServer, onSkillActivatedAuthority;
         public static event Action<CharacterBody> onBodyStartGlobal, onBodyDestroyGlobal;
 
         public string GetDisplayName() => string.IsNullOrEmpty(baseNameToken) ? name : baseNameToken;
-        public string GetUserName() => GetDisplayName();
 
         void Awake()
         {
@@ -271,7 +260,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool hasPressBeenClaimed;
-            public bool justReleased => !down && wasDown;
             public bool justPressed => down && !wasDown;
             public void PushState(bool newState)
             {
@@ -284,8 +272,7 @@ namespace RoR2
         CharacterBody body;
         Vector3 aimDirection_ = Vector3.forward;
         public Vector3 moveVector;
-        public ButtonState skill1, skill2, skill3, skill4, interact, jump, sprint, activateEquipment, ping;
-        public int emoteRequest = -1;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
 
         public Vector3 aimDirection
         {
@@ -310,8 +297,6 @@ namespace RoR2
         public Transform targetTransform;
         public Vector3 moveVector;
         public float turnSpeed = 360f;
-        public Animator modelAnimator;
-        public bool driveFromRootRotation;
         float yaw_;
 
         public float yaw { get => yaw_; set { yaw_ = value; Apply(); } }
@@ -324,7 +309,6 @@ namespace RoR2
                 if (value.sqrMagnitude > 1e-6f) yaw = Quaternion.LookRotation(value, Vector3.up).eulerAngles.y;
             }
         }
-        public Vector3 animatorForward => forward;
 
         void Awake()
         {
@@ -363,10 +347,6 @@ namespace RoR2
         public ChildLocator modelChildLocator { get; private set; }
         public bool autoUpdateModelTransform = true;
         public bool dontDetatchFromParent;
-        public bool noCorpse;
-        public bool dontReleaseModelOnDeath;
-        public bool preserveModel;
-        public bool normalizeToFloor;
         public event Action<Transform> onModelChanged;
 
         public Transform modelTransform
@@ -406,18 +386,13 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays;
-            public bool hideOnDeath;
-            public bool ignoresMaterialOverrides;
         }
 
         public CharacterBody body;
         public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>();
-        public bool autoPopulateLightInfos = true;
         public SkinnedMeshRenderer mainSkinnedMeshRenderer;
         public int invisibilityCount;
         public bool forceUpdate;
-        public bool isDoppelganger;
         bool wasInvisible;
 
         void Awake()
@@ -451,13 +426,11 @@ namespace RoR2
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public bool isBullseye;
-        public bool isSniperTarget;
         public DamageModifier damageModifier;
         public short indexInGroup = -1;
         public Collider collider { get; private set; }
         public Vector3 center => collider ? collider.bounds.center : transform.position;
         public TeamIndex teamIndex => healthComponent && healthComponent.body && healthComponent.body.teamComponent ? healthComponent.body.teamComponent.teamIndex : TeamIndex.None;
-        public bool isInPlayerTeam => teamIndex == TeamIndex.Player;
 
         void Awake() => collider = GetComponent<Collider>();
     }
@@ -467,11 +440,6 @@ namespace RoR2
         public HurtBox[] hurtBoxes = Array.Empty<HurtBox>();
         public HurtBox mainHurtBox;
         public int bullseyeCount;
-
-        public void SetHurtboxesActive(bool active)
-        {
-            foreach (var box in hurtBoxes) if (box) box.gameObject.SetActive(active);
-        }
     }
 
     public class ChildLocator : MonoBehaviour
@@ -500,8 +468,6 @@ namespace RoR2
         }
         public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
         public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
-        public GameObject FindChildGameObject(string childName) { var child = FindChild(childName); return child ? child.gameObject : null; }
-        public string FindChildName(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].name : null;
         public T FindChildComponent<T>(string childName) { var child = FindChild(childName); return child ? child.GetComponent<T>() : default; }
 
         // Not in the game: the host stand-in fills the pairs the way a prefab's serialised list would.
@@ -512,11 +478,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
-        public SerializableEntityStateType hurtState;
-        public bool canBeHitStunned = true;
         public bool canBeStunned = true;
-        public bool canBeFrozen = true;
-        public float hitThreshold = 0.1f;
 
         public void SetStun(float duration)
         {
@@ -531,43 +493,13 @@ namespace RoR2
 
     public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4, Count = 5 }
 
-    public struct TeamMask
-    {
-        public byte a;
-        public static readonly TeamMask none = default;
-        public static TeamMask all => new TeamMask { a = 0x1F };
-        public static TeamMask allButNeutral { get { var m = all; m.RemoveTeam(TeamIndex.Neutral); return m; } }
-        public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
-        public void AddTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a |= (byte)(1 << (int)teamIndex); }
-        public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex); }
-        public static TeamMask GetEnemyTeams(TeamIndex teamIndex) { var m = allButNeutral; m.RemoveTeam(teamIndex); return m; }
-    }
-
     public class TeamComponent : MonoBehaviour
     {
-        static readonly List<TeamComponent>[] teamsList = Enumerable.Range(0, (int)TeamIndex.Count).Select(_ => new List<TeamComponent>()).ToArray();
-        static readonly ReadOnlyCollection<TeamComponent>[] readOnlyTeamsList = teamsList.Select(l => new ReadOnlyCollection<TeamComponent>(l)).ToArray();
-        static readonly ReadOnlyCollection<TeamComponent> emptyTeamMembers = new(new List<TeamComponent>());
-
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
-        public bool hideAllyCardDisplay;
         public CharacterBody body { get; private set; }
-        bool listed;
 
-        public TeamIndex teamIndex
-        {
-            get => _teamIndex;
-            set
-            {
-                if (_teamIndex == value) return;
-                Unlist();
-                _teamIndex = value;
-                if (isActiveAndEnabled) List();
-            }
-        }
+        public TeamIndex teamIndex { get => _teamIndex; set => _teamIndex = value; }
 
-        public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) =>
-            teamIndex >= 0 && teamIndex < TeamIndex.Count ? readOnlyTeamsList[(int)teamIndex] : emptyTeamMembers;
         public static TeamIndex GetObjectTeam(GameObject gameObject)
         {
             var team = gameObject ? gameObject.GetComponent<TeamComponent>() : null;
@@ -575,11 +507,6 @@ namespace RoR2
         }
 
         void Awake() => body = GetComponent<CharacterBody>();
-        void OnEnable() => List();
-        void OnDisable() => Unlist();
-        void OnDestroy() => Unlist();
-        void List() { if (!listed && _teamIndex >= 0 && _teamIndex < TeamIndex.Count) { teamsList[(int)_teamIndex].Add(this); listed = true; } }
-        void Unlist() { if (listed) { teamsList[(int)_teamIndex].Remove(this); listed = false; } }
     }
 
     public class TeamManager : MonoBehaviour
@@ -601,8 +528,6 @@ namespace RoR2
             var victimTeam = victim && victim.body && victim.body.teamComponent ? victim.body.teamComponent.teamIndex : TeamIndex.None;
             return friendlyFireMode != FriendlyFireMode.Off || attackerTeamIndex == TeamIndex.None || victimTeam != attackerTeamIndex;
         }
-        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => ShouldDirectHitProceed(victim, attackerTeamIndex);
-        public static bool ShouldSeekingProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => ShouldDirectHitProceed(victim, attackerTeamIndex);
     }
 
     public enum BuffIndex { None = -1 }
@@ -610,13 +535,8 @@ namespace RoR2
     public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex { get; set; } = BuffIndex.None;
-        public Sprite iconSprite;
-        public Color buffColor = Color.white;
         public bool canStack;
-        public bool isDebuff;
-        public bool isCooldown;
         public bool isHidden;
-        public bool ignoreGrowthNectar;
     }
 
     public static class BuffCatalog

@@ -102,12 +102,9 @@ namespace RoR2
         public float mass = 100f;
         public float airControl = 0.25f;
         public bool disableAirControlUntilCollision;
-        public bool generateParametersOnAwake = true;
-        public bool muteWalkMotion;
         public float walkSpeedPenaltyCoefficient = 1f;
         public int jumpCount;
         public bool netIsGrounded;
-        public Vector3 netGroundNormal;
         public float lastGroundedTime = float.NegativeInfinity;
         public bool useGravity { get; private set; } = true;
         public bool isFlying { get; private set; }
@@ -133,14 +130,10 @@ namespace RoR2
         public Vector3 velocityAuthority { get => velocity; set => velocity = value; }
 
         public CapsuleCollider capsuleCollider => Motor ? Motor.Capsule : GetComponent<CapsuleCollider>();
-        public float capsuleHeight => capsuleCollider ? capsuleCollider.height : 0f;
-        public float capsuleRadius => capsuleCollider ? capsuleCollider.radius : 0f;
         public bool hasEffectiveAuthority => networkIdentity ? Util.HasEffectiveAuthority(networkIdentity) : true;
         public bool isGrounded => hasEffectiveAuthority ? Motor && Motor.GroundingStatus.IsStableOnGround : netIsGrounded;
-        public Vector3 estimatedGroundNormal => hasEffectiveAuthority && Motor ? Motor.GroundingStatus.GroundNormal : netGroundNormal;
         public float walkSpeed => (body ? body.moveSpeed : 7f) * walkSpeedPenaltyCoefficient;
         public float acceleration => body ? body.acceleration : 80f;
-        public bool atRest => velocity.sqrMagnitude < 1e-4f && isGrounded;
 
         void Awake()
         {
@@ -190,7 +183,6 @@ namespace RoR2
                 jumpCount = 0;
             }
             netIsGrounded = grounded;
-            netGroundNormal = Motor.GroundingStatus.GroundNormal;
             if (grounded && !wasGrounded)
             {
                 disableAirControlUntilCollision = false;
@@ -237,15 +229,6 @@ namespace RoR2
             if (Motor && (physForceInfo.ignoreGroundStick || velocity.y - before.y > 0f) && velocity.y > 0f) Motor.ForceUnground();
         }
 
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
-        {
-            var info = PhysForceInfo.Create();
-            info.force = force;
-            info.disableAirControlUntilCollision = disableAirControlUntilCollision;
-            info.ignoreGroundStick = alwaysApply;
-            ApplyForceImpulse(info);
-        }
-
         public void Jump(float horizontalMultiplier, float verticalMultiplier, bool vault = false)
         {
             float power = (body ? body.jumpPower : 15f) * verticalMultiplier;
@@ -259,7 +242,6 @@ namespace RoR2
     {
         public Rigidbody rigid;
         public Vector3 moveVector;
-        public Vector3 centerOfMassOffset;
         public bool canTakeImpactDamage = true;
         public event CharacterMotor.MovementHitDelegate onMovementHit;
         CharacterBody body;
@@ -311,7 +293,6 @@ namespace RoR2
         public ZoneType zoneType;
         public Transform explicitDestination;
         public GameObject explicitSpawnEffectPrefab;
-        public float destinationIdealRadius;
 
         // When the physics stand-in sends no trigger messages, the zone watches each body's collider itself.
         static bool triggerMessagesSeen;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using EntityStates;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -47,19 +46,13 @@ namespace RoR2
         public bool Equals(DamageTypeCombo other) => damageType == other.damageType && damageTypeExtended == other.damageTypeExtended && damageSource == other.damageSource;
         public override bool Equals(object obj) => obj is DamageTypeCombo other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(damageType, damageTypeExtended, damageSource);
-        public bool IsDamageSourceSkillBased => (damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0;
     }
 
     public enum DamageColorIndex : byte { Default, Bleed, Heal, Item, Fragile, Sniper, Poison, CritHeal, Luminous, WeakPoint, Void, SuperBleed, DeathMark, Count }
 
-    public enum ProcType { Behemoth, BleedOnHit, Missile, ChainLightning, Count = 64 }
-
     public struct ProcChainMask : IEquatable<ProcChainMask>
     {
         public ulong mask;
-        public void AddProc(ProcType procType) => mask |= 1UL << (int)procType;
-        public void RemoveProc(ProcType procType) => mask &= ~(1UL << (int)procType);
-        public bool HasProc(ProcType procType) => (mask & (1UL << (int)procType)) != 0;
         public bool Equals(ProcChainMask other) => mask == other.mask;
         public override bool Equals(object obj) => obj is ProcChainMask other && Equals(other);
         public override int GetHashCode() => mask.GetHashCode();
@@ -79,11 +72,8 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public HurtBox inflictedHurtbox;
-        public bool canRejectForce = true;
         public PhysForceFlags physForceFlags;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
-        public bool delayedDamageSecondHalf;
-        public bool firstHitOfDelayedDamageSecondHalf;
 
         public void ModifyDamageInfo(HurtBox.DamageModifier damageModifier)
         {
@@ -118,9 +108,6 @@ namespace RoR2
         public readonly CharacterMaster victimMaster;
         public readonly TeamIndex victimTeamIndex;
         public readonly DotController.DotIndex dotType;
-        public bool victimIsBoss => victimBody && victimBody.isBoss;
-        public bool victimIsChampion => victimBody && victimBody.isChampion;
-        public bool isFallDamage => (damageInfo.damageType.damageType & DamageType.FallDamage) != 0;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {
@@ -146,13 +133,10 @@ namespace RoR2
         public float shield;
         public float barrier;
         public bool godMode;
-        public bool dontShowHealthbar;
-        public float globalDeathEventChanceCoefficient = 1f;
         public GameObject lastHitAttacker { get; private set; }
         public float lastHitTime { get; private set; } = float.NegativeInfinity;
         public float lastHealTime { get; private set; } = float.NegativeInfinity;
         public bool killed { get; private set; }
-        public bool isInFrozenState { get; set; }
         public float timeSinceLastHit => Time.fixedTime - lastHitTime;
         DamageReport killReport;
 
@@ -163,7 +147,6 @@ namespace RoR2
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
-        public bool isHealthLow => alive && (health + shield) / Mathf.Max(1f, fullCombinedHealth) < 0.25f;
 
         void Awake()
         {
@@ -190,8 +173,6 @@ namespace RoR2
             if (nonRegen) lastHealTime = Time.fixedTime;
             return health - before;
         }
-
-        public void AddBarrier(float value) { if (alive) barrier = Mathf.Min(fullBarrier, barrier + value); }
 
         // Damage goes through barrier, then shield, then health; reaching zero health kills the body.
         public void TakeDamage(DamageInfo damageInfo)
@@ -332,92 +313,6 @@ namespace RoR2
         }
     }
 
-    public class BlastAttack
-    {
-        public enum FalloffModel { None, Linear, SweetSpot }
-        public enum LoSType { None, NearestHit }
-
-        public struct HitPoint
-        {
-            public HurtBox hurtBox;
-            public Vector3 hitPosition;
-            public Vector3 hitNormal;
-            public float distanceSqr;
-        }
-
-        public struct Result
-        {
-            public int hitCount;
-            public HitPoint[] hitPoints;
-        }
-
-        public GameObject attacker;
-        public GameObject inflictor;
-        public TeamIndex teamIndex = TeamIndex.None;
-        public AttackerFiltering attackerFiltering;
-        public Vector3 position;
-        public float radius;
-        public FalloffModel falloffModel = FalloffModel.Linear;
-        public float baseDamage;
-        public float baseForce;
-        public Vector3 bonusForce;
-        public bool crit;
-        public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
-        public LoSType losType;
-        public EffectIndex impactEffect = EffectIndex.Invalid;
-        public bool canRejectForce = true;
-        public ProcChainMask procChainMask;
-        public float procCoefficient = 1f;
-
-        // Hits each health component once, at its nearest hurt box in the radius, with damage and force scaled by falloff.
-        public Result Fire()
-        {
-            var best = new Dictionary<HealthComponent, HitPoint>();
-            foreach (var collider in Physics.OverlapSphere(position, radius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.UseGlobal))
-            {
-                var hurtBox = collider ? collider.GetComponent<HurtBox>() : null;
-                var health = hurtBox ? hurtBox.healthComponent : null;
-                if (!health) continue;
-                bool self = attacker && health.gameObject == attacker;
-                if (self && attackerFiltering == AttackerFiltering.NeverHitSelf) continue;
-                bool forced = attackerFiltering == AttackerFiltering.AlwaysHit || (self && attackerFiltering == AttackerFiltering.AlwaysHitSelf);
-                if (!forced && !FriendlyFireManager.ShouldSplashHitProceed(health, teamIndex)) continue;
-                var point = collider.ClosestPoint(position);
-                float distanceSqr = (point - position).sqrMagnitude;
-                if (best.TryGetValue(health, out var existing) && existing.distanceSqr <= distanceSqr) continue;
-                var normal = point - position;
-                best[health] = new HitPoint { hurtBox = hurtBox, hitPosition = point, hitNormal = normal.sqrMagnitude > 0f ? normal.normalized : Vector3.up, distanceSqr = distanceSqr };
-            }
-            var hits = best.Values.OrderBy(h => h.distanceSqr).ToArray();
-            foreach (var hit in hits)
-            {
-                float distance = Mathf.Sqrt(hit.distanceSqr);
-                float falloff = falloffModel switch
-                {
-                    FalloffModel.Linear => 1f - Mathf.Clamp01(distance / Mathf.Max(0.0001f, radius)),
-                    FalloffModel.SweetSpot => distance > radius * 0.5f ? 0.25f : 1f,
-                    _ => 1f,
-                };
-                var info = new DamageInfo
-                {
-                    attacker = attacker, inflictor = inflictor, position = hit.hitPosition, crit = crit,
-                    damage = baseDamage * falloff, force = (hit.hitNormal * baseForce + bonusForce) * falloff,
-                    damageType = damageType, damageColorIndex = damageColorIndex, procChainMask = procChainMask,
-                    procCoefficient = procCoefficient, canRejectForce = canRejectForce, inflictedHurtbox = hit.hurtBox,
-                };
-                info.damageType |= DamageType.AOE;
-                info.ModifyDamageInfo(hit.hurtBox.damageModifier);
-                hit.hurtBox.healthComponent.TakeDamage(info);
-                GlobalEventManager.instance.OnHitEnemy(info, hit.hurtBox.healthComponent.gameObject);
-                GlobalEventManager.instance.OnHitAll(info, hit.hurtBox.healthComponent.gameObject);
-            }
-            return new Result { hitCount = hits.Length, hitPoints = hits };
-        }
-    }
-
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }
-
     public struct InflictDotInfo
     {
         public GameObject victimObject;
@@ -426,7 +321,6 @@ namespace RoR2
         public float duration;
         public float damageMultiplier;
         public float? totalDamage;
-        public uint? maxStacksFromAttacker;
     }
 
     public class DotController : MonoBehaviour
@@ -534,11 +428,8 @@ namespace RoR2.Projectile
     public class ProjectileController : MonoBehaviour
     {
         public GameObject owner;
-        public GameObject ghostPrefab;
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
-        public TeamFilter teamFilter;
-        public bool isPrediction;
     }
 
     public class ProjectileDamage : MonoBehaviour
@@ -562,6 +453,5 @@ namespace RoR2
     public class TeamFilter : MonoBehaviour
     {
         public TeamIndex teamIndex = TeamIndex.None;
-        public TeamIndex defaultTeam = TeamIndex.None;
     }
 }

@@ -41,7 +41,6 @@ namespace RoR2
     public static class EffectCatalog
     {
         static EffectDef[] entries = Array.Empty<EffectDef>();
-        public static int effectCount => entries.Length;
 
         // Assigns catalog indices in the given order, as the game does when content packs are collected.
         public static void SetEffectDefs(EffectDef[] newEntries) => SetEntries(newEntries);
@@ -89,16 +88,13 @@ namespace RoR2
         public short modelChildIndex = -1;
         public int networkSoundEventIndex = -1;
         GameObject rootObject_;
-        HurtBox hurtBox_;
 
         public GameObject rootObject { get => rootObject_; set => rootObject_ = value; }
 
         public void SetNetworkedObjectReference(GameObject networkedObject) => rootObject_ = networkedObject;
         public GameObject ResolveNetworkedObjectReference() => rootObject_ ? rootObject_ : null;
-        public void SetHurtBoxReference(HurtBox hurtBox) { hurtBox_ = hurtBox; rootObject_ = hurtBox && hurtBox.healthComponent ? hurtBox.healthComponent.gameObject : null; }
+        public void SetHurtBoxReference(HurtBox hurtBox) { rootObject_ = hurtBox && hurtBox.healthComponent ? hurtBox.healthComponent.gameObject : null; }
         public void SetHurtBoxReference(GameObject gameObject) => SetHurtBoxReference(gameObject ? gameObject.GetComponent<CharacterBody>()?.mainHurtBox : null);
-        public GameObject ResolveHurtBoxReference() => hurtBox_ ? hurtBox_.gameObject : ResolveNetworkedObjectReference();
-        public void SetChildLocatorTransformReference(GameObject rootObject, int childIndex) { rootObject_ = rootObject; modelChildIndex = (short)childIndex; }
         public Transform ResolveChildLocatorTransformReference()
         {
             if (!rootObject_) return null;
@@ -113,7 +109,7 @@ namespace RoR2
         {
             dest.origin = src.origin; dest.rotation = src.rotation; dest.scale = src.scale; dest.color = src.color; dest.start = src.start;
             dest.surfaceDefIndex = src.surfaceDefIndex; dest.genericUInt = src.genericUInt; dest.genericFloat = src.genericFloat; dest.genericBool = src.genericBool;
-            dest.modelChildIndex = src.modelChildIndex; dest.networkSoundEventIndex = src.networkSoundEventIndex; dest.rootObject_ = src.rootObject_; dest.hurtBox_ = src.hurtBox_;
+            dest.modelChildIndex = src.modelChildIndex; dest.networkSoundEventIndex = src.networkSoundEventIndex; dest.rootObject_ = src.rootObject_;
         }
         public void Reset() => Copy(new EffectData(), this);
     }
@@ -144,10 +140,6 @@ namespace RoR2
 
     public class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
-        public VFXPriority vfxPriority;
-        public VFXIntensity vfxIntensity;
         public bool DoNotPool;
     }
 
@@ -187,21 +179,6 @@ namespace RoR2
 
         public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit) =>
             SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
-
-        public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, bool transmit) =>
-            SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = normal == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(normal) }, transmit);
-
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
-        {
-            if (!obj) return;
-            var locator = obj.GetComponent<ModelLocator>();
-            var children = locator && locator.modelTransform ? locator.modelTransform.GetComponent<ChildLocator>() : null;
-            int index = children ? children.FindChildIndex(muzzleName) : -1;
-            var muzzle = children ? children.FindChild(index) : null;
-            var data = new EffectData { origin = muzzle ? muzzle.position : obj.transform.position };
-            data.SetChildLocatorTransformReference(obj, index);
-            SpawnEffect(effectPrefab, data, transmit);
-        }
     }
 
     [Serializable]
@@ -288,11 +265,8 @@ namespace RoR2
         public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = new(instancesList);
 
         public Camera sceneCam;
-        public Camera uiCam;
         public LocalUser localUserViewer;
         public NetworkUser viewer;
-        public float baseFov = 60f;
-        public bool isCutscene;
         public Vector3 idealOffset = new Vector3(0f, 1.5f, -6f);
         GameObject target_;
 
@@ -352,12 +326,6 @@ namespace RoR2
         {
             var body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
             return body ? body.corePosition : bodyObject ? bodyObject.transform.position : Vector3.zero;
-        }
-
-        public static string GetBestBodyName(GameObject bodyObject)
-        {
-            var body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.GetDisplayName() : bodyObject ? bodyObject.name : "???";
         }
 
         public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) =>

@@ -25,10 +25,8 @@ namespace RoR2
             }
             set { networkUser_ = value; if (value) value.masterObject = gameObject; }
         }
-        public GameObject networkUserObject => networkUser ? networkUser.gameObject : null;
         public bool isConnected => networkUser;
         public CharacterBody body => master ? master.GetBody() : null;
-        public InputBankTest bodyInputs { get { var b = body; return b ? b.inputBank : null; } }
         public bool hasEffectiveAuthority => master && Util.HasEffectiveAuthority(master.gameObject);
 
         void Awake() => master = GetComponent<CharacterMaster>();

@@ -130,8 +130,6 @@ namespace RoR2
         }
 
         public bool HasPendingState() => nextState != null;
-        public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
-        public bool IsInInitialState() => state != null && state.GetType() == initialStateType.stateType;
 
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {
@@ -147,8 +145,6 @@ namespace RoR2
     {
         static Type[] stateIndexToType = Array.Empty<Type>();
         static readonly Dictionary<Type, EntityStateIndex> stateTypeToIndex = new();
-
-        public static int stateCount => stateIndexToType.Length;
 
         public static void SetStateTypes(IEnumerable<Type> types)
         {

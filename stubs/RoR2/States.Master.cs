@@ -17,7 +17,6 @@ namespace RoR2
         public bool spawnOnStart;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.Neutral;
         public GameObject bodyInstanceObject { get; private set; }
-        public bool hasBody => bodyInstanceObject;
         public Inventory inventory => GetComponent<Inventory>();
         public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
         public event Action<CharacterBody> onBodyStart;
@@ -83,18 +82,11 @@ namespace RoR2
             if (body && body.gameObject == bodyInstanceObject) bodyInstanceObject = null;
             onBodyDestroyed?.Invoke(body);
         }
-
-        public void DestroyBody()
-        {
-            if (bodyInstanceObject) Destroy(bodyInstanceObject);
-            bodyInstanceObject = null;
-        }
     }
 
     public class MinionOwnership : MonoBehaviour
     {
         public CharacterMaster ownerMaster { get; private set; }
-        public uint ownerMasterId => ownerMaster ? (uint)ownerMaster.GetInstanceID() : 0u;
 
         public void SetOwner(CharacterMaster newOwnerMaster) => ownerMaster = newOwnerMaster;
     }
@@ -106,20 +98,14 @@ namespace RoR2
     {
         ItemIndex _itemIndex = ItemIndex.None;
         public ItemIndex itemIndex { get => _itemIndex == ItemIndex.None ? ItemCatalog.Register(this) : _itemIndex; set => _itemIndex = value; }
-        public string nameToken = "";
-        public string pickupToken = "";
         public string descriptionToken = "";
         public ItemTier tier = ItemTier.NoTier;
         public bool hidden;
-        public bool canRemove = true;
-        public Sprite pickupIconSprite;
     }
 
     public static class ItemCatalog
     {
         static readonly List<ItemDef> itemDefs = new();
-        public static int itemCount => itemDefs.Count;
-        public static IReadOnlyList<ItemDef> allItemDefs => itemDefs;
 
         // Assigns indices in the given order, as the game does when content packs are collected.
         public static void SetItemDefs(ItemDef[] newItemDefs)
@@ -137,16 +123,12 @@ namespace RoR2
             def.itemIndex = (ItemIndex)index;
             return (ItemIndex)index;
         }
-
-        public static ItemDef GetItemDef(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < itemDefs.Count ? itemDefs[(int)itemIndex] : null;
-        public static ItemIndex FindItemIndex(string itemName) => itemDefs.FirstOrDefault(d => d && d.name == itemName)?.itemIndex ?? ItemIndex.None;
     }
 
-    // Item stacks per catalog index; permanent and temporary stacks are counted together.
+    // Item stacks per catalog index.
     public class Inventory : MonoBehaviour
     {
         Dictionary<ItemIndex, int> permanent = new();
-        Dictionary<ItemIndex, int> temporary = new();
         public event Action onInventoryChanged;
 
         // A copy of an inventory keeps its stacks but not the original's storage or listeners.
@@ -154,16 +136,13 @@ namespace RoR2
         {
             var copy = (Inventory)base.CloneComponent();
             copy.permanent = new(permanent);
-            copy.temporary = new(temporary);
             copy.onInventoryChanged = null;
             return copy;
         }
         public static event Action<Inventory, ItemIndex, int> onServerItemGiven;
 
-        public int GetItemCount(ItemIndex itemIndex) => Count(permanent, itemIndex) + Count(temporary, itemIndex);
+        public int GetItemCount(ItemIndex itemIndex) => Count(permanent, itemIndex);
         public int GetItemCount(ItemDef itemDef) => itemDef ? GetItemCount(itemDef.itemIndex) : 0;
-        public int GetItemCountPermanent(ItemDef itemDef) => itemDef ? Count(permanent, itemDef.itemIndex) : 0;
-        public int GetItemCountTemp(ItemDef itemDef) => itemDef ? Count(temporary, itemDef.itemIndex) : 0;
 
         public void GiveItem(ItemIndex itemIndex, int count = 1) => Change(permanent, itemIndex, count);
         public void GiveItem(ItemDef itemDef, int count = 1) { if (itemDef) GiveItem(itemDef.itemIndex, count); }
@@ -173,8 +152,6 @@ namespace RoR2
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) { if (itemDef) GiveItemPermanent(itemDef.itemIndex, count); }
         public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) => Change(permanent, itemIndex, -count);
         public void RemoveItemPermanent(ItemDef itemDef, int count = 1) { if (itemDef) RemoveItemPermanent(itemDef.itemIndex, count); }
-        public void GiveItemTemp(ItemIndex itemIndex, float count = 1f) => Change(temporary, itemIndex, Mathf.RoundToInt(count));
-        public void RemoveItemTemp(ItemIndex itemIndex, float count = 1f) => Change(temporary, itemIndex, -Mathf.RoundToInt(count));
 
         static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out var n) ? n : 0;
 

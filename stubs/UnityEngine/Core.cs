@@ -15,7 +15,6 @@ namespace UnityEngine
         readonly int id = ++nextId;
         internal bool destroyed;
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
@@ -112,13 +111,10 @@ namespace UnityEngine
             }
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
         public static Object[] FindObjectsOfType(Type type) =>
             Engine.Objects.Where(o => o.activeInHierarchy).SelectMany(o => o.Own(type)).ToArray();
     }
-
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public static class Resources
     {
@@ -368,7 +364,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> routines = new();
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -382,15 +377,6 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => StopCoroutine(routines.FirstOrDefault(r => r.Root == routine));
         public void StopAllCoroutines() { foreach (var r in routines.ToArray()) r.Done = true; routines.Clear(); }
 
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-        IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Engine.Send(this, methodName);
-        }
-        public void CancelInvoke() { foreach (var r in routines.Where(r => r.Root is not null && r.Root.GetType().Name.Contains(nameof(InvokeLater))).ToArray()) StopCoroutine(r); }
-
-        public static void print(object message) => Debug.Log(message);
 
         internal override Component CloneComponent()
         {
@@ -401,40 +387,6 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) => this.seconds = seconds; }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float until;
-        public WaitForSecondsRealtime(float time) => until = Time.unscaledTime + time;
-        public override bool keepWaiting => Time.unscaledTime < until;
-    }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => !predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => predicate();
-    }
-    public class AsyncOperation : YieldInstruction
-    {
-        public virtual bool isDone { get; protected set; } = true;
-        public float progress => isDone ? 1f : 0f;
-    }
-
     // A running coroutine: a stack of enumerators, resumed by the engine loop.
     public sealed class Coroutine : YieldInstruction
     {
@@ -442,7 +394,6 @@ namespace UnityEngine
         readonly Stack<IEnumerator> stack = new();
         internal readonly IEnumerator Root;
         object waitingOn;
-        float resumeAt;
         internal bool Done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; Root = routine; stack.Push(routine); }
@@ -452,17 +403,14 @@ namespace UnityEngine
         bool Waiting() => waitingOn switch
         {
             null => lastFrame == Time.frameCount,
-            WaitForSeconds => Time.time < resumeAt,
             Coroutine c => !c.Done,
-            CustomYieldInstruction y => y.keepWaiting,
-            AsyncOperation a => !a.isDone,
             _ => false,
         };
 
-        // The fixed phase resumes only what waits for a fixed step; the frame phase resumes the rest.
-        internal void Advance(bool fixedStep = false)
+        // Resumed once a frame: after a yielded null on the next frame, after a nested coroutine when it is done.
+        internal void Advance()
         {
-            if (Done || fixedStep != (waitingOn is WaitForFixedUpdate) || (!fixedStep && lastFrame >= 0 && Waiting())) return;
+            if (Done || (lastFrame >= 0 && Waiting())) return;
             waitingOn = null;
             lastFrame = Time.frameCount;
             while (stack.Count > 0)
@@ -475,9 +423,8 @@ namespace UnityEngine
                 catch (Exception e) { Debug.LogException(e); Finish(); return; }
                 if (!more) { stack.Pop(); continue; }
                 var current = top.Current;
-                if (current is IEnumerator nested && current is not CustomYieldInstruction) { stack.Push(nested); continue; }
+                if (current is IEnumerator nested) { stack.Push(nested); continue; }
                 waitingOn = current;
-                if (current is WaitForSeconds w) resumeAt = Time.time + w.seconds;
                 return;
             }
             Finish();
@@ -511,26 +458,17 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float realtimeSinceStartup => unscaledTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static bool inFixedTimeStep { get; internal set; }
     }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public static class Application
     {
         public static bool isPlaying => true;
         public static bool isBatchMode { get; set; }
         public static bool isFocused { get; set; } = true;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string persistentDataPath => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "StandInGame");
-        public static event Action quitting;
-        public static void Quit() { quitting?.Invoke(); Engine.Reset(); }
     }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -540,8 +478,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Exception", exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
     }
 
     // The stand-in's engine loop: one static entry point advances time and sends the messages.
@@ -624,7 +560,6 @@ namespace UnityEngine
                 BeforeFixedStep?.Invoke();
                 foreach (var b in Live()) if (b.isActiveAndEnabled && b.started) Send(b, "FixedUpdate");
                 AfterFixedStep?.Invoke();
-                foreach (var b in Live()) if (b is MonoBehaviour m) foreach (var r in m.routines.ToArray()) r.Advance(true);
                 Time.deltaTime = frameDelta;
                 Time.inFixedTimeStep = false;
             }
@@ -704,7 +639,6 @@ namespace UnityEngine
             parentTransform.children.Insert(Mathf.Clamp(index, 0, parentTransform.children.Count), this);
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform parent)
         {
             for (var t = this; t != null; t = t.parentTransform) if (t == parent) return true;
@@ -771,17 +705,13 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp); }
-        public void Rotate(Vector3 eulers) => localRotation = localRotation_ * Quaternion.Euler(eulers);
-        public void Translate(Vector3 translation) => position += rotation * translation;
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
         public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
     }
 }
@@ -791,7 +721,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public bool isLoaded => name != null;
         public bool IsValid() => name != null;
     }
 
@@ -799,17 +728,5 @@ namespace UnityEngine.SceneManagement
     {
         static Scene active = new() { name = "StandInScene" };
         public static Scene GetActiveScene() => active;
-        public static event Action<Scene, Scene> activeSceneChanged;
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        // Switches the active scene and raises the events, as a stage change in the game does.
-        public static void LoadScene(string sceneName)
-        {
-            var previous = active;
-            active = new Scene { name = sceneName };
-            activeSceneChanged?.Invoke(previous, active);
-            sceneLoaded?.Invoke(active, LoadSceneMode.Single);
-        }
     }
-
-    public enum LoadSceneMode { Single, Additive }
 }

@@ -17,7 +17,6 @@ public struct RaycastHit
     public Collider collider => collider_;
     public Transform transform => collider_ ? collider_.transform : null;
     public Rigidbody rigidbody => collider_ ? collider_.attachedRigidbody : null;
-    public int triangleIndex => -1;
 }
 
 public struct LayerMask
@@ -34,18 +33,7 @@ public struct LayerMask
         names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI";
         RoR2.LayerIndex.NameLayers();
     }
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
     public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-    public static int GetMask(params string[] layerNames)
-    {
-        int result = 0;
-        foreach (var name in layerNames)
-        {
-            int layer = NameToLayer(name);
-            if (layer >= 0) result |= 1 << layer;
-        }
-        return result;
-    }
     public override string ToString() => mask.ToString();
 }
 
@@ -57,10 +45,6 @@ public static class Physics
 
     public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
     public static bool queriesHitTriggers { get; set; } = true;
-    public static bool queriesHitBackfaces { get; set; }
-    public static bool autoSyncTransforms { get; set; } = true;
-    public static float defaultContactOffset { get; set; } = 0.01f;
-    public static void SyncTransforms() { }
 
     static Physics() => RoR2.LayerIndex.NameLayers();
 
@@ -202,45 +186,13 @@ public static class Physics
         CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
     public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         CastFirst(Shape.Capsule(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-    public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        CastAll(Shape.Capsule(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction);
-    public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Fill(CapsuleCastAll(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-
-    public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        CastFirst(Shape.Box(center, orientation, halfExtents), direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
 
     // ---- overlaps ----
     static Collider[] OverlapShape(Shape shape, int layerMask, QueryTriggerInteraction q) =>
         Candidates(layerMask, q).Where(c => Geo.Overlap(shape, c.Shape)).ToArray();
-    static int Fill(Collider[] all, Collider[] results)
-    {
-        int n = Math.Min(all.Length, results.Length);
-        Array.Copy(all, results, n);
-        return n;
-    }
 
-    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        OverlapShape(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction);
-    public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
     public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         OverlapShape(Shape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction);
-    public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
-    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        OverlapShape(Shape.Box(center, Valid(orientation), halfExtents), layerMask, queryTriggerInteraction);
-    public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
-    public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-    public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-    public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        OverlapBox(center, halfExtents, orientation, layermask, queryTriggerInteraction).Length > 0;
-
-    // A default (all-zero) quaternion stands for the identity, as Unity's default parameter does.
-    static Quaternion Valid(Quaternion q) => q.x == 0f && q.y == 0f && q.z == 0f && q.w == 0f ? Quaternion.identity : q;
 
     // The closest point of a collider placed at the given pose.
     public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)

@@ -2,7 +2,6 @@
 // physic materials and the collision records sent with OnCollisionEnter.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine;
 
@@ -10,7 +9,6 @@ public class Collider : Component
 {
     public bool enabled { get; set; } = true;
     public bool isTrigger { get; set; }
-    public float contactOffset { get; set; } = 0.01f;
     public PhysicMaterial sharedMaterial { get; set; }
     public PhysicMaterial material { get => sharedMaterial ??= new PhysicMaterial(); set => sharedMaterial = value; }
     public Rigidbody attachedRigidbody => gameObject ? gameObject.GetComponentInParent<Rigidbody>() : null;
@@ -21,7 +19,6 @@ public class Collider : Component
 
     // Unity's rule: the point itself when inside, else the nearest point on the surface.
     public Vector3 ClosestPoint(Vector3 position) => Shape.ClosestPoint(position);
-    public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
     public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
     {
@@ -84,17 +81,11 @@ public class MeshCollider : Collider
     }
 }
 
-public enum PhysicMaterialCombine { Average, Minimum, Multiply, Maximum }
-
 public class PhysicMaterial : Object
 {
     public PhysicMaterial() { }
     public PhysicMaterial(string name) { this.name = name; }
     public float dynamicFriction { get; set; } = 0.6f;
-    public float staticFriction { get; set; } = 0.6f;
-    public float bounciness { get; set; }
-    public PhysicMaterialCombine frictionCombine { get; set; }
-    public PhysicMaterialCombine bounceCombine { get; set; }
 }
 
 public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
@@ -113,10 +104,7 @@ public enum RigidbodyConstraints
 // Integrated each fixed step by the physics stand-in (PhysicsSimulation) when not kinematic.
 public class Rigidbody : Component
 {
-    internal Vector3 force, acceleration, impulse, velocityChange, torque;
-    internal Vector3? pendingPosition;
-    internal Quaternion? pendingRotation;
-    bool sleeping;
+    internal Vector3 force, acceleration, impulse, velocityChange;
 
     public Rigidbody() => PhysicsSimulation.Hook();
 
@@ -132,18 +120,8 @@ public class Rigidbody : Component
     public RigidbodyConstraints constraints { get; set; }
     public CollisionDetectionMode collisionDetectionMode { get; set; }
     public RigidbodyInterpolation interpolation { get; set; }
-    public Vector3 centerOfMass { get; set; }
-    public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-    public bool freezeRotation
-    {
-        get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-        set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-    }
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-    public void MovePosition(Vector3 position) => pendingPosition = position;
-    public void MoveRotation(Quaternion rot) => pendingRotation = rot;
 
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
     {
@@ -154,47 +132,15 @@ public class Rigidbody : Component
             case ForceMode.Impulse: impulse += force; break;
             default: velocityChange += force; break;
         }
-        sleeping = false;
     }
     public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-    public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-    public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-    {
-        float dt = Time.fixedDeltaTime, m = Mathf.Max(mass, 1e-6f);
-        angularVelocity += mode switch
-        {
-            ForceMode.Force => torque / m * dt,
-            ForceMode.Acceleration => torque * dt,
-            ForceMode.Impulse => torque / m,
-            _ => torque,
-        };
-    }
-    public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-    {
-        var d = position - explosionPosition + Vector3.up * upwardsModifier;
-        float dist = d.magnitude;
-        if (explosionRadius > 0f && dist > explosionRadius) return;
-        float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-        AddForce((dist > 1e-5f ? d / dist : Vector3.up) * explosionForce * falloff, mode);
-    }
-
-    public void Sleep() { sleeping = true; velocity = angularVelocity = Vector3.zero; }
-    public void WakeUp() => sleeping = false;
-    public bool IsSleeping() => sleeping;
-
-    internal bool Sleeping => sleeping;
 }
 
 public struct ContactPoint
 {
     internal Vector3 point_, normal_;
-    internal Collider this_, other_;
-    internal float separation_;
     public Vector3 point => point_;
     public Vector3 normal => normal_;
-    public Collider thisCollider => this_;
-    public Collider otherCollider => other_;
-    public float separation => separation_;
 }
 
 public class Collision

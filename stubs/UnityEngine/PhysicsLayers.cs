@@ -12,21 +12,8 @@ namespace RoR2
         LayerIndex(int layer, string name) { intVal = layer; layerName = name; }
 
         public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
-        // Layers this one collides with in the simulation (from Physics.GetIgnoreLayerCollision).
-        public LayerMask collisionMask
-        {
-            get
-            {
-                int result = 0;
-                if (intVal >= 0)
-                    for (int i = 0; i < 32; i++)
-                        if (!Physics.GetIgnoreLayerCollision(intVal, i)) result |= 1 << i;
-                return result;
-            }
-        }
         public override string ToString() => layerName ?? "";
 
-        public static readonly LayerIndex invalidLayer = new(-1, null);
         public static readonly LayerIndex defaultLayer = new(0, "Default");
         public static readonly LayerIndex transparentFX = new(1, "TransparentFX");
         public static readonly LayerIndex ignoreRaycast = new(2, "Ignore Raycast");

@@ -55,12 +55,10 @@ internal static class PhysicsSimulation
 
     static void StepBody(Rigidbody rb, float dt, List<Collider> world, Dictionary<(Collider, Collider), Collision> now)
     {
-        if (rb.pendingPosition is Vector3 p) { rb.position = p; rb.pendingPosition = null; }
-        if (rb.pendingRotation is Quaternion q) { rb.rotation = q; rb.pendingRotation = null; }
         float m = Mathf.Max(rb.mass, 1e-6f);
         var v = rb.velocity + (rb.force / m + rb.acceleration) * dt + rb.impulse / m + rb.velocityChange;
         rb.force = rb.acceleration = rb.impulse = rb.velocityChange = Vector3.zero;
-        if (rb.isKinematic || rb.Sleeping) return;
+        if (rb.isKinematic) return;
         if (rb.useGravity) v += Physics.gravity * dt;
         v *= Mathf.Clamp01(1f - rb.drag * dt);
         var w = rb.angularVelocity * Mathf.Clamp01(1f - rb.angularDrag * dt);
@@ -113,7 +111,7 @@ internal static class PhysicsSimulation
                     collider_ = hitTarget,
                     relativeVelocity_ = relative,
                     impulse_ = hitNormal * (-into * m),
-                    contacts_ = new[] { new ContactPoint { point_ = hitPoint, normal_ = hitNormal, this_ = hitMover, other_ = hitTarget } },
+                    contacts_ = new[] { new ContactPoint { point_ = hitPoint, normal_ = hitNormal } },
                 };
             remaining = dir * (dist - move);
             float back = Vector3.Dot(remaining, hitNormal);
@@ -137,7 +135,7 @@ internal static class PhysicsSimulation
             collider_ = mover,
             relativeVelocity_ = -collision.relativeVelocity_,
             impulse_ = -collision.impulse_,
-            contacts_ = new[] { new ContactPoint { point_ = c.point_, normal_ = -c.normal_, this_ = target, other_ = mover } },
+            contacts_ = new[] { new ContactPoint { point_ = c.point_, normal_ = -c.normal_ } },
         });
     }
 

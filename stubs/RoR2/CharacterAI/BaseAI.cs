@@ -19,7 +19,6 @@ namespace RoR2.CharacterAI
         public SkillSlot skillSlot = SkillSlot.None;
         public SkillDef requiredSkill;
         public bool requireSkillReady;
-        public bool requireEquipmentReady;
         public float minUserHealthFraction = float.NegativeInfinity;
         public float maxUserHealthFraction = float.PositiveInfinity;
         public float minTargetHealthFraction = float.NegativeInfinity;
@@ -34,15 +33,12 @@ namespace RoR2.CharacterAI
         public MovementType movementType = MovementType.ChaseMoveTarget;
         public float moveInputScale = 1f;
         public AimType aimType = AimType.AtMoveTarget;
-        public bool ignoreNodeGraph;
         public bool shouldSprint;
-        public bool shouldFireEquipment;
         public ButtonPressType buttonPressType;
         public bool buttonEnsureReleasedForOneSample;
         public float driverUpdateTimerOverride = -1f;
         public bool resetCurrentEnemyOnNextDriverSelection;
         public bool noRepeat;
-        public AISkillDriver nextHighPriorityOverride;
         public int timesSelected { get; internal set; }
     }
 
@@ -81,7 +77,6 @@ namespace RoR2.CharacterAI
         }
 
         public bool fullVision;
-        public bool neverRetaliateFriendlies;
         public float enemyAttentionDuration = 5f;
         public float enemyAttention;
         public CharacterMaster master { get; protected set; }

@@ -51,7 +51,6 @@ namespace RoR2.ContentManagement
         public readonly NamedAssetCollection<GameObject> bodyPrefabs = new(GameObjectName);
         public readonly NamedAssetCollection<GameObject> masterPrefabs = new(GameObjectName);
         public readonly NamedAssetCollection<GameObject> projectilePrefabs = new(GameObjectName);
-        public readonly NamedAssetCollection<GameObject> gameModePrefabs = new(GameObjectName);
         public readonly NamedAssetCollection<GameObject> networkedObjectPrefabs = new(GameObjectName);
         public readonly NamedAssetCollection<SkillDef> skillDefs = new(ObjectName);
         public readonly NamedAssetCollection<SkillFamily> skillFamilies = new(ObjectName);
@@ -67,7 +66,6 @@ namespace RoR2.ContentManagement
     {
         readonly ContentPack src;
         public ReadOnlyContentPack(ContentPack contentPackToWrap) { src = contentPackToWrap; }
-        public bool isValid => src != null;
         public string identifier => src?.identifier;
         public IReadOnlyList<GameObject> bodyPrefabs => src.bodyPrefabs.ToArray();
         public IReadOnlyList<GameObject> masterPrefabs => src.masterPrefabs.ToArray();

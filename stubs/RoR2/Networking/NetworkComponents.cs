@@ -31,8 +31,6 @@ namespace RoR2
             }
         }
 
-        public IReadOnlyList<Snapshot> snapshotsStandIn => snapshots;
-
         public void SetReceiveUpdatesRemote(bool receiveUpdates) => shouldUpdateFromNetwork = receiveUpdates;
 
         public void ClearSnapshots(bool keepLatest)

@@ -24,7 +24,6 @@ namespace RoR2
         public BodyIndex bodyIndexPreference = BodyIndex.None;
         public GameObject masterObject { get; set; }
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
-        public CharacterBody GetCurrentBody() => master is { } m && m ? m.GetBody() : null;
 
         void OnEnable()
         {

@@ -1,8 +1,6 @@
 // Stand-in for UNET's NetworkIdentity and NetworkBehaviour (UnityEngine.Networking; not Unity's code): net ids,
 // server/client/authority flags computed from the one-process host, start callbacks and dirty bits.
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
 
 namespace UnityEngine.Networking
 {
@@ -18,7 +16,6 @@ namespace UnityEngine.Networking
         short m_PlayerControllerId = -1;
         bool serverStarted, clientStarted, authorityStarted, localPlayerStarted;
 
-        public bool serverOnly { get; set; }
         public bool localPlayerAuthority { get; set; }
         public NetworkInstanceId netId => m_NetId;
         public short playerControllerId => m_PlayerControllerId;
@@ -40,9 +37,6 @@ namespace UnityEngine.Networking
                 return IsLocalConnection(m_ClientAuthorityOwner);
             }
         }
-
-        public ReadOnlyCollection<NetworkConnection> observers =>
-            isServer ? NetworkServer.connections.Where(c => c != null && c.isConnected).ToList().AsReadOnly() : null;
 
         static bool IsLocalConnection(NetworkConnection conn) => conn != null && NetworkClient.active && conn == NetworkClient.localConnection;
 
@@ -182,7 +176,6 @@ namespace UnityEngine.Networking
         public virtual void OnStartAuthority() { }
         public virtual void OnStopAuthority() { }
         public virtual void OnNetworkDestroy() { }
-        public virtual int GetNetworkChannel() => Channels.DefaultReliable;
         public virtual float GetNetworkSendInterval() => 0.1f;
     }
 }

@@ -32,7 +32,6 @@ namespace UnityEngine.Networking
         public NetworkWriter(byte[] buffer) => this.buffer = buffer;
 
         public short Position => (short)position;
-        public byte[] AsArray() => buffer;
         public byte[] ToArray() { var copy = new byte[position]; Array.Copy(buffer, copy, position); return copy; }
         public void SeekZero() => position = 0;
 
@@ -64,13 +63,6 @@ namespace UnityEngine.Networking
             if (value <= 16777215) { Put(250); PutLittle(value, 3); return; }
             Put(251); PutLittle(value, 4);
         }
-        public void WritePackedUInt64(ulong value)
-        {
-            if (value <= uint.MaxValue) { WritePackedUInt32((uint)value); return; }
-            int bytes = value <= 0xFFFFFFFFFFUL ? 5 : value <= 0xFFFFFFFFFFFFUL ? 6 : value <= 0xFFFFFFFFFFFFFFUL ? 7 : 8;
-            Put((byte)(247 + bytes));
-            PutLittle(value, bytes);
-        }
 
         public void Write(byte value) => Put(value);
         public void Write(sbyte value) => Put((byte)value);
@@ -100,7 +92,6 @@ namespace UnityEngine.Networking
             Write((ushort)count);
             Write(buffer, count);
         }
-        public void WriteBytesFull(byte[] buffer) => WriteBytesAndSize(buffer, buffer?.Length ?? 0);
 
         public void Write(Vector2 value) { Write(value.x); Write(value.y); }
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
@@ -151,25 +142,13 @@ namespace UnityEngine.Networking
             if (a0 == 251) return a1 | ((uint)a2 << 8) | ((uint)a3 << 16) | ((uint)a4 << 24);
             throw new IndexOutOfRangeException("ReadPackedUInt32() failure: " + a0);
         }
-        public ulong ReadPackedUInt64()
-        {
-            byte a0 = buffer.Length > position ? buffer[position] : (byte)0;
-            if (a0 <= 251) return ReadPackedUInt32();
-            position++;
-            return Little(a0 - 247);
-        }
 
-        public sbyte ReadSByte() => (sbyte)ReadByte();
         public bool ReadBoolean() => ReadByte() != 0;
-        public char ReadChar() => (char)Little(2);
         public short ReadInt16() => (short)Little(2);
         public ushort ReadUInt16() => (ushort)Little(2);
         public int ReadInt32() => (int)Little(4);
         public uint ReadUInt32() => (uint)Little(4);
-        public long ReadInt64() => (long)Little(8);
-        public ulong ReadUInt64() => Little(8);
         public float ReadSingle() => BitConverter.Int32BitsToSingle((int)Little(4));
-        public double ReadDouble() => BitConverter.Int64BitsToDouble((long)Little(8));
         public string ReadString()
         {
             int count = ReadUInt16();
@@ -189,21 +168,9 @@ namespace UnityEngine.Networking
             return count == 0 ? new byte[0] : ReadBytes(count);
         }
 
-        public Vector2 ReadVector2() => new(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color32 ReadColor32() => new(ReadByte(), ReadByte(), ReadByte(), ReadByte());
         public NetworkInstanceId ReadNetworkId() => new(ReadPackedUInt32());
-        public GameObject ReadGameObject()
-        {
-            var id = ReadNetworkId();
-            if (id.IsEmpty()) return null;
-            return NetworkServer.active ? NetworkServer.FindLocalObject(id) : ClientScene.FindLocalObject(id);
-        }
-        public NetworkIdentity ReadNetworkIdentity() { var go = ReadGameObject(); return go ? go.GetComponent<NetworkIdentity>() : null; }
-        public Transform ReadTransform() { var go = ReadGameObject(); return go ? go.transform : null; }
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() { var msg = new TMsg(); msg.Deserialize(this); return msg; }
 
         public override string ToString() => "NetBuf sz:" + length + " pos:" + position;
@@ -229,17 +196,7 @@ namespace UnityEngine.Networking
 
     public class MsgType
     {
-        public const short ObjectDestroy = 1, Rpc = 2, ObjectSpawn = 3, Owner = 4, Command = 5, LocalPlayerTransform = 6,
-            SyncEvent = 7, UpdateVars = 8, SyncList = 9, ObjectSpawnScene = 10, NetworkInfo = 11, SpawnFinished = 12,
-            ObjectHide = 13, CRC = 14, LocalClientAuthority = 15, LocalChildTransform = 16, Fragment = 17, PeerClientAuthority = 18,
-            InternalHighest = 31, Connect = 32, Disconnect = 33, Error = 34, Ready = 35, NotReady = 36, AddPlayer = 37,
-            RemovePlayer = 38, Scene = 39, Animation = 40, AnimationParameters = 41, AnimationTrigger = 42, Highest = 47;
-    }
-
-    public enum QosType
-    {
-        Unreliable, UnreliableFragmented, UnreliableSequenced, Reliable, ReliableFragmented, ReliableSequenced,
-        StateUpdate, ReliableStateUpdate, AllCostDelivery, UnreliableFragmentedSequenced, ReliableFragmentedSequenced
+        public const short InternalHighest = 31;
     }
 
     public class Channels

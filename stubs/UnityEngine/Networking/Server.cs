@@ -14,7 +14,6 @@ namespace UnityEngine.Networking
         public int hostId = -1;
         public int connectionId = -1;
         public bool isReady;
-        public string address = "localhost";
         public float lastMessageTime;
         public bool isConnected { get; internal set; }
         public HashSet<NetworkInstanceId> clientOwnedObjects { get; } = new();
@@ -71,7 +70,6 @@ namespace UnityEngine.Networking
             s_Handlers[msgType] = handler;
         }
         public static void UnregisterHandler(short msgType) => s_Handlers.Remove(msgType);
-        public static void ClearHandlers() => s_Handlers.Clear();
 
         public static GameObject FindLocalObject(NetworkInstanceId netId) => ClientScene.FindLocalObject(netId);
 
@@ -132,12 +130,6 @@ namespace UnityEngine.Networking
             var conn = s_Connections.FirstOrDefault(c => c.connectionId == connectionId);
             if (conn == null) { Debug.LogError("Failed to send message to connection ID '" + connectionId + ", not found in connection list"); return; }
             SendToConnection(conn, msgType, msg);
-        }
-
-        public static void SendToClientOfPlayer(GameObject player, short msgType, MessageBase msg)
-        {
-            var identity = player ? player.GetComponent<NetworkIdentity>() : null;
-            if (identity && identity.connectionToClient != null) SendToConnection(identity.connectionToClient, msgType, msg);
         }
 
         static bool SendToConnection(NetworkConnection conn, short msgType, MessageBase msg)
@@ -234,7 +226,6 @@ namespace UnityEngine.Networking
     public class NetworkClient
     {
         static readonly List<NetworkClient> s_Clients = new();
-        public static List<NetworkClient> allClients => s_Clients;
         public static bool active { get; private set; }
         // The connection of this process's own client (the host's local client, or a client-only stand-in run).
         internal static NetworkConnection localConnection { get; private set; }
@@ -296,7 +287,6 @@ namespace UnityEngine.Networking
     public class ClientScene
     {
         public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => NetworkIdentity.spawned;
-        public static NetworkConnection readyConnection => NetworkClient.localConnection;
         public static bool ready => NetworkClient.active;
 
         public static GameObject FindLocalObject(NetworkInstanceId netId)
@@ -316,8 +306,6 @@ namespace UnityEngine.Networking
         public static NetworkManager singleton;
         public NetworkClient client;
         public bool isNetworkActive;
-
-        public bool IsClientConnected() => client != null && client.isConnected;
 
         public virtual NetworkClient StartHost()
         {
