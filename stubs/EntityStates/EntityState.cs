@@ -97,8 +97,6 @@ namespace EntityStates
         }
 
         protected bool isGrounded => characterMotor && characterMotor.isGrounded;
-        protected Ray GetAimRay() =>
-            inputBank ? new Ray(inputBank.aimOrigin, inputBank.aimDirection) : new Ray(transform.position, transform.forward);
     }
 
     public interface ISkillState

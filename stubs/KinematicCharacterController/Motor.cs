@@ -11,34 +11,9 @@ namespace KinematicCharacterController
     {
         public bool FoundAnyGround;
         public bool IsStableOnGround;
-        public bool SnappingPrevented;
         public Vector3 GroundNormal;
-        public Vector3 InnerGroundNormal;
-        public Vector3 OuterGroundNormal;
         public Collider GroundCollider;
         public Vector3 GroundPoint;
-
-        public void CopyFrom(CharacterTransientGroundingReport transientGroundingReport)
-        {
-            FoundAnyGround = transientGroundingReport.FoundAnyGround;
-            IsStableOnGround = transientGroundingReport.IsStableOnGround;
-            SnappingPrevented = transientGroundingReport.SnappingPrevented;
-            GroundNormal = transientGroundingReport.GroundNormal;
-            InnerGroundNormal = transientGroundingReport.InnerGroundNormal;
-            OuterGroundNormal = transientGroundingReport.OuterGroundNormal;
-            GroundCollider = null;
-            GroundPoint = Vector3.zero;
-        }
-    }
-
-    public struct CharacterTransientGroundingReport
-    {
-        public bool FoundAnyGround;
-        public bool IsStableOnGround;
-        public bool SnappingPrevented;
-        public Vector3 GroundNormal;
-        public Vector3 InnerGroundNormal;
-        public Vector3 OuterGroundNormal;
     }
 
     // The game's character controllers (RoR2.CharacterMotor) derive from this and reach their motor through Motor.
@@ -68,7 +43,6 @@ namespace KinematicCharacterController
         public float GroundDetectionExtraDistance;
         public Vector3 BaseVelocity;
         public CharacterGroundingReport GroundingStatus;
-        public CharacterTransientGroundingReport LastGroundingStatus;
         public const float CollisionOffset = 0.01f;
         public const int MaxMovementIterations = 4;
         float mustUngroundUntil = float.NegativeInfinity;
@@ -102,8 +76,7 @@ namespace KinematicCharacterController
         public void ForceUnground(float time = 0.1f)
         {
             mustUngroundUntil = Time.time + time;
-            LastGroundingStatus = Transient(GroundingStatus);
-            GroundingStatus = new CharacterGroundingReport { GroundNormal = CharacterUp, InnerGroundNormal = CharacterUp, OuterGroundNormal = CharacterUp };
+            GroundingStatus = new CharacterGroundingReport { GroundNormal = CharacterUp };
         }
         public bool MustUnground() => Time.time < mustUngroundUntil;
 
@@ -212,12 +185,11 @@ namespace KinematicCharacterController
             return transform.position - start;
         }
 
-        // Probes the ground under the capsule and updates GroundingStatus (LastGroundingStatus keeps the previous one).
+        // Probes the ground under the capsule and updates GroundingStatus.
         // Stable ground found within probeDistance snaps the capsule onto it. Returns GroundingStatus.IsStableOnGround.
         public bool ProbeGround(float probeDistance = 0.1f, Func<Collider, bool> isColliderValid = null)
         {
-            LastGroundingStatus = Transient(GroundingStatus);
-            var report = new CharacterGroundingReport { GroundNormal = CharacterUp, InnerGroundNormal = CharacterUp, OuterGroundNormal = CharacterUp };
+            var report = new CharacterGroundingReport { GroundNormal = CharacterUp };
             if (!MustUnground())
             {
                 var down = -CharacterUp * (Mathf.Max(probeDistance, 0f) + GroundDetectionExtraDistance + CollisionOffset);
@@ -225,7 +197,7 @@ namespace KinematicCharacterController
                 {
                     report.FoundAnyGround = true;
                     report.IsStableOnGround = IsStableOnNormal(normal);
-                    report.GroundNormal = report.InnerGroundNormal = report.OuterGroundNormal = normal;
+                    report.GroundNormal = normal;
                     report.GroundCollider = hit;
                     report.GroundPoint = point;
                     if (report.IsStableOnGround) transform.position += -CharacterUp * Mathf.Max(t - CollisionOffset, 0f);
@@ -234,11 +206,5 @@ namespace KinematicCharacterController
             GroundingStatus = report;
             return report.IsStableOnGround;
         }
-
-        static CharacterTransientGroundingReport Transient(CharacterGroundingReport r) => new()
-        {
-            FoundAnyGround = r.FoundAnyGround, IsStableOnGround = r.IsStableOnGround, SnappingPrevented = r.SnappingPrevented,
-            GroundNormal = r.GroundNormal, InnerGroundNormal = r.InnerGroundNormal, OuterGroundNormal = r.OuterGroundNormal,
-        };
     }
 }

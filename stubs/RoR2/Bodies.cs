@@ -116,7 +116,6 @@ namespace RoR2
         public event Action<GenericSkill> onSkillActivatedServer, onSkillActivatedAuthority;
         public static event Action<CharacterBody> onBodyStartGlobal, onBodyDestroyGlobal;
 
-        public string GetDisplayName() => string.IsNullOrEmpty(baseNameToken) ? name : baseNameToken;
 
         void Awake()
         {
@@ -287,7 +286,6 @@ namespace RoR2
                 return body ? body.aimOrigin : transform.position;
             }
         }
-        public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
 
         void Awake() => body = GetComponent<CharacterBody>();
     }

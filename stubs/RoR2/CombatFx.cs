@@ -321,13 +321,6 @@ namespace RoR2
         public static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, 0f, master);
         static bool Roll(float percentChance) { lock (random) return random.NextDouble() * 100.0 < percentChance; }
 
-        public static Vector3 GetCorePosition(CharacterBody characterBody) => characterBody ? characterBody.corePosition : Vector3.zero;
-        public static Vector3 GetCorePosition(GameObject bodyObject)
-        {
-            var body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.corePosition : bodyObject ? bodyObject.transform.position : Vector3.zero;
-        }
-
         public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) =>
             outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
     }

@@ -72,9 +72,6 @@ namespace RoR2
 
         public static BodyIndex FindBodyIndex(CharacterBody characterBody) => characterBody ? characterBody.bodyIndex : BodyIndex.None;
 
-        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
-        public static GameObject FindBodyPrefab(CharacterBody characterBody) => GetBodyPrefab(FindBodyIndex(characterBody));
-        public static GameObject FindBodyPrefab(GameObject characterBodyObject) => GetBodyPrefab(FindBodyIndex(characterBodyObject));
     }
 
     public static class SurvivorCatalog

@@ -33,6 +33,5 @@ namespace RoR2
         void OnEnable() => instancesList.Add(this);
         void OnDisable() => instancesList.Remove(this);
 
-        public string GetDisplayName() => networkUser ? networkUser.userName : "";
     }
 }

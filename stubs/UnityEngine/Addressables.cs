@@ -59,10 +59,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public bool IsValid() => op != null && !op.released;
         public bool IsDone => !IsValid() || op.done;
         public TObject Result => Op.result;
-        public AsyncOperationStatus Status => Op.status;
         public Exception OperationException => Op.exception;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public string DebugName => IsValid() ? op.debugName : "InvalidHandle";
         public Task<TObject> Task
         {
             get
@@ -94,10 +91,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public bool IsValid() => op != null && !op.released;
         public bool IsDone => !IsValid() || op.done;
         public object Result => IsValid() ? op.ResultObject : throw new Exception("Attempting to use an invalid operation handle");
-        public AsyncOperationStatus Status => IsValid() ? op.status : AsyncOperationStatus.None;
         public Exception OperationException => op?.exception;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public string DebugName => IsValid() ? op.debugName : "InvalidHandle";
         public AsyncOperationHandle<T> Convert<T>() => new AsyncOperationHandle<T>(op as LoadOperation<T> ?? throw new InvalidCastException("Cannot convert the handle to " + typeof(T).Name));
         public object WaitForCompletion() { op?.Finish(); return op?.ResultObject; }
         public event Action<AsyncOperationHandle> Completed

@@ -281,18 +281,10 @@ namespace UnityEngine
         }
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : Default(id)?.defaultFloat ?? 0f;
-        public void SetInteger(string name, int value) => ints[Key(name)] = value;
-        public void SetInteger(int id, int value) => ints[id] = value;
         public int GetInteger(string name) => GetInteger(StringToHash(name));
         public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : Default(id)?.defaultInt ?? 0;
-        public void SetBool(string name, bool value) => bools[Key(name)] = value;
-        public void SetBool(int id, bool value) => bools[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => bools.TryGetValue(id, out var v) ? v : Default(id)?.defaultBool ?? false;
-        public void SetTrigger(string name) => bools[Key(name)] = true;
-        public void SetTrigger(int id) => bools[id] = true;
-        public void ResetTrigger(string name) => bools[Key(name)] = false;
-        public void ResetTrigger(int id) => bools[id] = false;
         AnimatorControllerParameter Default(int id) => controller ? controller.parameters.FirstOrDefault(p => p.nameHash == id) : null;
 
         bool Valid(int layer) => layer >= 0 && layer < layers.Length;
@@ -305,11 +297,6 @@ namespace UnityEngine
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => PlayState(stateName, layer, normalizedTime, 0f, false);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => PlayState(StateName(stateNameHash), layer, normalizedTime, 0f, false);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) =>
-            PlayState(stateName, layer, fixedTimeOffset, fixedTransitionDuration, true);
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) =>
-            PlayState(StateName(stateHashName), layer, fixedTimeOffset, fixedTransitionDuration, true);
-
         string StateName(int hash) => controller?.animationClips.Select(c => c.name).Select(n => n.Contains('|') ? n.Substring(n.LastIndexOf('|') + 1) : n)
             .FirstOrDefault(n => StringToHash(n) == hash) ?? hash.ToString();
 
@@ -418,7 +405,6 @@ namespace UnityEngine
         public void AddClip(AnimationClip clip, string newName) { RemoveClip(newName); states.Add(new AnimationState(clip, newName) { wrapMode = clip ? clip.wrapMode : WrapMode.Default }); }
         public void RemoveClip(string clipName) => states.RemoveAll(s => s.name == clipName);
         public void RemoveClip(AnimationClip clip) => states.RemoveAll(s => s.clip == clip);
-        public bool IsPlaying(string name) => this[name]?.enabled ?? false;
         public bool Play() => clip ? Play(clip.name) : false;
         public bool Play(string animation, PlayMode mode = PlayMode.StopSameLayer)
         {

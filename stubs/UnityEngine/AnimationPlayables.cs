@@ -113,7 +113,6 @@ namespace UnityEngine.Playables
         public void SetTimeUpdateMode(DirectorUpdateMode value) { Check(); data.mode = value; }
         public void Play() { Check(); data.playing = true; }
         public void Stop() { Check(); data.playing = false; }
-        public bool IsPlaying() => IsValid() && data.playing;
         public bool IsDone() => IsValid() && data.nodes.All(n => n.time >= n.duration);
 
         public void Evaluate() => Evaluate(0f);

@@ -87,7 +87,6 @@ namespace UnityEngine
 
         public static readonly List<Call> Calls = new();
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
         public static Matrix4x4 matrix { get => GUIUtility.GUIMatrix; set => GUIUtility.GUIMatrix = value; }

@@ -26,7 +26,6 @@ public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
 public enum ParticleSystemCollisionMode { Collision3D = 0, Collision2D = 1 }
 public enum ParticleSystemNoiseQuality { Low = 0, Medium = 1, High = 2 }
 public enum ParticleSystemTrailMode { PerParticle = 0, Ribbon = 1 }
-public enum ParticleSystemTrailTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
 
 [RequireComponent(typeof(ParticleSystemRenderer))]
 public sealed partial class ParticleSystem : Component
@@ -77,7 +76,6 @@ public sealed partial class ParticleSystem : Component
         public float trailsRatio = 1f, trailsMinVertexDistance = 0.2f;
         public MinMaxCurve trailsLifetime = 1f;
         public MinMaxGradient trailsColor = Color.white;
-        public ParticleSystemTrailTextureMode trailsTextureMode;
 
         public bool sheetEnabled;
         public int tilesX = 1, tilesY = 1, sheetCycles = 1;

@@ -279,7 +279,6 @@ public sealed partial class ParticleSystem
         internal SizeOverLifetimeModule(ParticleSystem ps) => this.ps = ps;
         Settings s => ps.s;
         public bool enabled { get => s.sizeEnabled; set => s.sizeEnabled = value; }
-        public bool separateAxes { get => s.sizeSeparateAxes; set => s.sizeSeparateAxes = value; }
         public MinMaxCurve size { get => s.size; set => s.size = value; }
         public MinMaxCurve x { get => s.size; set => s.size = value; }
         public MinMaxCurve y { get => s.sizeY; set => s.sizeY = value; }
@@ -292,7 +291,6 @@ public sealed partial class ParticleSystem
         internal NoiseModule(ParticleSystem ps) => this.ps = ps;
         Settings s => ps.s;
         public bool enabled { get => s.noiseEnabled; set => s.noiseEnabled = value; }
-        public bool separateAxes { get => s.noiseSeparateAxes; set => s.noiseSeparateAxes = value; }
         public MinMaxCurve strength { get => s.noiseStrength; set => s.noiseStrength = value; }
         public float frequency { get => s.noiseFrequency; set => s.noiseFrequency = value; }
         public bool damping { get => s.noiseDamping; set => s.noiseDamping = value; }
@@ -310,7 +308,6 @@ public sealed partial class ParticleSystem
         public MinMaxCurve lifetime { get => s.trailsLifetime; set => s.trailsLifetime = value; }
         public float minVertexDistance { get => s.trailsMinVertexDistance; set => s.trailsMinVertexDistance = value; }
         public MinMaxGradient colorOverLifetime { get => s.trailsColor; set => s.trailsColor = value; }
-        public ParticleSystemTrailTextureMode textureMode { get => s.trailsTextureMode; set => s.trailsTextureMode = value; }
     }
 
     public struct TextureSheetAnimationModule

@@ -157,11 +157,4 @@ public class Collision
     public ContactPoint[] contacts => contacts_;
     public int contactCount => contacts_.Length;
     public ContactPoint GetContact(int index) => contacts_[index];
-    public int GetContacts(ContactPoint[] contacts)
-    {
-        int n = Math.Min(contacts.Length, contacts_.Length);
-        Array.Copy(contacts_, contacts, n);
-        return n;
-    }
-    public int GetContacts(List<ContactPoint> contacts) { contacts.Clear(); contacts.AddRange(contacts_); return contacts_.Length; }
 }

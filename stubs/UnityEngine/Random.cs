@@ -3,9 +3,6 @@ namespace UnityEngine;
 
 public static class Random
 {
-    static System.Random source = new(1);
-    public static void InitState(int seed) => source = new System.Random(seed);
-    public static float value => (float)source.NextDouble();
-    public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+    static readonly System.Random source = new(1);
     public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : source.Next(minInclusive, maxExclusive);
 }

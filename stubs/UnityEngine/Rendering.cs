@@ -80,7 +80,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IDToName(nameID), value);
         public void SetInt(string name, int value) => values[name] = (float)value;
         public void SetInt(int nameID, int value) => SetInt(Shader.IDToName(nameID), value);
-        public void SetInteger(string name, int value) => SetInt(name, value);
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.IDToName(nameID), value);
         public void SetVector(string name, Vector4 value) => values[name] = value;

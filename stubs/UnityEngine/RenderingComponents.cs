@@ -17,8 +17,6 @@ public class Renderer : Component
     public bool enabled { get; set; } = true;
     public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
     public bool receiveShadows { get; set; } = true;
-    public int sortingOrder { get; set; }
-    public int sortingLayerID { get; set; }
     public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
     public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
@@ -262,8 +260,6 @@ public sealed class Cloth : Component
     public ClothSphereColliderPair[] sphereColliders { get => (ClothSphereColliderPair[])spheres.Clone(); set => spheres = (ClothSphereColliderPair[])(value ?? Array.Empty<ClothSphereColliderPair>()).Clone(); }
 
     public void ClearTransformMotion() => ClearTransformMotionCount++;
-    public void SetEnabledFading(bool enabled) => this.enabled = enabled;
-    public void SetEnabledFading(bool enabled, float interpolationTime) => this.enabled = enabled;
 
     public void SetVirtualParticleIndices(List<uint> indicesIn)
     {
@@ -287,7 +283,6 @@ public sealed class Cloth : Component
 }
 
 public enum LineAlignment { View = 0, TransformZ = 1, Local = 1 }
-public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
 
 // Width and colour shared by lines and trails: a width curve times a multiplier, and a colour gradient.
 sealed class LineLook
@@ -321,10 +316,8 @@ public class LineRenderer : Renderer
     public bool useWorldSpace { get; set; } = true;
     public bool loop { get; set; }
     public LineAlignment alignment { get; set; }
-    public LineTextureMode textureMode { get; set; }
     public int numCapVertices { get; set; }
     public int numCornerVertices { get; set; }
-    public bool generateLightingData { get; set; }
     public float widthMultiplier { get => look.multiplier; set => look.multiplier = value; }
     public AnimationCurve widthCurve { get => new(look.curve.keys); set => look.curve = new AnimationCurve((value ?? new AnimationCurve(new Keyframe(0f, 1f))).keys); }
     public float startWidth { get => look.Start; set => look.Start = value; }
@@ -348,8 +341,6 @@ public class LineRenderer : Renderer
         if (index < 0 || index >= points.Length) { Debug.LogError("LineRenderer.GetPosition index out of bounds!"); return Vector3.zero; }
         return points[index];
     }
-    public void SetPositions(Vector3[] positions) { if (positions == null) return; Array.Copy(positions, points, Math.Min(positions.Length, points.Length)); }
-    public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, points.Length); Array.Copy(points, positions, n); return n; }
 
     internal override Bounds WorldBounds() =>
         Enclosing(points.Select(p => useWorldSpace ? p : transform.TransformPoint(p)), transform.position);
@@ -381,10 +372,8 @@ public class TrailRenderer : Renderer
     public bool emitting { get; set; } = true;
     public bool autodestruct { get; set; }
     public LineAlignment alignment { get; set; }
-    public LineTextureMode textureMode { get; set; }
     public int numCapVertices { get; set; }
     public int numCornerVertices { get; set; }
-    public bool generateLightingData { get; set; }
     public float widthMultiplier { get => look.multiplier; set => look.multiplier = value; }
     public AnimationCurve widthCurve { get => new(look.curve.keys); set => look.curve = new AnimationCurve((value ?? new AnimationCurve(new Keyframe(0f, 1f))).keys); }
     public float startWidth { get => look.Start; set => look.Start = value; }
@@ -395,9 +384,7 @@ public class TrailRenderer : Renderer
 
     public int positionCount => points.Count;
     public Vector3 GetPosition(int index) => points[index].position;
-    public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, points.Count); for (int i = 0; i < n; i++) positions[i] = points[i].position; return n; }
     public void SetPosition(int index, Vector3 position) => points[index] = (position, points[index].born);
-    public void SetPositions(Vector3[] positions) { for (int i = 0; i < Math.Min(positions.Length, points.Count); i++) SetPosition(i, positions[i]); }
     public void AddPosition(Vector3 position) { points.Add((position, Time.time)); hadPoints = true; }
     public void Clear() => points.Clear();
 
@@ -441,7 +428,6 @@ public sealed class Camera : Behaviour
     public bool orthographic { get; set; }
     public float orthographicSize { get; set; } = 5f;
     public float depth { get; set; }
-    public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
     public RenderTexture targetTexture { get; set; }
     public int pixelWidth => targetTexture ? targetTexture.width : Screen.width;
     public int pixelHeight => targetTexture ? targetTexture.height : Screen.height;

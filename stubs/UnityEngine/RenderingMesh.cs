@@ -136,7 +136,6 @@ public sealed class Mesh : Object
     }
     public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
     public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
-    public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
 
     public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
     public void SetVertices(Vector3[] inVertices) => vertices = inVertices;

@@ -89,7 +89,6 @@ namespace RoR2.ConVar
         public bool value;
         public BoolConVar(string name, ConVarFlags flags, string defaultValue, string helpText) : base(name, flags, defaultValue, helpText)
         { if (defaultValue != null) SetString(defaultValue); }
-        public void SetBool(bool newValue) => value = newValue;
         public override void SetString(string newValue)
         {
             if (int.TryParse(newValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)) value = number != 0;

@@ -94,7 +94,6 @@ namespace RoR2.ContentManagement
     {
         public readonly IProgress<float> progressReceiver;
         public LoadStaticContentAsyncArgs(IProgress<float> progressReceiver) { this.progressReceiver = progressReceiver; }
-        public void ReportProgress(float progress) => progressReceiver?.Report(progress);
     }
 
     public class GetContentPackAsyncArgs
@@ -104,7 +103,6 @@ namespace RoR2.ContentManagement
         public readonly int retriesRemaining;
         public GetContentPackAsyncArgs(IProgress<float> progressReceiver, ContentPack output, int retriesRemaining = 0)
         { this.progressReceiver = progressReceiver; this.output = output; this.retriesRemaining = retriesRemaining; }
-        public void ReportProgress(float progress) => progressReceiver?.Report(progress);
     }
 
     public class FinalizeAsyncArgs
@@ -114,7 +112,6 @@ namespace RoR2.ContentManagement
         public readonly ReadOnlyContentPack finalContentPack;
         public FinalizeAsyncArgs(IProgress<float> progressReceiver, ReadOnlyContentPack[] peerLoadInfos, ReadOnlyContentPack finalContentPack)
         { this.progressReceiver = progressReceiver; this.peerLoadInfos = peerLoadInfos; this.finalContentPack = finalContentPack; }
-        public void ReportProgress(float progress) => progressReceiver?.Report(progress);
     }
 
     public static class ContentManager

@@ -14,8 +14,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public static event Action willRenderCanvases;
 
         // Runs the pending layout rebuilds, then rebuilds the dirty graphics (as Unity does before rendering).

@@ -136,7 +136,6 @@ namespace UnityEngine.UI
         }
 
         public Rect GetPixelAdjustedRect() => rectTransform ? rectTransform.rect : new Rect(0f, 0f, 0f, 0f);
-        public virtual void SetNativeSize() { }
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled && raycastTarget;
 
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
@@ -228,14 +227,6 @@ namespace UnityEngine.UI
         public virtual float flexibleHeight => -1f;
         public virtual int layoutPriority => 0;
 
-        public override void SetNativeSize()
-        {
-            if (!overrideSprite) return;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(preferredWidth, preferredHeight);
-            SetAllDirty();
-        }
-
         // The rect the sprite is drawn in: the whole rect, or the largest rect of the sprite's aspect when preserveAspect is set.
         Rect DrawingRect()
         {
@@ -302,13 +293,6 @@ namespace UnityEngine.UI
         Rect uvRect_ = new(0f, 0f, 1f, 1f);
         public Texture texture { get => texture_; set { if (texture_ == value) return; texture_ = value; SetVerticesDirty(); SetMaterialDirty(); } }
         public override Texture mainTexture => texture_;
-
-        public override void SetNativeSize()
-        {
-            if (!texture_) return;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(texture_.width * uvRect_.width, texture_.height * uvRect_.height);
-        }
 
         protected override void OnPopulateMesh(VertexHelper vh)
         {
