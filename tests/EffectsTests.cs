@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using RiskOfInvincible.Flight;
 using RiskOfInvincible.Visuals;
@@ -190,34 +189,12 @@ public class EffectsTests
         TestHost.Stop(plugin);
     }
 
-    static byte[] Png(byte r, byte g, byte b)
-    {
-        var raw = new MemoryStream();
-        using (var z = new ZLibStream(raw, CompressionLevel.Fastest, true))
-            for (int y = 0; y < 2; y++) z.Write(new byte[] { 0, r, g, b, 255, r, g, b, 255 });
-        var png = new MemoryStream();
-        png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-        void Chunk(string type, byte[] data)
-        {
-            var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-            uint crc = ~0u;
-            foreach (var x in body) { crc ^= x; for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1)); }
-            png.Write(BitConverter.GetBytes(data.Length).Reverse().ToArray());
-            png.Write(body);
-            png.Write(BitConverter.GetBytes(~crc).Reverse().ToArray());
-        }
-        Chunk("IHDR", new byte[] { 0, 0, 0, 2, 0, 0, 0, 2, 8, 6, 0, 0, 0 });
-        Chunk("IDAT", raw.ToArray());
-        Chunk("IEND", Array.Empty<byte>());
-        return png.ToArray();
-    }
-
     const string One = "\"scale\":{\"x\":1,\"y\":1,\"z\":1},\"rotation\":{\"w\":1},\"active\":true";
 
     static string Library()
     {
         var folder = Directory.CreateDirectory(Path.Combine(TestHost.Root, "gtg")).FullName;
-        File.WriteAllBytes(Path.Combine(folder, "spark.png"), Png(255, 128, 0));
+        File.WriteAllBytes(Path.Combine(folder, "spark.png"), TestHost.Png(2, 2, 255, 128, 0, 255));
         File.WriteAllText(Path.Combine(folder, "bad.png"), "not a png");
         File.WriteAllText(Path.Combine(folder, "ring.json"), """{"vertices":[{"x":0},{"x":1},{"y":1}],"uv":[{},{"x":1},{"y":1}],"triangles":[0,2,1]}""");
         File.WriteAllText(Path.Combine(folder, "Burst.json"), "{\"layers\":[{\"name\":\"Root\",\"parent\":-1," + One + "}," +

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using RiskOfInvincible.Visuals;
@@ -84,29 +83,12 @@ public class ModelTests
         return m.ToArray();
     }
 
-    static byte[] Png(int w, int h, params byte[] rgba)
-    {
-        var raw = new byte[h * (w * 4 + 1)];
-        for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) rgba.CopyTo(raw, y * (w * 4 + 1) + 1 + x * 4);
-        var z = new MemoryStream(); using (var s = new ZLibStream(z, CompressionLevel.Fastest, true)) s.Write(raw);
-        var o = new MemoryStream(); o.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-        static byte[] BE(int v) { var b = BitConverter.GetBytes(v); Array.Reverse(b); return b; }
-        void Chunk(string type, byte[] d)
-        {
-            var c = Encoding.ASCII.GetBytes(type).Concat(d).ToArray(); uint crc = ~0u;
-            foreach (var b in c) { crc ^= b; for (int k = 0; k < 8; k++) crc = crc >> 1 ^ (0xEDB88320 & (uint)-(int)(crc & 1)); }
-            o.Write(BE(d.Length)); o.Write(c); o.Write(BE((int)~crc));
-        }
-        Chunk("IHDR", BE(w).Concat(BE(h)).Concat(new byte[] { 8, 6, 0, 0, 0 }).ToArray()); Chunk("IDAT", z.ToArray()); Chunk("IEND", Array.Empty<byte>());
-        return o.ToArray();
-    }
-
     static string Write(string name, byte[] rxm)
     {
         var dir = Directory.CreateDirectory(Path.Combine(TestHost.DataRoot, "PrivateAssets", name)).FullName;
         File.WriteAllBytes(Path.Combine(dir, "gtg_runtime.rxm"), rxm);
-        File.WriteAllBytes(Path.Combine(dir, "gtg_diffuse.png"), Png(2, 3, 200, 100, 50, 255));
-        File.WriteAllBytes(Path.Combine(dir, "gtg_normal.png"), Png(1, 1, 100, 150, 250, 255));
+        File.WriteAllBytes(Path.Combine(dir, "gtg_diffuse.png"), TestHost.Png(2, 3, 200, 100, 50, 255));
+        File.WriteAllBytes(Path.Combine(dir, "gtg_normal.png"), TestHost.Png(1, 1, 100, 150, 250, 255));
         return dir;
     }
 
@@ -280,7 +262,7 @@ public class ModelTests
         Assert.Throws<InvalidDataException>(() => Load(dir));
         File.Delete(diffuse);
         Assert.Throws<FileNotFoundException>(() => Load(dir));
-        File.WriteAllBytes(diffuse, Png(1, 1, 0, 0, 0, 255));
+        File.WriteAllBytes(diffuse, TestHost.Png(1, 1, 0, 0, 0, 255));
         Assert.NotEqual(Vector3.back, Load(dir).Mesh.normals[0]);
         TestHost.Stop(plugin);
     }

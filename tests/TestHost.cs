@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -50,5 +52,23 @@ static class TestHost
     {
         UnityEngine.Object.Destroy(plugin.gameObject);
         Engine.Step();
+    }
+
+    // A small RGBA PNG of one colour, as a run writes its own private textures.
+    public static byte[] Png(int w, int h, params byte[] rgba)
+    {
+        var raw = new byte[h * (w * 4 + 1)];
+        for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) rgba.CopyTo(raw, y * (w * 4 + 1) + 1 + x * 4);
+        var z = new MemoryStream(); using (var s = new ZLibStream(z, CompressionLevel.Fastest, true)) s.Write(raw);
+        var o = new MemoryStream(); o.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+        static byte[] BE(int v) { var b = BitConverter.GetBytes(v); Array.Reverse(b); return b; }
+        void Chunk(string type, byte[] d)
+        {
+            var c = System.Text.Encoding.ASCII.GetBytes(type).Concat(d).ToArray(); uint crc = ~0u;
+            foreach (var b in c) { crc ^= b; for (int k = 0; k < 8; k++) crc = crc >> 1 ^ (0xEDB88320 & (uint)-(int)(crc & 1)); }
+            o.Write(BE(d.Length)); o.Write(c); o.Write(BE((int)~crc));
+        }
+        Chunk("IHDR", BE(w).Concat(BE(h)).Concat(new byte[] { 8, 6, 0, 0, 0 }).ToArray()); Chunk("IDAT", z.ToArray()); Chunk("IEND", Array.Empty<byte>());
+        return o.ToArray();
     }
 }
