@@ -106,6 +106,22 @@ public class FlightWorldTests
     }
 
     [Fact]
+    public void AiRegroupingOverAWallSlidesOffItsTopEdge()
+    {
+        var plugin = TestHost.Start();
+        FlightSystem.EnableAiFlight.Value = true;
+        var owner = Owner();
+        var ai = HostStandIn.SpawnBody("ROI_Drone", new Vector3(40, 1, -30), TeamIndex.Player, true);
+        FlightSystem.Attach(ai.gameObject, new FlightProfile(plugin.Config, "Drone", 32, 16, 60, 50, 6, 1));
+        ai.master.minionOwnership.SetOwner(owner.master);
+        Box(new Vector3(100, 6, 0), new Vector3(2, 12, 400));
+        owner.characterMotor.Motor.SetPosition(new Vector3(160, 1, 0));
+        Engine.Run(20f);
+        Assert.InRange(Dist(ai, FollowPoint(owner)), 3f, 3.2f);
+        TestHost.Stop(plugin);
+    }
+
+    [Fact]
     public void AiGoalAndApproachRulesAndWhoMayFly()
     {
         Assert.Equal(FlightAiGoal.Follow, FlightAiMath.Goal(true, true, 81, 0));

@@ -358,7 +358,9 @@ internal static class Geo
                 if (i == 0) { startOverlap = true; return false; }
                 if (dist < -1e-3f) { t = previous; Distance(mover.Moved(d * t), target, out pm, out pt); }
                 point = pt;
-                var n = pm - pt;
+                // A touching round mover takes the normal from the contact toward its core segment (rounded at edges).
+                var at = mover.Moved(d * t);
+                var n = at.box ? pm - pt : ClosestOnSegment(at.a, at.b, pt) - pt;
                 normal = n.sqrMagnitude > 1e-10f ? n.normalized : target.SurfaceNormal(pt);
                 return true;
             }
