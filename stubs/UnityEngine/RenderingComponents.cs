@@ -284,47 +284,49 @@ public sealed class Cloth : Component
 
 public enum LineAlignment { View = 0, TransformZ = 1, Local = 1 }
 
-// Width and colour shared by lines and trails: a width curve times a multiplier, and a colour gradient.
-sealed class LineLook
+// Width and colour shared by lines and trails (a stand-in base; Unity declares them on each): a width curve times
+// a multiplier, and a colour gradient.
+public abstract class LineLookRenderer : Renderer
 {
-    public AnimationCurve curve = new(new Keyframe(0f, 1f));
-    public float multiplier = 1f;
-    public Gradient gradient = new();
+    AnimationCurve curve = new(new Keyframe(0f, 1f));
+    Gradient gradient = new();
 
-    public float Start { get => curve.Evaluate(0f) * multiplier; set => SetWidths(value, End); }
-    public float End { get => curve.Evaluate(1f) * multiplier; set => SetWidths(Start, value); }
+    public LineAlignment alignment { get; set; }
+    public int numCapVertices { get; set; }
+    public int numCornerVertices { get; set; }
+    public float widthMultiplier { get; set; } = 1f;
+    public AnimationCurve widthCurve { get => new(curve.keys); set => curve = new AnimationCurve((value ?? new AnimationCurve(new Keyframe(0f, 1f))).keys); }
+    public float startWidth { get => curve.Evaluate(0f) * widthMultiplier; set => SetWidths(value, endWidth); }
+    public float endWidth { get => curve.Evaluate(1f) * widthMultiplier; set => SetWidths(startWidth, value); }
     void SetWidths(float start, float end)
     {
-        if (multiplier == 0f) multiplier = 1f;
-        curve = AnimationCurve.Linear(0f, start / multiplier, 1f, end / multiplier);
+        if (widthMultiplier == 0f) widthMultiplier = 1f;
+        curve = AnimationCurve.Linear(0f, start / widthMultiplier, 1f, end / widthMultiplier);
     }
-    public Color StartColor { get => gradient.Evaluate(0f); set => SetColors(value, EndColor); }
-    public Color EndColor { get => gradient.Evaluate(1f); set => SetColors(StartColor, value); }
+    public Gradient colorGradient { get => gradient.Copy(); set => gradient = (value ?? new Gradient()).Copy(); }
+    public Color startColor { get => gradient.Evaluate(0f); set => SetColors(value, endColor); }
+    public Color endColor { get => gradient.Evaluate(1f); set => SetColors(startColor, value); }
     void SetColors(Color start, Color end)
     {
         gradient = new Gradient();
         gradient.SetKeys(new[] { new GradientColorKey(start, 0f), new GradientColorKey(end, 1f) }, new[] { new GradientAlphaKey(start.a, 0f), new GradientAlphaKey(end.a, 1f) });
     }
-    public LineLook Copy() => new() { curve = new AnimationCurve(curve.keys), multiplier = multiplier, gradient = gradient.Copy() };
+
+    internal override Component CloneComponent()
+    {
+        var copy = (LineLookRenderer)base.CloneComponent();
+        copy.curve = new AnimationCurve(curve.keys);
+        copy.gradient = gradient.Copy();
+        return copy;
+    }
 }
 
-public class LineRenderer : Renderer
+public class LineRenderer : LineLookRenderer
 {
     Vector3[] points = { Vector3.zero, Vector3.forward };
-    LineLook look = new();
 
     public bool useWorldSpace { get; set; } = true;
     public bool loop { get; set; }
-    public LineAlignment alignment { get; set; }
-    public int numCapVertices { get; set; }
-    public int numCornerVertices { get; set; }
-    public float widthMultiplier { get => look.multiplier; set => look.multiplier = value; }
-    public AnimationCurve widthCurve { get => new(look.curve.keys); set => look.curve = new AnimationCurve((value ?? new AnimationCurve(new Keyframe(0f, 1f))).keys); }
-    public float startWidth { get => look.Start; set => look.Start = value; }
-    public float endWidth { get => look.End; set => look.End = value; }
-    public Gradient colorGradient { get => look.gradient.Copy(); set => look.gradient = (value ?? new Gradient()).Copy(); }
-    public Color startColor { get => look.StartColor; set => look.StartColor = value; }
-    public Color endColor { get => look.EndColor; set => look.EndColor = value; }
 
     public int positionCount
     {
@@ -349,20 +351,18 @@ public class LineRenderer : Renderer
     {
         var copy = (LineRenderer)base.CloneComponent();
         copy.points = (Vector3[])points.Clone();
-        copy.look = look.Copy();
         return copy;
     }
 }
 
 // Records the transform's world position at the end of each frame while emitting (points at least minVertexDistance
 // apart) and drops points older than time.
-public class TrailRenderer : Renderer
+public class TrailRenderer : LineLookRenderer
 {
     static readonly List<TrailRenderer> live = new();
     static TrailRenderer() => Engine.EndOfFrame += Tick;
 
     List<(Vector3 position, float born)> points = new();
-    LineLook look = new();
     bool hadPoints;
 
     public TrailRenderer() => live.Add(this);
@@ -371,16 +371,6 @@ public class TrailRenderer : Renderer
     public float minVertexDistance { get; set; } = 0.1f;
     public bool emitting { get; set; } = true;
     public bool autodestruct { get; set; }
-    public LineAlignment alignment { get; set; }
-    public int numCapVertices { get; set; }
-    public int numCornerVertices { get; set; }
-    public float widthMultiplier { get => look.multiplier; set => look.multiplier = value; }
-    public AnimationCurve widthCurve { get => new(look.curve.keys); set => look.curve = new AnimationCurve((value ?? new AnimationCurve(new Keyframe(0f, 1f))).keys); }
-    public float startWidth { get => look.Start; set => look.Start = value; }
-    public float endWidth { get => look.End; set => look.End = value; }
-    public Gradient colorGradient { get => look.gradient.Copy(); set => look.gradient = (value ?? new Gradient()).Copy(); }
-    public Color startColor { get => look.StartColor; set => look.StartColor = value; }
-    public Color endColor { get => look.EndColor; set => look.EndColor = value; }
 
     public int positionCount => points.Count;
     public Vector3 GetPosition(int index) => points[index].position;
@@ -408,7 +398,6 @@ public class TrailRenderer : Renderer
     {
         var copy = (TrailRenderer)base.CloneComponent();
         copy.points = new List<(Vector3, float)>();
-        copy.look = look.Copy();
         copy.hadPoints = false;
         live.Add(copy);
         return copy;
