@@ -207,6 +207,16 @@ public class GrabTests
         Assert.Equal(0.92f, victim.corePosition.y, 2);
         Assert.Equal(new[] { (victim.healthComponent, 48f), (near.healthComponent, 48f) }, reports.Select(r => (r.victim, r.damageDealt)));
         Assert.Equal(far.maxHealth, far.healthComponent.health);
+
+        // A body without a grab profile slams with the base profile's timing.
+        var bare = Body("ROI_GrabBare", new Vector3(50, 0.92f, 0), TeamIndex.Player);
+        var pinned = Body("ROI_GrabPinned", new Vector3(50, 0.92f, 3));
+        pinned.gameObject.AddComponent<GrabbedVictim>().Hold(bare);
+        EntityStateMachine.FindByCustomName(bare.gameObject, "Weapon").SetNextState(new GraspRelease { Slam = true });
+        reports.Clear();
+        Engine.Run(0.7f);
+        Assert.Equal((pinned.healthComponent, 48f), (reports.First().victim, reports[0].damageDealt));
+        Assert.IsNotType<GraspRelease>(Weapon(bare));
         TestHost.Stop(plugin);
     }
 

@@ -216,6 +216,18 @@ public class MeleeTests
         Assert.Equal(4.4f, far.characterMotor.velocity.x, 2);
         var wave = Assert.Single(Spawned("ROI_ViltrumiteShockwave")).GetComponent<EffectComponent>().effectData;
         Assert.Equal((origin, 10f), (wave.origin, wave.scale));
+
+        // A sweep reaches a body through whichever of its hurt boxes the world leaves in view.
+        var hidden = Body("ROI_MeleeHidden", new Vector3(0, 0, -40));
+        var side = new GameObject("SideHurtBox") { layer = LayerIndex.entityPrecise.intVal };
+        side.transform.SetParent(hidden.transform, false);
+        side.transform.localPosition = new Vector3(2, 0, 0);
+        side.AddComponent<SphereCollider>().radius = 0.5f;
+        side.AddComponent<HurtBox>().healthComponent = hidden.healthComponent;
+        Wall(new Vector3(0, 0, -38), new Vector3(1, 4, 0.5f));
+        reports.Clear();
+        Assert.True(MeleeCombat.Sweep(owner, new Vector3(0, 0, -30), hidden.corePosition, 2.5f, 1f, new HashSet<HealthComponent>(), 0f));
+        Assert.Equal(hidden.healthComponent, reports.Single().victim);
         TestHost.Stop(plugin);
     }
 

@@ -189,7 +189,7 @@ namespace RiskOfInvincible.Combat {
             return float.IsFinite(estimate)?Mathf.Clamp(estimate,local,local+.35f):local;
         } }
         public override void OnEnter() { base.OnEnter(); rate = Mathf.Max(.1f,attackSpeedStat);
-            profile=GetComponent<GrabSkillProfile>(); AnimatedThrow=!Slam && profile && profile.AnimatedThrow;
+            profile=GetComponent<GrabSkillProfile>() ?? gameObject.AddComponent<GrabSkillProfile>(); AnimatedThrow=!Slam && profile && profile.AnimatedThrow;
             // If the direction is zero or non-finite, current aim is used instead.
             if (AnimatedThrow) { ThrowDirection=ThrowDirection.sqrMagnitude>.001f && float.IsFinite(ThrowDirection.sqrMagnitude)?ThrowDirection.normalized:inputBank.aimDirection.normalized;
                 // Only the authority stamps the start time and momentum; other peers receive them

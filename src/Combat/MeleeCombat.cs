@@ -192,8 +192,8 @@ namespace RiskOfInvincible.Combat
                 // Keying on HealthComponent counts a multi-hurtbox body once. A caller-supplied
                 // set can also carry that across sweeps. Dead enemies pass, so they still get the
                 // death impulse.
-                if (!hc || !Enemy(owner, hc.body, true) || !struck.Add(hc) ||
-                    Physics.Linecast(owner.corePosition, c.transform.position, LayerIndex.world.mask))
+                if (!hc || !Enemy(owner, hc.body, true) ||
+                    Physics.Linecast(owner.corePosition, c.transform.position, LayerIndex.world.mask) || !struck.Add(hc))
                     continue;
                 // Counts live contacts even when Hit is rejected.
                 landed |= hc.alive;
