@@ -140,8 +140,8 @@ public class EffectsTests
         var bones = names.Select(n => new GameObject(n).transform).ToArray();
         float[] xs = { 0, -0.5f, 0.5f, -0.2f, 0.2f, -0.6f }, ys = { 0, 1, 1, 0.1f, 0.1f, 0.8f };
         for (int i = 0; i < bones.Length; i++) { bones[i].SetParent(armature, false); bones[i].localPosition = new Vector3(xs[i], ys[i], 0); }
-        var w = new BoneWeight { boneIndex0 = 4, weight0 = 1 };
-        var data = new PrivateModelAsset.Data { BoneNames = names, Mesh = new Mesh { vertices = new[] { new Vector3(0.2f, 0, 0), new Vector3(0.2f, 0, 0.2f), new Vector3(0.2f, 0.1f, 0.1f) }, boneWeights = new[] { w, w, w } } };
+        BoneWeight w = new BoneWeight { boneIndex0 = 4, weight0 = 1 }, l = new BoneWeight { boneIndex0 = 3, weight0 = 1 };
+        var data = new PrivateModelAsset.Data { BoneNames = names, Mesh = new Mesh { vertices = new[] { new Vector3(0.2f, 0, 0), new Vector3(0.2f, 0, 0.2f), new Vector3(0.2f, 0.1f, 0.1f), new Vector3(-0.2f, 0, 0), new Vector3(-0.2f, 0, 0.2f) }, boneWeights = new[] { w, w, w, l, l } } };
         var shader = Shader.Find("HGCloudRemap");
         var style = new EnergyVfxStyle { Core = new Material(shader), Ribbon = new Material(shader), Mote = new Material(shader), CoreTint = new Color(0, 1, 1, 1) };
         style.Primitives.LoadGeometry();
@@ -152,6 +152,7 @@ public class EffectsTests
         Assert.All(plumes, p => Assert.True(p.gameObject.activeSelf));
         var sole = armature.TransformPoint(new Vector3(0.2f, 0, 0.1f));
         Assert.True(Vector3.Distance(plumes[3].transform.position, sole + Vector3.down * 0.07f) < 1e-3f);
+        Assert.True(Vector3.Distance(plumes[2].transform.position, armature.TransformPoint(new Vector3(-0.2f, 0, 0.1f)) + Vector3.down * 0.07f) < 1e-3f);
         Assert.True(Vector3.Distance(plumes[0].transform.position, Vector3.Lerp(bones[1].position, bones[5].position, 0.7f) + Vector3.down * 0.07f) < 1e-3f);
         Assert.True(Vector3.Angle(plumes[3].transform.forward, Vector3.down) < 1f);
         var block = new MaterialPropertyBlock();

@@ -158,6 +158,13 @@ public class ModelTests
         while (!s.Done) Engine.Step();
         Assert.InRange(s.T, 1f, 1f + 2f / 60);
         Assert.True(Near(head.localRotation, 120));
+
+        // Removing the controller hands the live model back to its stock renderers, animator and bones.
+        UnityEngine.Object.Destroy(s);
+        Engine.Step();
+        Assert.True(stock.enabled && animator.enabled);
+        Assert.Same(stock, characterModel.baseRendererInfos.Single().renderer);
+        Assert.Same(model.Find("Pelvis"), locator.FindChild("Pelvis"));
         TestHost.Stop(plugin);
     }
 

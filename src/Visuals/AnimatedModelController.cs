@@ -26,6 +26,7 @@ public abstract class AnimatedModelController : MonoBehaviour
     Animator[] animators = Array.Empty<Animator>();
     CharacterModel? model;
     CharacterModel.RendererInfo[] originalInfos = Array.Empty<CharacterModel.RendererInfo>();
+    ChildLocator? childLocator; ChildLocator.NameTransformPair[]? originalPairs;
     SkinnedMeshRenderer? renderer;
     Mesh? mesh;
     int clipIndex; static readonly FieldInfo? ChildPairs = typeof(ChildLocator).GetField("transformPairs", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -120,6 +121,7 @@ public abstract class AnimatedModelController : MonoBehaviour
                 // Edit a clone, not the stock array. Names without a mapped bone keep their old
                 // transform; for example, "LowerArmL" maps to "Forearm.L".
                 var replacement = (ChildLocator.NameTransformPair[])pairs.Clone();
+                if (!sameModel) { childLocator = current; originalPairs = pairs; }
                 var names = new Dictionary<string, string> { ["Pelvis"] = "Hips", ["Stomach"] = "Spine", ["Chest"] = "Chest", ["Head"] = "Head" };
                 foreach (var side in new[] { "L", "R" })
                     foreach (var (source, destination) in new[] { ("UpperArm", "UpperArm"), ("LowerArm", "Forearm"), ("Hand", "Hand"), ("Thigh", "Thigh"), ("Calf", "Shin"), ("Foot", "Foot") })
@@ -180,8 +182,12 @@ public abstract class AnimatedModelController : MonoBehaviour
     }
     protected virtual void OnDestroy()
     {
-        // Restore only while this renderer is still registered, leaving infos set by anything else
-        // alone.
+        // The stock renderers, animators and child locator come back, for a model that outlives
+        // this controller. Infos are restored only while this renderer is still registered,
+        // leaving infos set by anything else alone.
+        foreach (var r in originals) if (r) r.enabled = true;
+        foreach (var a in animators) if (a) { a.fireEvents = true; a.enabled = true; }
+        if (childLocator && originalPairs != null) ChildPairs!.SetValue(childLocator!, originalPairs);
         if (model && renderer && model!.baseRendererInfos.Any(r => r.renderer == renderer))
         {
             model!.baseRendererInfos = originalInfos ?? Array.Empty<CharacterModel.RendererInfo>(); model!.forceUpdate = true;

@@ -49,7 +49,7 @@ namespace RiskOfInvincible.Visuals
         {
             // Fades at 12 per second, so a full fade in or out takes about 83 ms.
             intensity=Mathf.MoveTowards(intensity,active?Mathf.Clamp01(strength):0,Time.deltaTime*12);
-            if(intensity<0.001f){gameObject.SetActive(false);return;}
+            if(intensity<0.001f){showing=false;gameObject.SetActive(false);return;}
             gameObject.SetActive(true);transform.position=position;this.direction=direction;
             // Pulse of ±4.5%; the 2 rad phase keeps feet out of step with hands.
             var pulse=1+0.045f*Mathf.Sin(Time.time*19+(foot?2:0));
@@ -156,7 +156,7 @@ namespace RiskOfInvincible.Visuals
             // are in the mesh's rest pose now. With no matching vertices the plume sits on the
             // bone origin.
             rightSole=count>0?bones[foot].InverseTransformPoint(ToMesh(sum/count)):Vector3.zero;
-            if(feetOnly)
+            // The left sole is found the same way, for every setup.
             {
                 foot=anchors[2];minimum=float.PositiveInfinity;
                 for(var i=0;i<vertices.Length;i++)if(Part(i))minimum=Mathf.Min(minimum,vertices[i].y);
@@ -184,7 +184,7 @@ namespace RiskOfInvincible.Visuals
                     // Hand plumes sit 70% of the way from the hand bone to the finger bone.
                     if(i<2&&palms[i]>=0)position=Vector3.Lerp(position,bones[palms[i]].position,0.7f);
                     else if(i==3)position=bones[anchors[3]].TransformPoint(rightSole);
-                    else if(feetOnly&&i==2)position=bones[anchors[2]].TransformPoint(leftSole);
+                    else if(i==2)position=bones[anchors[2]].TransformPoint(leftSole);
                     else position-=pivot.up*0.1f;
                     plumes[i].Apply(position+direction*0.07f,direction,speed,visible,strength);
                 }

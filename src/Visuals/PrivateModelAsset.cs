@@ -58,9 +58,9 @@ namespace RiskOfInvincible.Visuals
                 // Tangents come after normals because they are built from the normals and UVs.
                 if(normals!=null)mesh.normals=normals;else mesh.RecalculateNormals();mesh.RecalculateTangents();mesh.RecalculateBounds();
                 // A single Read must fill the whole buffer, or loading stops.
-                using(var textureInput=RiskOfInvincible.Core.AssetFiles.OpenRead(Path.Combine(privateFolder,stem+"_diffuse.png"))){byte[] png=new byte[textureInput.Length];if(textureInput.Read(png,0,png.Length)!=png.Length)throw new EndOfStreamException("Private texture truncated.");
+                Texture2D texture=null;try{using(var textureInput=RiskOfInvincible.Core.AssetFiles.OpenRead(Path.Combine(privateFolder,stem+"_diffuse.png"))){byte[] png=new byte[textureInput.Length];if(textureInput.Read(png,0,png.Length)!=png.Length)throw new EndOfStreamException("Private texture truncated.");
                     // LoadImage replaces the 2x2 placeholder size with the decoded image size.
-                    var texture=new Texture2D(2,2,TextureFormat.RGBA32,false){name=materialName,filterMode=FilterMode.Point,wrapMode=TextureWrapMode.Clamp};if(!texture.LoadImage(png))throw new InvalidDataException("Private texture is invalid.");
+                    texture=new Texture2D(2,2,TextureFormat.RGBA32,false){name=materialName,filterMode=FilterMode.Point,wrapMode=TextureWrapMode.Clamp};if(!texture.LoadImage(png))throw new InvalidDataException("Private texture is invalid.");
                     var material=new Material(shader){name=materialName};material.SetTexture("_MainTex",texture);material.SetColor("_Color",Color.white);
                     // An optional tangent-space normal map beside the diffuse file is
                     // repacked into DXT5nm A/G layout: red moves to alpha, red is set to full.
@@ -84,7 +84,7 @@ namespace RiskOfInvincible.Visuals
                     Debug.Log($"PRIVATE_MODEL_SOURCE character={stem} vertices={v} bones={b} clips={c} normalMap={material.HasProperty("_NormalTex")&&material.GetTexture("_NormalTex")}");
                     // The cache is written last, after every read and check has passed.
                     cache[key]=result;return result;
-                }
+                }}catch{Object.Destroy(mesh);if(texture)Object.Destroy(texture);throw;}
             }
         }
         private static Vector3 ReadVector(BinaryReader reader)=>new Vector3(reader.ReadSingle(),reader.ReadSingle(),reader.ReadSingle());

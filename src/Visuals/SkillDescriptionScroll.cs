@@ -278,13 +278,13 @@ namespace RiskOfInvincible.Visuals
             // This walks backwards because reparenting removes children from content and shifts
             // the later indices. Children that ignore layout are moved onto the host with their
             // world position kept, so they stay where they were and are not clipped by the
-            // viewport mask.
+            // viewport mask. Their states are kept lowest index first, the order they go back in.
             for (var i = content.childCount - 1; i >= 0; i--)
                 if (content.GetChild(i) is RectTransform child
                     && child.GetComponent<LayoutElement>() is LayoutElement layout
                     && layout.ignoreLayout)
                 {
-                    popovers.Add(new RectState(child));
+                    popovers.Insert(0, new RectState(child));
                     child.SetParent(host, true);
                 }
 

@@ -137,7 +137,7 @@ namespace RiskOfInvincible.Visuals.GtgVfx
             // The 2x2 size is a placeholder that LoadImage replaces. Clamp keeps edge texels from
             // wrapping onto the opposite side.
             Texture2D t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
-            if (!ImageConversion.LoadImage(t, Core.AssetFiles.ReadAllBytes(Path.Combine(folder, file)))) throw new InvalidDataException("Invalid GTG texture: " + file);
+            if (!ImageConversion.LoadImage(t, Core.AssetFiles.ReadAllBytes(Path.Combine(folder, file)))) { Object.Destroy(t); throw new InvalidDataException("Invalid GTG texture: " + file); }
             textures[file] = t;
             return t;
         }
@@ -186,27 +186,39 @@ namespace RiskOfInvincible.Visuals.GtgVfx
             GameObject root = new GameObject("GTG_" + id);
             root.transform.SetParent(storage.transform, false);
             Transform[] children = new Transform[effect.layers.Length];
-            for (int index = 0; index < children.Length; index++)
+            try
             {
-                Layer l = effect.layers[index];
-                if (l.parent >= index || l.parent < -1) throw new InvalidDataException("GTG hierarchy is not parent ordered.");
-                GameObject go = new GameObject(l.name);
-                children[index] = go.transform;
-                children[index].SetParent(l.parent < 0 ? root.transform : children[l.parent], false);
-                children[index].localPosition = l.position;
-                children[index].localRotation = l.rotation;
-                children[index].localScale = l.scale;
-                go.SetActive(l.active);
-                // 5 is ParticleSystemRenderMode.None. Such layers, and layers with neither a
-                // texture nor a mesh, get no particle system.
-                if (l.particles && l.renderMode != 5 && (!string.IsNullOrEmpty(l.texture) || !string.IsNullOrEmpty(l.mesh))) Particle(go, l, id);
-                if (l.staticMesh)
+                for (int index = 0; index < children.Length; index++)
                 {
-                    go.AddComponent<MeshFilter>().sharedMesh = Mesh(l.mesh);
-                    MeshRenderer renderer = go.AddComponent<MeshRenderer>();
-                    renderer.sharedMaterial = Material(l);
-                    renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    Layer l = effect.layers[index];
+                    if (l.parent >= index || l.parent < -1) throw new InvalidDataException("GTG hierarchy is not parent ordered.");
+                    GameObject go = new GameObject(l.name);
+                    children[index] = go.transform;
+                    children[index].SetParent(l.parent < 0 ? root.transform : children[l.parent], false);
+                    children[index].localPosition = l.position;
+                    children[index].localRotation = l.rotation;
+                    children[index].localScale = l.scale;
+                    go.SetActive(l.active);
+                    // 5 is ParticleSystemRenderMode.None. Such layers, and layers with neither a
+                    // texture nor a mesh, get no particle system.
+                    if (l.particles && l.renderMode != 5 && (!string.IsNullOrEmpty(l.texture) || !string.IsNullOrEmpty(l.mesh))) Particle(go, l, id);
+                    if (l.staticMesh)
+                    {
+                        go.AddComponent<MeshFilter>().sharedMesh = Mesh(l.mesh);
+                        MeshRenderer renderer = go.AddComponent<MeshRenderer>();
+                        renderer.sharedMaterial = Material(l);
+                        renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    }
                 }
+            }
+            catch
+            {
+                // A failed build leaves no partial template or material behind, so a retried Spawn
+                // does not pile them up under the storage.
+                foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
+                    if (renderer.sharedMaterial) Object.Destroy(renderer.sharedMaterial);
+                Object.Destroy(root);
+                throw;
             }
             return root;
         }

@@ -114,7 +114,7 @@ namespace RiskOfInvincible.Visuals.GtgVfx
             if (!valid[a] || !valid[b] || !valid[c]) return;
             // Cells spanning more than 4 units of height are skipped so the mesh does not stretch
             // over ledges.
-            if (Mathf.Abs(world[a].y - world[b].y) > 4f || Mathf.Abs(world[a].y - world[c].y) > 4f) return;
+            if (Mathf.Abs(world[a].y - world[b].y) > 4f || Mathf.Abs(world[a].y - world[c].y) > 4f || Mathf.Abs(world[b].y - world[c].y) > 4f) return;
             tris.Add(a); tris.Add(b); tris.Add(c);
         }
         private void OnDestroy() { if (mesh) Object.Destroy(mesh); }

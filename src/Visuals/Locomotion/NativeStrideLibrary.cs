@@ -54,15 +54,15 @@ namespace RiskOfInvincible.Visuals.Locomotion {
             // prefab, so their model is found through ModelLocator.
             Transform modelRoot = railgunner || falseSon ? handle.Result.transform : handle.Result.GetComponent<RoR2.ModelLocator>().modelTransform;
             var animator = modelRoot.GetComponentsInChildren<Animator>(true).FirstOrDefault(a => a.avatar);
-            if (!animator) throw new InvalidOperationException("Installed " + DonorName + " sampling rig has no avatar.");
+            if (!animator) { Addressables.Release(handle); throw new InvalidOperationException("Installed " + DonorName + " sampling rig has no avatar."); }
             var controllerHandle = falseSon ? Addressables.LoadAssetAsync<RuntimeAnimatorController>("RoR2/DLC2/FalseSon/animFalseSonNew.controller")
                 : railgunner ? Addressables.LoadAssetAsync<RuntimeAnimatorController>("RoR2/DLC1/Railgunner/animRailgunner.controller")
                 : commando ? Addressables.LoadAssetAsync<RuntimeAnimatorController>("RoR2/Base/Commando/animCommando.controller")
                 : Addressables.LoadAssetAsync<RuntimeAnimatorController>("RoR2/Base/Merc/animMerc.controller");
             while (!controllerHandle.IsDone) yield return null;
-            if (!controllerHandle.Result) throw new InvalidOperationException("Installed " + DonorName + " controller unavailable.");
+            if (!controllerHandle.Result) { Addressables.Release(handle); Addressables.Release(controllerHandle); throw new InvalidOperationException("Installed " + DonorName + " controller unavailable."); }
             // Poses are sampled on a copy so the loaded asset is never animated. The copy is
-            // destroyed in the finally below, even when sampling throws.
+            // destroyed, and both assets released, in the finally below, even when sampling throws.
             var clips = controllerHandle.Result.animationClips; var root = Copy(animator.transform, null); root.name = "ROI_NativeStrideSampler";
             root.position = Vector3.zero; root.rotation = Quaternion.identity; root.localScale = Vector3.one;
             // AlwaysAnimate lets the copy evaluate while it is never rendered. Without root motion
@@ -186,7 +186,7 @@ namespace RiskOfInvincible.Visuals.Locomotion {
                 }
                 // Ready is set only after all four directions succeed.
                 Ready = true; Debug.Log("ROI_NATIVE_LOCOMOTION_READY source=" + DonorName + " directions=4 samples=64");
-            } finally { UnityEngine.Object.Destroy(root.gameObject); }
+            } finally { UnityEngine.Object.Destroy(root.gameObject); Addressables.Release(handle); Addressables.Release(controllerHandle); }
         }
         /// <summary>
         /// weights holds forward, back, left and right. They are not normalized here, so the caller
