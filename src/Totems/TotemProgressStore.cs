@@ -59,7 +59,7 @@ namespace RiskOfInvincible.Totems
         public TotemProgressStore(string directory, string profile)
         {
             ProfileId = NormalizeProfile(profile);
-            FilePath = PathFor(directory, ProfileId);
+            FilePath = PathFor(directory, profile);
             bool primaryPresent = File.Exists(FilePath);
             bool backupPresent = File.Exists(FilePath + ".bak");
             TotemProgressStore primary = TryRead(FilePath), backup = TryRead(FilePath + ".bak");
@@ -191,6 +191,8 @@ namespace RiskOfInvincible.Totems
             if (RecoveryToken.Length != 0 || ResetToken.Length != 0)
                 throw new InvalidOperationException(
                     "Progress already recovered or explicitly reset; refusing another automatic history import.");
+            // Every body ID is checked before any total changes, so a rejected import adds nothing.
+            foreach (string body in missing.Keys) ValidateBody(body);
             foreach (KeyValuePair<string, ulong> entry in missing)
             {
                 ValidateBody(entry.Key);

@@ -89,7 +89,7 @@ namespace RiskOfInvincible.Totems
             if (failed.Contains(key)) return null;
             try
             {
-                store = new TotemProgressStore(directory, key);
+                store = new TotemProgressStore(directory, profile.fileName);
                 stores.Add(key, store);
                 if (store.RecoveredBackup) log.LogWarning("Recovered independent Totem progress from its mirror for profile " + key);
                 return store;
