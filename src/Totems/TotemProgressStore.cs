@@ -195,7 +195,6 @@ namespace RiskOfInvincible.Totems
             foreach (string body in missing.Keys) ValidateBody(body);
             foreach (KeyValuePair<string, ulong> entry in missing)
             {
-                ValidateBody(entry.Key);
                 Counter counter;
                 if (!counters.TryGetValue(entry.Key, out counter)) counters.Add(entry.Key, counter = new Counter());
                 counter.Total = Add(counter.Total, entry.Value);

@@ -120,12 +120,11 @@ namespace RiskOfInvincible.Visuals
         private readonly GameObject swirl;
         private readonly Transform[] bones;
         private readonly Vector3 rightSole,leftSole;
-        private readonly bool feetOnly;
         private float handsResumeAt;
         public BoneEnergyVfx(Transform owner,Transform[] bones,PrivateModelAsset.Data data,EnergyVfxStyle style,bool feetOnly=false)
         {
             body=owner.GetComponent<CharacterBody>();
-            this.bones=bones;this.feetOnly=feetOnly;
+            this.bones=bones;
             string[] names={"Hand.L","Hand.R","Foot.L","Foot.R"};
             for(var i=0;i<names.Length;i++){
                 anchors[i]=Array.IndexOf(data.BoneNames,names[i]);

@@ -215,8 +215,7 @@ namespace RiskOfInvincible.Visuals.GtgVfx
             {
                 // A failed build leaves no partial template or material behind, so a retried Spawn
                 // does not pile them up under the storage.
-                foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
-                    if (renderer.sharedMaterial) Object.Destroy(renderer.sharedMaterial);
+                DestroyMaterials(root);
                 Object.Destroy(root);
                 throw;
             }
@@ -320,11 +319,16 @@ namespace RiskOfInvincible.Visuals.GtgVfx
         /// </summary>
         public void Dispose()
         {
-            foreach (Renderer renderer in storage.GetComponentsInChildren<Renderer>(true))
-                if (renderer.sharedMaterial) Object.Destroy(renderer.sharedMaterial);
+            DestroyMaterials(storage);
             foreach (Texture2D texture in textures.Values) Object.Destroy(texture);
             foreach (Mesh mesh in meshes.Values) Object.Destroy(mesh);
             Object.Destroy(storage);
+        }
+
+        private static void DestroyMaterials(GameObject root)
+        {
+            foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
+                if (renderer.sharedMaterial) Object.Destroy(renderer.sharedMaterial);
         }
     }
 }
