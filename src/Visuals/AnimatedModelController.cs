@@ -163,7 +163,7 @@ public abstract class AnimatedModelController : MonoBehaviour
         EnsureModel(); if (asset == null || bones == null) return;
         // Time advances before ChooseAnimation, so Finished reflects this frame.
         clipTime += Time.deltaTime * PlaybackRate; blendAge += Time.deltaTime; ChooseAnimation();
-        var pose = asset.Clips[clipIndex]; var frames = pose.Frames; float frame = Frame;
+        var clip = asset.Clips[clipIndex]; var frames = clip.Frames; float frame = Frame;
         // Loops wrap over Length - 1 frames, with a minimum of 1 so a single-frame clip does not
         // divide by zero. Example: 31 frames at 30 fps and 1.1 s gives frame 33, which wraps to 3.
         frame = loop ? Mathf.Repeat(frame, Mathf.Max(1, frames.Length - 1)) : Mathf.Clamp(frame, 0f, frames.Length - 1); int before = Mathf.FloorToInt(frame), after = Mathf.Min(before + 1, frames.Length - 1); float t = frame - before;
@@ -174,7 +174,7 @@ public abstract class AnimatedModelController : MonoBehaviour
         // Roots stay at rest. The hips keep idle x and z, with y offset clamped to -0.2..0.25 from
         // the first frame. Landing without a body is shifted so its last frame meets the idle
         // hips.
-        for (int i = 0; i < bones.Length; i++) { Vector3 position = Vector3.Lerp(frames[before][i].Position, frames[after][i].Position, t); Quaternion rotation = Quaternion.Slerp(frames[before][i].Rotation, frames[after][i].Rotation, t); if (hold > 0f) { position = Vector3.Lerp(position, frames[0][i].Position, hold); rotation = Quaternion.Slerp(rotation, frames[0][i].Rotation, hold); } if (asset.Parents[i] < 0) position = asset.Rest[i].Position; if (i == hips) { if (!body && pose.Name == "GTG_landing") position = idle[i].Position + position - frames[^1][i].Position; else { position.x = idle[i].Position.x; position.z = idle[i].Position.z; position.y = idle[i].Position.y + Mathf.Clamp(position.y - frames[0][i].Position.y, -0.2f, 0.25f); } } bones[i].localPosition = Vector3.Lerp(blendFrom[i].Position, position, transition); bones[i].localRotation = Quaternion.Slerp(blendFrom[i].Rotation, rotation, transition); }
+        for (int i = 0; i < bones.Length; i++) { Vector3 position = Vector3.Lerp(frames[before][i].Position, frames[after][i].Position, t); Quaternion rotation = Quaternion.Slerp(frames[before][i].Rotation, frames[after][i].Rotation, t); if (hold > 0f) { position = Vector3.Lerp(position, frames[0][i].Position, hold); rotation = Quaternion.Slerp(rotation, frames[0][i].Rotation, hold); } if (asset.Parents[i] < 0) position = asset.Rest[i].Position; if (i == hips) { if (!body && clip.Name == "GTG_landing") position = idle[i].Position + position - frames[^1][i].Position; else { position.x = idle[i].Position.x; position.z = idle[i].Position.z; position.y = idle[i].Position.y + Mathf.Clamp(position.y - frames[0][i].Position.y, -0.2f, 0.25f); } } bones[i].localPosition = Vector3.Lerp(blendFrom[i].Position, position, transition); bones[i].localRotation = Quaternion.Slerp(blendFrom[i].Rotation, rotation, transition); }
         AfterPose(Time.deltaTime);
         // Repeated every frame, so stock renderers or animators turned back on go off again.
         foreach (var r in originals) if (r) r.enabled = false;

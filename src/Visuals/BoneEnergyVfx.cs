@@ -140,28 +140,28 @@ namespace RiskOfInvincible.Visuals
             palms[1]=Array.IndexOf(data.BoneNames,"Armature_r_Finger_02_01SHJnt");
             var foot=anchors[3];
             var vertices=data.Mesh.vertices;var weights=data.Mesh.boneWeights;
-            // Moves and Part read foot when called, so reassigning foot below switches them to the
+            // Moves and OnFoot read foot when called, so reassigning foot below switches them to the
             // left foot.
             bool Moves(int index,float weight)=>weight>0.3f&&(index==foot||bones[index].IsChildOf(bones[foot]));
-            bool Part(int i){var w=weights[i];return Moves(w.boneIndex0,w.weight0)||Moves(w.boneIndex1,w.weight1)||Moves(w.boneIndex2,w.weight2)||Moves(w.boneIndex3,w.weight3);}
+            bool OnFoot(int i){var w=weights[i];return Moves(w.boneIndex0,w.weight0)||Moves(w.boneIndex1,w.weight1)||Moves(w.boneIndex2,w.weight2)||Moves(w.boneIndex3,w.weight3);}
             var minimum=float.PositiveInfinity;
-            for(var i=0;i<vertices.Length;i++)if(Part(i))minimum=Mathf.Min(minimum,vertices[i].y);
+            for(var i=0;i<vertices.Length;i++)if(OnFoot(i))minimum=Mathf.Min(minimum,vertices[i].y);
             var sum=Vector3.zero;var count=0;
             // Averages the vertices within 0.035 of the foot's lowest point to find the sole
             // centre in mesh space.
-            for(var i=0;i<vertices.Length;i++)if(Part(i)&&vertices[i].y<=minimum+0.035f){sum+=vertices[i];count++;}
-            Vector3 ToMesh(Vector3 point)=>bones[0].parent.TransformPoint(point);
+            for(var i=0;i<vertices.Length;i++)if(OnFoot(i)&&vertices[i].y<=minimum+0.035f){sum+=vertices[i];count++;}
+            Vector3 MeshToWorld(Vector3 point)=>bones[0].parent.TransformPoint(point);
             // Kept in foot-bone space so it follows animation; it fits the mesh only if the bones
             // are in the mesh's rest pose now. With no matching vertices the plume sits on the
             // bone origin.
-            rightSole=count>0?bones[foot].InverseTransformPoint(ToMesh(sum/count)):Vector3.zero;
+            rightSole=count>0?bones[foot].InverseTransformPoint(MeshToWorld(sum/count)):Vector3.zero;
             // The left sole is found the same way, for every setup.
             {
                 foot=anchors[2];minimum=float.PositiveInfinity;
-                for(var i=0;i<vertices.Length;i++)if(Part(i))minimum=Mathf.Min(minimum,vertices[i].y);
+                for(var i=0;i<vertices.Length;i++)if(OnFoot(i))minimum=Mathf.Min(minimum,vertices[i].y);
                 sum=Vector3.zero;count=0;
-                for(var i=0;i<vertices.Length;i++)if(Part(i)&&vertices[i].y<=minimum+0.035f){sum+=vertices[i];count++;}
-                leftSole=count>0?bones[foot].InverseTransformPoint(ToMesh(sum/count)):Vector3.zero;
+                for(var i=0;i<vertices.Length;i++)if(OnFoot(i)&&vertices[i].y<=minimum+0.035f){sum+=vertices[i];count++;}
+                leftSole=count>0?bones[foot].InverseTransformPoint(MeshToWorld(sum/count)):Vector3.zero;
             }
             swirl=new GameObject("EnergyVortex");swirl.SetActive(false);swirl.transform.SetParent(owner,false);
             swirl.AddComponent<EnergySwirl>().Style=style;

@@ -28,29 +28,29 @@ namespace RiskOfInvincible.Visuals
                 // The header is ASCII RMX followed by a version character; version 2 adds a normal
                 // to every vertex.
                 if(reader.ReadByte()!='R'||reader.ReadByte()!='M'||reader.ReadByte()!='X')throw new InvalidDataException("Unexpected private model format.");
-                byte version=reader.ReadByte();if(version!=(byte)'1'&&version!=(byte)'2')throw new InvalidDataException("Unsupported private model version.");
-                int v=reader.ReadInt32(),ids=reader.ReadInt32(),b=reader.ReadInt32(),c=reader.ReadInt32();
+                byte version=reader.ReadByte();if(version!='1'&&version!='2')throw new InvalidDataException("Unsupported private model version.");
+                int vertexCount=reader.ReadInt32(),indexCount=reader.ReadInt32(),boneCount=reader.ReadInt32(),clipCount=reader.ReadInt32();
                 // Counts are vertices, indices, bones and clips. Indices must form whole
                 // triangles, and 65535 vertices is the most Unity's default 16-bit index buffer
                 // holds.
-                if(v<1||v>65535||ids<3||ids>1000000||ids%3!=0||b<1||b>128||c<3||c>64)throw new InvalidDataException("Invalid private model dimensions.");
-                var vertices=new Vector3[v];var uv=new Vector2[v];Vector3[] normals=version==(byte)'2'?new Vector3[v]:null;var weights=new BoneWeight[v];
+                if(vertexCount<1||vertexCount>65535||indexCount<3||indexCount>1000000||indexCount%3!=0||boneCount<1||boneCount>128||clipCount<3||clipCount>64)throw new InvalidDataException("Invalid private model dimensions.");
+                var vertices=new Vector3[vertexCount];var uv=new Vector2[vertexCount];Vector3[] normals=version=='2'?new Vector3[vertexCount]:null;var weights=new BoneWeight[vertexCount];
                 // Vertex record: position, UV, four bone indices, four weights, then a normal in
                 // version 2; 52 bytes, or 64 with the normal.
-                for(int i=0;i<v;i++){vertices[i]=ReadVector(reader);uv[i]=new Vector2(reader.ReadSingle(),reader.ReadSingle());
+                for(int i=0;i<vertexCount;i++){vertices[i]=ReadVector(reader);uv[i]=new Vector2(reader.ReadSingle(),reader.ReadSingle());
                     weights[i]=new BoneWeight{boneIndex0=reader.ReadInt32(),boneIndex1=reader.ReadInt32(),boneIndex2=reader.ReadInt32(),boneIndex3=reader.ReadInt32(),weight0=reader.ReadSingle(),weight1=reader.ReadSingle(),weight2=reader.ReadSingle(),weight3=reader.ReadSingle()};
                     if(normals!=null)normals[i]=ReadVector(reader);}
-                var triangles=new int[ids];for(int i=0;i<ids;i++)triangles[i]=reader.ReadInt32();
-                var names=new string[b];var parents=new int[b];var rest=new Pose[b];
+                var triangles=new int[indexCount];for(int i=0;i<indexCount;i++)triangles[i]=reader.ReadInt32();
+                var names=new string[boneCount];var parents=new int[boneCount];var rest=new Pose[boneCount];
                 // A parent is -1 or an earlier bone, so walking bones in order always reaches a
                 // parent before its children.
-                for(int i=0;i<b;i++){names[i]=ReadString(reader);parents[i]=reader.ReadInt32();if(parents[i]<-1||parents[i]>=i)throw new InvalidDataException("Private bones are not parent ordered.");rest[i]=ReadPose(reader);}
-                var clips=new Clip[c];
-                for(int i=0;i<c;i++){clips[i]=new Clip{Name=ReadString(reader)};int frames=reader.ReadInt32();clips[i].Fps=reader.ReadInt32();
+                for(int i=0;i<boneCount;i++){names[i]=ReadString(reader);parents[i]=reader.ReadInt32();if(parents[i]<-1||parents[i]>=i)throw new InvalidDataException("Private bones are not parent ordered.");rest[i]=ReadPose(reader);}
+                var clips=new Clip[clipCount];
+                for(int i=0;i<clipCount;i++){clips[i]=new Clip{Name=ReadString(reader)};int frames=reader.ReadInt32();clips[i].Fps=reader.ReadInt32();
                     // Only 30 fps clips are accepted, so 1200 frames is at most 40 seconds. Every
                     // frame stores a pose for all bones.
                     if(frames<2||frames>1200||clips[i].Fps!=30)throw new InvalidDataException("Invalid private animation.");clips[i].Frames=new Pose[frames][];
-                    for(int frame=0;frame<frames;frame++){clips[i].Frames[frame]=new Pose[b];for(int bone=0;bone<b;bone++)clips[i].Frames[frame][bone]=ReadPose(reader);}}
+                    for(int frame=0;frame<frames;frame++){clips[i].Frames[frame]=new Pose[boneCount];for(int bone=0;bone<boneCount;bone++)clips[i].Frames[frame][bone]=ReadPose(reader);}}
                 // Leftover bytes mean the layout was misread; a short file has already failed
                 // inside BinaryReader with EndOfStreamException.
                 if(input.Position!=input.Length)throw new InvalidDataException("private model contains trailing data.");
@@ -70,18 +70,18 @@ namespace RiskOfInvincible.Visuals
                     if(RiskOfInvincible.Core.AssetFiles.Exists(normalPath) && material.HasProperty("_NormalTex")){
                         // The last argument marks the texture linear, so the normal data skips
                         // sRGB conversion.
-                        var extendedNormal=new Texture2D(2,2,TextureFormat.RGBA32,false,true){name=stem+"_GTG_Normal",filterMode=FilterMode.Point,wrapMode=TextureWrapMode.Clamp};
+                        var normalMap=new Texture2D(2,2,TextureFormat.RGBA32,false,true){name=stem+"_GTG_Normal",filterMode=FilterMode.Point,wrapMode=TextureWrapMode.Clamp};
                         // A normal file that fails to decode is skipped without error.
-                        if(extendedNormal.LoadImage(RiskOfInvincible.Core.AssetFiles.ReadAllBytes(normalPath))){
-                            var normal=extendedNormal.GetPixels32();
-                            for(int index=0;index<normal.Length;index++){normal[index].a=normal[index].r;normal[index].r=255;}
-                            extendedNormal.SetPixels32(normal);extendedNormal.Apply();material.SetTexture("_NormalTex",extendedNormal);
+                        if(normalMap.LoadImage(RiskOfInvincible.Core.AssetFiles.ReadAllBytes(normalPath))){
+                            var normalPixels=normalMap.GetPixels32();
+                            for(int index=0;index<normalPixels.Length;index++){normalPixels[index].a=normalPixels[index].r;normalPixels[index].r=255;}
+                            normalMap.SetPixels32(normalPixels);normalMap.Apply();material.SetTexture("_NormalTex",normalMap);
                             if(material.HasProperty("_NormalStrength"))material.SetFloat("_NormalStrength",1f);
                         }
                     }
                     var result=new Data{Stem=stem,Mesh=mesh,Material=material,BoneNames=names,Parents=parents,Rest=rest,Clips=clips};
                     // normalMap is true only when a texture was actually assigned.
-                    Debug.Log($"PRIVATE_MODEL_SOURCE character={stem} vertices={v} bones={b} clips={c} normalMap={material.HasProperty("_NormalTex")&&material.GetTexture("_NormalTex")}");
+                    Debug.Log($"PRIVATE_MODEL_SOURCE character={stem} vertices={vertexCount} bones={boneCount} clips={clipCount} normalMap={material.HasProperty("_NormalTex")&&material.GetTexture("_NormalTex")}");
                     // The cache is written last, after every read and check has passed.
                     cache[key]=result;return result;
                 }}catch{Object.Destroy(mesh);if(texture)Object.Destroy(texture);throw;}

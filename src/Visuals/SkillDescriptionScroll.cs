@@ -84,7 +84,7 @@ namespace RiskOfInvincible.Visuals
 
                 // The block is parented under Inner when it exists so it moves with the row's
                 // contents.
-                var block = NewRect("ROI_SkillText", rect.Find("Inner") ?? (Transform)rect);
+                var block = NewRect("ROI_SkillText", rect.Find("Inner") ?? rect);
                 var text = block.gameObject.AddComponent<TextMeshProUGUI>();
                 text.font = description.font;
                 text.fontSharedMaterial = description.fontSharedMaterial;

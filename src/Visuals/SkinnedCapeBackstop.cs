@@ -30,7 +30,7 @@ namespace RiskOfInvincible.Visuals
             var vertices = mesh.vertices;
             var influences = mesh.boneWeights;
             // A name missing from names adds -1, which no bone index matches.
-            var mortal = new System.Collections.Generic.HashSet<int> {
+            var torsoBones = new System.Collections.Generic.HashSet<int> {
                 System.Array.IndexOf(names, "Hips"), System.Array.IndexOf(names, "Spine"), System.Array.IndexOf(names, "Chest") };
             var samples = new System.Collections.Generic.List<int>();
             for (int i = 0; i < vertices.Length; i++)
@@ -39,18 +39,18 @@ namespace RiskOfInvincible.Visuals
                 if (i >= suitVertices.Length || !suitVertices[i])
                     continue;
                 var w = influences[i];
-                float upperCloth = 0f;
-                if (mortal.Contains(w.boneIndex0))
-                    upperCloth += w.weight0;
-                if (mortal.Contains(w.boneIndex1))
-                    upperCloth += w.weight1;
-                if (mortal.Contains(w.boneIndex2))
-                    upperCloth += w.weight2;
-                if (mortal.Contains(w.boneIndex3))
-                    upperCloth += w.weight3;
+                float torsoWeight = 0f;
+                if (torsoBones.Contains(w.boneIndex0))
+                    torsoWeight += w.weight0;
+                if (torsoBones.Contains(w.boneIndex1))
+                    torsoWeight += w.weight1;
+                if (torsoBones.Contains(w.boneIndex2))
+                    torsoWeight += w.weight2;
+                if (torsoBones.Contains(w.boneIndex3))
+                    torsoWeight += w.weight3;
                 // Only rear vertices above the lower bound that are mostly
                 // weighted to the torso bones are sampled.
-                if (upperCloth > 0.7f && vertices[i].y > lower - 0.03f &&
+                if (torsoWeight > 0.7f && vertices[i].y > lower - 0.03f &&
                     vertices[i].z < -0.03f)
                     samples.Add(i);
             }

@@ -82,7 +82,7 @@ namespace RiskOfInvincible.Visuals {
 			var pose = clip.Frames[last?clip.Frames.Length-1:0];
 			var alignment = hipsClip == null ? null : asset.Clips.First(c=>c.Name==hipsClip).Frames[0];
 			var rest = new Matrix4x4[asset.Parents.Length];
-			var bind = new Matrix4x4[rest.Length];
+			var posed = new Matrix4x4[rest.Length];
 			var current = new Matrix4x4[rest.Length];
 			for (int i=0;i<rest.Length;i++) {
 				int parent=asset.Parents[i];
@@ -92,11 +92,11 @@ namespace RiskOfInvincible.Visuals {
 				// result.
 				var p = parent<0 ? asset.Rest[i] : pose[i];
 				if (alignment != null && asset.BoneNames[i] == "Hips") p.Position = alignment[i].Position;
-				bind[i] = (parent<0?Matrix4x4.identity:bind[parent]) *
+				posed[i] = (parent<0?Matrix4x4.identity:posed[parent]) *
 					Matrix4x4.TRS(p.Position, p.Rotation, Vector3.one);
 				// Posed transform times inverse rest maps a rest-space vertex to its posed
 				// position.
-				current[i] = bind[i] * rest[i].inverse;
+				current[i] = posed[i] * rest[i].inverse;
 			}
 			var measurement = Measure(asset.Mesh, asset.BoneNames);
 			float soleY=float.PositiveInfinity;
@@ -164,8 +164,8 @@ namespace RiskOfInvincible.Visuals {
 			}
 		}
 
-		public void Configure(SurvivorHeight.Measurement value, float meters, bool preview, Transform ground, float idleSole) {
-			measurement=value; TargetUnits=meters; Preview=preview; stage=ground;
+		public void Configure(SurvivorHeight.Measurement value, float targetUnits, bool preview, Transform ground, float idleSole) {
+			measurement=value; TargetUnits=targetUnits; Preview=preview; stage=ground;
 			if (!preview) return;
 			placement=new GameObject("SelectionStandingOffset").transform;
 			// The offset parent keeps its local default pose, so inserting it leaves the model's
