@@ -40,7 +40,7 @@ namespace RiskOfInvincible.Combat
         public bool IsHolding(CharacterBody body)
         {
             NetworkIdentity id = body ? body.GetComponent<NetworkIdentity>() : null;
-            return HasVictim && (bool)id && id.netId == heldId;
+            return HasVictim && id && id.netId == heldId;
         }
 
         public void Hold(CharacterBody body)

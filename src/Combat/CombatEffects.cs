@@ -49,7 +49,7 @@ namespace RiskOfInvincible.Combat
             material.SetFloat("_AlphaBoost", 1F); material.SetFloat("_Boost", 1F); material.SetFloat("_InvFade", 1F);
             // Source blend SrcAlpha and destination One give additive blending. Culling and depth
             // writes are off.
-            material.SetInt("_SrcBlend", 5); material.SetInt("_DstBlend", 1); material.SetInt("_Cull", 0); material.SetInt("_ZWrite", 0);
+            material.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha); material.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One); material.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off); material.SetInt("_ZWrite", 0);
             material.SetColor("_TintColor", Color.white);
             // Disable clouds and use an identity remap so vertex color, i.e. the particle
             // start color, gives the final tint.
@@ -59,7 +59,7 @@ namespace RiskOfInvincible.Combat
             material.SetFloat("_CloudsOn", 0F); material.SetFloat("_DisableRemapOn", 1F); material.SetFloat("_VertexColorOn", 1F);
 
             GameObject template = new GameObject("ROI_RushImpactTemplate");
-            EffectComponent effect = template.AddComponent<EffectComponent>(); effect.applyScale = true;
+            template.AddComponent<EffectComponent>().applyScale = true;
             template.AddComponent<VFXAttributes>().DoNotPool = true;
             template.AddComponent<DestroyOnTimer>().duration = 0.35F;
             template.AddComponent<ViltrumiteImpactFeedback>();

@@ -33,7 +33,7 @@ public sealed class CorpseLaunchFeedback : MonoBehaviour
         }
         // Launch velocity is the effect's forward direction scaled by genericFloat; a rotation
         // facing +X with genericFloat 20 gives (20, 0, 0).
-        var impulse = effect.rotation * Vector3.forward * effect.genericFloat;
+        var launchVelocity = effect.rotation * Vector3.forward * effect.genericFloat;
         var model = body.modelLocator ? body.modelLocator.modelTransform : null;
         var ragdoll = model ? model.GetComponent<RoR2.RagdollController>() : null;
         // Without ragdoll bones the motor or rigidbody is launched instead; applied is set even if
@@ -44,11 +44,11 @@ public sealed class CorpseLaunchFeedback : MonoBehaviour
             if (motor && motor.enabled && motor.hasEffectiveAuthority)
             {
                 motor.Motor.ForceUnground(0.1f);
-                motor.velocity = impulse;
+                motor.velocity = launchVelocity;
             }
             else if (body.TryGetComponent<Rigidbody>(out var rigidbody) && !rigidbody.isKinematic)
             {
-                rigidbody.velocity = impulse;
+                rigidbody.velocity = launchVelocity;
             }
             applied = true;
             return;
@@ -64,12 +64,12 @@ public sealed class CorpseLaunchFeedback : MonoBehaviour
         if (!bodyDynamic)
         {
             // For the first 0.04 s, kinematic bones are given time to turn dynamic; after that,
-            // BeginRagdoll is forced with the impulse.
+            // BeginRagdoll is forced with the launch velocity.
             if (age < 0.04f)
             {
                 return;
             }
-            ragdoll.BeginRagdoll(impulse);
+            ragdoll.BeginRagdoll(launchVelocity);
         }
         else
         {
@@ -77,7 +77,7 @@ public sealed class CorpseLaunchFeedback : MonoBehaviour
             {
                 if (bone && bone.TryGetComponent<Rigidbody>(out var rigidbody) && !rigidbody.isKinematic)
                 {
-                    rigidbody.velocity = impulse;
+                    rigidbody.velocity = launchVelocity;
                 }
             }
         }

@@ -70,13 +70,13 @@ public sealed class DashCollisionGuard : MonoBehaviour
             __result = false;
             return false;
         }
-        var own = __instance.GetComponent<DashCollisionGuard>();
-        var collider = coll.GetComponentInParent<DashCollisionGuard>();
+        var ownGuard = __instance.GetComponent<DashCollisionGuard>();
+        var otherGuard = coll.GetComponentInParent<DashCollisionGuard>();
         // Vanilla collision is kept only when neither the mover's guard nor the other side's guard
         // is active.
-        if (own == null || !own.Active)
+        if (ownGuard == null || !ownGuard.Active)
         {
-            if (collider == null || !collider.Active)
+            if (otherGuard == null || !otherGuard.Active)
             {
                 return true;
             }
@@ -87,25 +87,25 @@ public sealed class DashCollisionGuard : MonoBehaviour
         {
             return true;
         }
-        if ((own && own.carry && own.carry!.IsHolding(other)) ||
-            (collider && collider!.carry && collider!.carry!.IsHolding(body)))
+        if ((ownGuard && ownGuard.carry && ownGuard.carry!.IsHolding(other)) ||
+            (otherGuard && otherGuard!.carry && otherGuard!.carry!.IsHolding(body)))
         {
             __result = false;
             return false;
         }
         // Passing is allowed if either side may pass the other.
-        if (own == null || !own.CanPass(other))
+        if (ownGuard == null || !ownGuard.CanPass(other))
         {
-            if (collider == null || !collider.CanPass(body))
+            if (otherGuard == null || !otherGuard.CanPass(body))
             {
                 return true;
             }
         }
         var team = body.teamComponent.teamIndex;
-        var victimTeam = other.teamComponent.teamIndex;
+        var otherTeam = other.teamComponent.teamIndex;
         // Same-team and Neutral pairs always collide, so pass-through only ever applies between
         // hostile teams.
-        if (team == victimTeam || team == TeamIndex.Neutral || victimTeam == TeamIndex.Neutral)
+        if (team == otherTeam || team == TeamIndex.Neutral || otherTeam == TeamIndex.Neutral)
         {
             return true;
         }

@@ -49,7 +49,7 @@ public abstract class DiveAttackState : BaseSkillState, IFlightSkillPolicy, IFli
             IsAirborne = Targeted || !characterMotor.isGrounded || GetComponent<FlightController>()?.IsFlying == true;
             if (IsAirborne)
             {
-                ((KinematicCharacterController.BaseCharacterController)characterMotor).Motor.ForceUnground(0.1f);
+                characterMotor.Motor.ForceUnground(0.1f);
             }
             if (!IsAirborne)
             {
@@ -60,9 +60,9 @@ public abstract class DiveAttackState : BaseSkillState, IFlightSkillPolicy, IFli
             }
             // The ground probe is moved 8 units along the horizontal move input; if that misses,
             // it probes straight below the core.
-            var air = IsAirborne ? Vector3.ProjectOnPlane(inputBank.moveVector, Vector3.up).normalized *
+            var probeOffset = IsAirborne ? Vector3.ProjectOnPlane(inputBank.moveVector, Vector3.up).normalized *
                 8f : Vector3.zero;
-            valid = Physics.Raycast(characterBody.corePosition + air, Vector3.down,
+            valid = Physics.Raycast(characterBody.corePosition + probeOffset, Vector3.down,
                 out var hit, float.PositiveInfinity, LayerIndex.world.mask) ||
                 Physics.Raycast(characterBody.corePosition, Vector3.down,
                 out hit, float.PositiveInfinity, LayerIndex.world.mask);
@@ -107,9 +107,9 @@ public abstract class DiveAttackState : BaseSkillState, IFlightSkillPolicy, IFli
         // Enemy contact only counts after 0.05 s and while falling, so the start of the dive
         // cannot hit anyone.
         if (isAuthority && IsAirborne && !impacted && fixedAge > 0.05f && characterMotor.velocity.y < 0f &&
-            TryEnemyImpact(out var enemy))
+            TryEnemyImpact(out var impactPoint))
         {
-            FinishImpact(enemy, false);
+            FinishImpact(impactPoint, false);
             return;
         }
         // Airborne dives arrive on a landing hit, on grounding, or within 1.5 units of the

@@ -89,8 +89,8 @@ public static class GrabContactNetwork
             return;
         }
         var packet = message.ReadMessage<Contact>();
-        var objectValue = NetworkServer.FindLocalObject(packet.Owner);
-        var identity = objectValue ? objectValue.GetComponent<NetworkIdentity>() : null;
+        var ownerObject = NetworkServer.FindLocalObject(packet.Owner);
+        var identity = ownerObject ? ownerObject.GetComponent<NetworkIdentity>() : null;
         // Only the connection that holds client authority over the owner may report its contacts.
         if (!identity || identity!.clientAuthorityOwner != message.conn)
         {
@@ -98,7 +98,7 @@ public static class GrabContactNetwork
         }
         // Every machine currently in CrushingGrasp gets the contact; Attempt and Target are passed
         // on for the state to match.
-        foreach (var machine in objectValue.GetComponents<EntityStateMachine>())
+        foreach (var machine in ownerObject.GetComponents<EntityStateMachine>())
         {
             if (machine.state is CrushingGrasp grasp)
             {

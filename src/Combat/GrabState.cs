@@ -28,7 +28,7 @@ namespace RiskOfInvincible.Combat {
         private static uint nextAttempt;
         private uint attempt;
         private Vector3 startCore;
-        public Vector3 DiveDirection => reachTarget && GrabContactGeometry.TryClosest(reachTarget,MotorCore,out _,out var p) && (p-MotorCore).sqrMagnitude>.001f ? (p-MotorCore).normalized : initialDirection;
+        public Vector3 DiveDirection => reachTarget && GrabContactGeometry.TryClosest(reachTarget,MotorCore,out _,out var point) && (point-MotorCore).sqrMagnitude>.001f ? (point-MotorCore).normalized : initialDirection;
         private Vector3 coreOffset;
         private Vector3 entryVelocity;
         private float nextContactSend;
@@ -51,7 +51,7 @@ namespace RiskOfInvincible.Combat {
             // Only the authority picks the target, direction and start core; other peers get them
             // through OnSerialize. The attempt number lets ConfirmClientContact reject reports
             // from an earlier attempt.
-            if (isAuthority) { reachTarget = GrabContactGeometry.Target(characterBody, 14f); reachId = reachTarget ? reachTarget.GetComponent<NetworkIdentity>().netId : default; initialDirection = inputBank.aimDirection.normalized; startCore = characterBody.corePosition; attempt = ++nextAttempt; }
+            if (isAuthority) { reachTarget = GrabContactGeometry.Target(characterBody, MeleeCombat.GrabRange); reachId = reachTarget ? reachTarget.GetComponent<NetworkIdentity>().netId : default; initialDirection = inputBank.aimDirection.normalized; startCore = characterBody.corePosition; attempt = ++nextAttempt; }
             // MotorCore adds this offset to the motor's transient position to get the core
             // mid-step.
             coreOffset = characterBody.corePosition - transform.position;
@@ -110,11 +110,11 @@ namespace RiskOfInvincible.Combat {
                     ReleaseGravity(); return;
                 }
             // Seeking lasts 0.8 s, the same as LungeDuration.
-            bool seeking = phase==0 && fixedAge<.8f && reachTarget;
+            bool seeking = phase==0 && fixedAge<GrabContactRules.LungeDuration && reachTarget;
             if (isAuthority && seeking) {
                 // Increment the anti-gravity count only once; gravityOwned pairs it with the
                 // single decrement in ReleaseGravity.
-                if (!gravityOwned) { var p = characterMotor.gravityParameters; p.channeledAntiGravityGranterCount++; characterMotor.gravityParameters = p; gravityOwned = true; }
+                if (!gravityOwned) { var gravity = characterMotor.gravityParameters; gravity.channeledAntiGravityGranterCount++; characterMotor.gravityParameters = gravity; gravityOwned = true; }
                 characterMotor.Motor.ForceUnground();
                 var core = MotorCore;
                 // Zero the velocity so the dive moves only by rootMotion.
@@ -130,7 +130,7 @@ namespace RiskOfInvincible.Combat {
                 }
             }
             // Contact is reported at most every 0.08 s, within radius + 1.75 of the hull.
-            if (isAuthority && phase==0 && reachTarget && GrabContactRules.Window(fixedAge) && fixedAge>=nextContactSend && GrabContactGeometry.TryClosest(reachTarget,MotorCore,out var __,out var pp) && Vector3.Distance(pp,MotorCore)<=characterBody.radius+1.75f)
+            if (isAuthority && phase==0 && reachTarget && GrabContactRules.Window(fixedAge) && fixedAge>=nextContactSend && GrabContactGeometry.TryClosest(reachTarget,MotorCore,out _,out var contactPoint) && Vector3.Distance(contactPoint,MotorCore)<=characterBody.radius+1.75f)
             {
                 // A host confirms directly; a client must send its witness to the server.
                 nextContactSend=fixedAge+.08f; if (NetworkServer.active) TryConfirm(MotorCore); else GrabContactNetwork.Send(characterBody,reachId,attempt,MotorCore);
@@ -160,7 +160,7 @@ namespace RiskOfInvincible.Combat {
             if (isAuthority && release) outer.SetNextState(new GraspRelease { Slam = slam, ThrowDirection = inputBank.aimDirection.normalized });
         }
 
-        private void ReleaseGravity() { if (!gravityOwned || !characterMotor) return; var p=characterMotor.gravityParameters; p.channeledAntiGravityGranterCount--; characterMotor.gravityParameters=p; gravityOwned=false; }
+        private void ReleaseGravity() { if (!gravityOwned || !characterMotor) return; var gravity=characterMotor.gravityParameters; gravity.channeledAntiGravityGranterCount--; characterMotor.gravityParameters=gravity; gravityOwned=false; }
         public override InterruptPriority GetMinimumInterruptPriority () => InterruptPriority.PrioritySkill;
         /// <summary>
         /// Phases 2 and 3 are cleared so the next grab starts at 0. Phase 1 is cleared by

@@ -65,7 +65,7 @@ namespace RiskOfInvincible.Combat
         {
             get
             {
-                return (Object)target ? FlightSkillMode.SkillControlsMovement : FlightSkillMode.Continue;
+                return target ? FlightSkillMode.SkillControlsMovement : FlightSkillMode.Continue;
             }
         }
 
@@ -75,7 +75,7 @@ namespace RiskOfInvincible.Combat
         /// </summary>
         void AcquireTarget()
         {
-            float range = Barrage ? 18f : 16f;
+            float range = Barrage ? MeleeCombat.BarrageRange : MeleeCombat.AssaultRange;
             if (RetargetFromAim)
             {
                 target = GrabContactGeometry.AimTarget(characterBody, range, out HurtBox _, out Vector3 point);
@@ -177,9 +177,9 @@ namespace RiskOfInvincible.Combat
             {
                 // Preserve the shared vertical-pad convention: neutral hover without
                 // exaggerating a flight-calibrated climb/descent into a pad.
-                Vector3 targetVelocity = airborne ? Vector3.zero : Vector3.up * characterMotor.velocity.y;
+                Vector3 restVelocity = airborne ? Vector3.zero : Vector3.up * characterMotor.velocity.y;
                 characterMotor.velocity = Vector3.MoveTowards(characterMotor.velocity,
-                    targetVelocity, 300f * Time.fixedDeltaTime);
+                    restVelocity, 300f * Time.fixedDeltaTime);
                 // Skill state takes ownership from ordinary flight movement; keep an
                 // already-held, animated jump arc from latching as a transient ceiling.
                 if (airborne) characterMotor.Motor.ForceUnground(0.1f);
@@ -192,13 +192,13 @@ namespace RiskOfInvincible.Combat
                     characterMotor.rootMotion += Vector3.down * flight.Settings.Cruise * 0.65f * Time.fixedDeltaTime;
 
                 Vector3 to = TargetPoint - characterBody.corePosition;
-                Vector3 targetVelocity2 = TargetVelocity();
+                Vector3 targetVelocity = TargetVelocity();
                 bool stableContact = TargetClearance <= ContactReach;
                 // The target counts as vertically apart when the offset plus up to ±1 unit of
                 // predicted rise or fall exceeds 1.35. Example: to.y 1.0 with the target rising at
                 // 5 gives 1.0 + 0.6 = 1.6, so it tracks.
                 bool tracksMovingTarget = FollowMovingTarget && airborne
-                    && Mathf.Abs(to.y + Mathf.Clamp(targetVelocity2.y * 0.12f, -1f, 1f)) > 1.35f;
+                    && Mathf.Abs(to.y + Mathf.Clamp(targetVelocity.y * 0.12f, -1f, 1f)) > 1.35f;
                 Vector3 playerVelocity = characterMotor.velocity;
                 playerVelocity.y = ContactAltitude.Step(characterMotor.Motor.TransientPosition.y,
                     playerVelocity.y, Mathf.Abs(playerVelocity.y),
@@ -214,17 +214,17 @@ namespace RiskOfInvincible.Combat
                     // has focus.
                     foreach (LocalUser user in LocalUserManager.readOnlyLocalUsersList)
                         if (user.cachedBody == characterBody && user.inputPlayer != null)
-                        { lateral = user.isUIFocused ? 0f : user.inputPlayer.GetAxis(0); break; }
+                        { lateral = user.isUIFocused ? 0f : user.inputPlayer.GetAxis(RewiredConsts.Action.MoveHorizontal); break; }
                     // Side control follows an enemy's on-screen lateral position: pulling
                     // the camera right swings the body right. This deliberately contradicts
                     // real space when the target is animating back toward the player.
-                    Vector3 screenLateral = Vector3.ProjectOnPlane(to, Vector3.up).normalized;
-                    Vector3 exact = screenLateral.sqrMagnitude > 0.01f
-                        ? Vector3.Cross(Vector3.up, screenLateral) : cameraRight;
-                    if (Vector3.Dot(exact, cameraRight) < 0f) exact = -exact;
+                    Vector3 flatToTarget = Vector3.ProjectOnPlane(to, Vector3.up).normalized;
+                    Vector3 strafeAxis = flatToTarget.sqrMagnitude > 0.01f
+                        ? Vector3.Cross(Vector3.up, flatToTarget) : cameraRight;
+                    if (Vector3.Dot(strafeAxis, cameraRight) < 0f) strafeAxis = -strafeAxis;
                     float lateralSpeed = airborne ? Mathf.Max(characterBody.moveSpeed, flight.Settings.Cruise * 0.65f)
                         : characterBody.moveSpeed;
-                    characterMotor.rootMotion += exact * Mathf.Clamp(lateral, -1f, 1f)
+                    characterMotor.rootMotion += strafeAxis * Mathf.Clamp(lateral, -1f, 1f)
                         * lateralSpeed * Time.fixedDeltaTime;
                 }
                 // The approach runs only when not braking, when clearance exceeds 1.5, when
@@ -242,7 +242,7 @@ namespace RiskOfInvincible.Combat
                     float gap = to.magnitude - (AimAtHurtBoxes ? 0f : target.radius);
                     // The lead is 0.18 s of target motion, capped at 2 units. It bends the
                     // direction only, not the step length.
-                    Vector3 lead = targetVelocity2 * 0.18f;
+                    Vector3 lead = targetVelocity * 0.18f;
                     if (onContactPlane) lead.y = 0f;
                     // Moving targets need continuous tracking, but not much more approach
                     // speed.

@@ -127,13 +127,13 @@ namespace RiskOfInvincible.Combat
                 CombatPhysics.DeathImpulse(target, force);
                 return false;
             }
-            ICombatPresentation pain = ComponentPolicies.Find<ICombatPresentation>(owner.gameObject);
+            ICombatPresentation presentation = ComponentPolicies.Find<ICombatPresentation>(owner.gameObject);
             bool execute = executeThreshold > 0f && target.healthComponent.combinedHealthFraction <= executeThreshold &&
                            (target.bodyFlags & CharacterBody.BodyFlags.ImmuneToExecutes) == 0;
             DamageInfo info = new DamageInfo
             {
                 attacker = owner.gameObject, inflictor = owner.gameObject,
-                damage = owner.damage * coefficient * (melee && pain != null ? pain.MeleeMultiplier : 1f),
+                damage = owner.damage * coefficient * (melee && presentation != null ? presentation.MeleeMultiplier : 1f),
                 crit = owner.RollCrit(),
                 position = point, inflictedHurtbox = hurt,
                 // Bosses and champions keep physics-listener behavior but receive no push.
@@ -169,7 +169,7 @@ namespace RiskOfInvincible.Combat
 
             // Runs even for rejected hits. Without a presentation, a generic impact effect spawns
             // instead.
-            if (pain != null) pain.Hit(target, coefficient, stun);
+            if (presentation != null) presentation.Hit(target, coefficient, stun);
             else if (CombatEffects.Impact)
                 CombatEffects.Spawn(CombatEffects.Impact, new EffectData { origin = point, scale = 0.6f }, true);
             return !info.rejected;

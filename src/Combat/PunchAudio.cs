@@ -108,14 +108,13 @@ namespace RiskOfInvincible.Combat
             if (!NetworkServer.active)
                 return;
             previous = PunchAudio.Choose(restricted, previous);
-            var contact = new Contact
+            Queue(new Contact
             {
                 Clip = (byte)previous,
                 Rapid = rapid,
                 Blitz = blitz,
                 Point = point,
-            };
-            Queue(contact);
+            });
         }
 
         void Queue(Contact contact)

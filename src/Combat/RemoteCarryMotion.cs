@@ -54,22 +54,22 @@ namespace RiskOfInvincible.Combat
                 return;
             // Core is the target core position. Example: core (0,2,0) with offset (0,1,0) puts the
             // root at (0,1,0).
-            var offset = core - coreOffset;
+            var root = core - coreOffset;
             if (body.characterMotor)
             {
                 // Retained motor velocity would otherwise move the body away from the core.
                 body.characterMotor.rootMotion = Vector3.zero;
                 body.characterMotor.velocity = Vector3.zero;
                 body.characterMotor.moveDirection = Vector3.zero;
-                body.characterMotor.Motor.SetPosition(offset);
+                body.characterMotor.Motor.SetPosition(root);
             }
             else
             {
                 // Bodies without a motor get both the rigidbody and the transform moved.
                 var rigidbody = body.GetComponent<Rigidbody>();
                 if (rigidbody)
-                    rigidbody.position = offset;
-                body.transform.position = offset;
+                    rigidbody.position = root;
+                body.transform.position = root;
             }
         }
 

@@ -115,7 +115,7 @@ public sealed class GrabVictimMotion
     readonly Rigidbody rigid;
     readonly BaseAI[] brains;
     readonly bool[] brainEnabled;
-    readonly bool airControl, rigidEnabled, kinematic, gravity, impactDamage;
+    readonly bool airControlDisabled, rigidEnabled, kinematic, gravity, impactDamage;
     readonly RigidbodyConstraints constraints;
     readonly CollisionDetectionMode collisionMode;
     readonly Vector3 coreOffset;
@@ -141,7 +141,7 @@ public sealed class GrabVictimMotion
         rigid = rigidMotor && rigidMotor.rigid ? rigidMotor.rigid : target.GetComponent<Rigidbody>();
         // These are read before Hold or Launch change them, so Restore brings back the pre-grab
         // values.
-        airControl = motor && motor.disableAirControlUntilCollision;
+        airControlDisabled = motor && motor.disableAirControlUntilCollision;
         rigidEnabled = rigidMotor && rigidMotor.enabled;
         impactDamage = rigidMotor && rigidMotor.canTakeImpactDamage;
         if (rigid)
@@ -257,10 +257,9 @@ public sealed class GrabVictimMotion
         manualVelocity += Physics.gravity * dt;
         Vector3 current = CorePosition;
         Vector3 movement = manualVelocity * dt;
-        Vector3 origin = current;
         float castRadius = Mathf.Max(.2f, body.radius);
         var movementDirection = movement.normalized; float movementDistance = movement.magnitude;
-        if (Physics.SphereCast(origin, castRadius, movementDirection, out var hit, movementDistance, LayerIndex.world.mask))
+        if (Physics.SphereCast(current, castRadius, movementDirection, out var hit, movementDistance, LayerIndex.world.mask))
         {
             // Stop 0.05 short of the hit so the sphere does not rest inside the surface. A hit at
             // 0.3 moves 0.25, and one at 0.03 does not move at all.
@@ -294,7 +293,7 @@ public sealed class GrabVictimMotion
                 motor.gravityParameters = gravityParameters;
                 gravityOwned = false;
             }
-            motor.disableAirControlUntilCollision = airControl;
+            motor.disableAirControlUntilCollision = airControlDisabled;
         }
         if (rigid)
         {
@@ -403,13 +402,13 @@ public sealed class ViltrumiteShockwave : MonoBehaviour
             // A particle system starts playing when added, and its duration cannot be set while it
             // plays.
             particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-            var core = particles.main;
-            core.loop = false; core.duration = .1f; core.startLifetime = .65f;
-            core.startSpeed = Mathf.Min(radius, 20f); core.startSize = .2f;
-            core.gravityModifier = 1.5f; core.startColor = new Color(1f, .65f, .22f, .75f);
-            core.maxParticles = 64;
-            var burst = particles.emission;
-            burst.rateOverTime = 0f; burst.SetBursts(new[] { new ParticleSystem.Burst(0f, 48) });
+            var main = particles.main;
+            main.loop = false; main.duration = .1f; main.startLifetime = .65f;
+            main.startSpeed = Mathf.Min(radius, 20f); main.startSize = .2f;
+            main.gravityModifier = 1.5f; main.startColor = new Color(1f, .65f, .22f, .75f);
+            main.maxParticles = 64;
+            var emission = particles.emission;
+            emission.rateOverTime = 0f; emission.SetBursts(new[] { new ParticleSystem.Burst(0f, 48) });
             var shape = particles.shape;
             shape.shapeType = ParticleSystemShapeType.Hemisphere; shape.radius = .6f;
             particles.GetComponent<ParticleSystemRenderer>().sharedMaterial = CombatEffects.Material;
