@@ -114,7 +114,7 @@ public sealed class FlightCeilingGuard : MonoBehaviour
         return new System.Numerics.Vector3(value.x, value.y, value.z);
     }
 
-    private void Geometry(
+    private void BoxGeometry(
         BoxCollider volume, out System.Numerics.Vector3 point,
         out System.Numerics.Vector3 minimum,
         out System.Numerics.Vector3 maximum,
@@ -168,16 +168,16 @@ public sealed class FlightCeilingGuard : MonoBehaviour
         if (volume is SphereCollider sphere)
         {
             SphereGeometry(
-                sphere, out var sphereFoot, out var sphereCenter,
+                sphere, out var spherePoint, out var sphereCenter,
                 out float sphereRadius, out var sphereMargin);
             return FlightCeilingMath.AboveSphereCeiling(
-                sphereFoot, sphereCenter, sphereRadius, sphereMargin,
+                spherePoint, sphereCenter, sphereRadius, sphereMargin,
                 FlightSystem.ExtraFlightHeight.Value);
         }
-        Geometry((BoxCollider)volume, out var foot, out var minimum, out var maximum,
+        BoxGeometry((BoxCollider)volume, out var point, out var minimum, out var maximum,
             out var margin, out float extra);
         return FlightCeilingMath.AboveCeiling(
-            foot, minimum, maximum, margin, extra);
+            point, minimum, maximum, margin, extra);
     }
 
     private void FixedUpdate()
@@ -196,16 +196,16 @@ public sealed class FlightCeilingGuard : MonoBehaviour
         if (volume is SphereCollider sphere)
         {
             SphereGeometry(
-                sphere, out var foot, out var center, out float radius,
+                sphere, out var point, out var center, out float radius,
                 out var margin);
             inside = FlightCeilingMath.FullyInsideSphere(
-                foot, center, radius, margin);
+                point, center, radius, margin);
         }
         else
         {
-            Geometry((BoxCollider)volume, out var foot, out var minimum,
+            BoxGeometry((BoxCollider)volume, out var point, out var minimum,
                 out var maximum, out var margin, out float extra);
-            inside = FlightCeilingMath.FullyInside(foot, minimum, maximum, margin);
+            inside = FlightCeilingMath.FullyInside(point, minimum, maximum, margin);
         }
         // Back fully inside the volume, nothing is pending, so the state is dropped without
         // replay.

@@ -15,7 +15,7 @@ namespace RiskOfInvincible.Flight
         private float boostPeak = 1f;
         public float FacingTurnSpeed = 540f;
         public bool UseBoostAimTurn = true;
-        public float MovementInputDeadzone = 0.08f;
+        public float MovementInputDeadzone = FlightMath.DefaultInputDeadzone;
         private readonly FlightAltitudeHold altitudeHold = new();
 
         public void StopSprint()

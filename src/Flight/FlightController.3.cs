@@ -41,9 +41,8 @@ namespace RiskOfInvincible.Flight
 
             if (simulator && IsFlying)
             {
-                // News:
-                // - When the body dies mid-flight, finish cleanly instead of forcing a
-                //   landing update while the corpse keeps falling through it.
+                // When the body dies mid-flight, finish cleanly instead of forcing a landing
+                // update while the corpse keeps falling through it.
                 if (!body.healthComponent || !body.healthComponent.alive ||
                     Mode() == FlightSkillMode.CancelFlight || BaseHeadstompersState.FindForBody(body) is HeadstompersFall) CancelFlight();
             }
@@ -104,8 +103,7 @@ namespace RiskOfInvincible.Flight
                 dashCruise = false;
                 motor.Motor.ForceUnground();
                 sprintBoost = false; body.isSprinting = false;
-                // News:
-                // - Full stop keeps the direct decay: arrest all momentum in ~0.2 s.
+                // Full stop keeps the direct decay: arrest all momentum in ~0.2 s.
                 motor.velocity = Unity(FlightMath.HardBrake(
                     Numeric(motor.velocity),
                     Mathf.Max(200f, MaximumSpeed / Mathf.Max(0.05f, HardBrakeDuration)), dt));
@@ -113,18 +111,17 @@ namespace RiskOfInvincible.Flight
             }
 
             motor.Motor.ForceUnground();
-            // News:
-            // - Default is aim-directed free flight: face the aim and steer there.
+            // Default is aim-directed free flight: face the aim and steer there.
             var aimInput = Vector3.ProjectOnPlane(input.aimDirection, Vector3.up);
-            bool invertedAim = DirectionalSteering && aimInput.sqrMagnitude < 1e-3f;
+            bool verticalAim = DirectionalSteering && aimInput.sqrMagnitude < 1e-3f;
             aimInput.Normalize();
             // Unity's Normalize yields zero for a tiny vector, so near-vertical aim falls back to
             // the last facing, then transform.forward.
-            if (invertedAim || aimInput.sqrMagnitude < 1e-2f)
+            if (verticalAim || aimInput.sqrMagnitude < 1e-2f)
                 aimInput = flightFacing.sqrMagnitude > 1e-2f ? flightFacing : transform.forward;
             var aimRight = Vector3.Cross(Vector3.up, aimInput);
 
-            float forward = FlightMath.FilterInput(focused ? ReadAxis(user, 1) : 0f, MovementInputDeadzone);
+            float forward = FlightMath.FilterInput(focused ? ReadAxis(user, RewiredConsts.Action.MoveVertical) : 0f, MovementInputDeadzone);
             float strafe = FlightMath.FilterInput(focused ? ReadAxis(user, RewiredConsts.Action.MoveHorizontal) : 0f, MovementInputDeadzone);
             // Re-pressing sprint after 0.2 s cancels the boost; earlier presses are ignored.
             if (sprintBoost && input.sprint.justPressed && Time.time > boostStarted + 0.2f)
@@ -148,7 +145,7 @@ namespace RiskOfInvincible.Flight
             // A lab direction overrides both player and AI input.
             if (LabDirection.HasValue) direction = Numeric(LabDirection.Value);
 
-            // News: stop the sprint boost when held input resolves to zero intent.
+            // Stop the sprint boost when held input resolves to zero intent.
             if (sprintBoost && direction.LengthSquared() < 1e-3f && Time.time > boostStarted + 0.5f)
             { sprintBoost = false; if (StopSprintWhenBoostEnds) body.isSprinting = false; }
             if (sprintBoost) body.isSprinting = true;
@@ -164,9 +161,9 @@ namespace RiskOfInvincible.Flight
             float acceleration = Settings.Acceleration * externalMultiplier;
             float braking = Settings.Braking * externalMultiplier;
             var current = motor.velocity;
-            float normal = current.magnitude;
+            float currentSpeed = current.magnitude;
             if (motorPolicy != null)
-                acceleration = motorPolicy.Acceleration(normal, MaximumSpeed, acceleration);
+                acceleration = motorPolicy.Acceleration(currentSpeed, MaximumSpeed, acceleration);
 
             Vector3 velocity = Unity(DirectionalSteering && !boostAimTurn
                 ? FlightMath.DirectionalStep(Numeric(current), direction, target, acceleration, braking, dt)
@@ -178,7 +175,7 @@ namespace RiskOfInvincible.Flight
             // speed otherwise, taking the larger of before and after.
             float steeredSpeed = DirectionalSteering
                 ? Mathf.Max(Mathf.Abs(current.y), Mathf.Abs(velocity.y))
-                : Mathf.Max(normal, velocity.magnitude);
+                : Mathf.Max(currentSpeed, velocity.magnitude);
             // In directional mode only vertical input counts as a lift command.
             bool liftCommand = DirectionalSteering ? direction.Y != 0f : direction.LengthSquared() > 1e-6f;
             // Altitude hold runs last and overrides the vertical component after steering and the
@@ -192,8 +189,8 @@ namespace RiskOfInvincible.Flight
         private void OnMovementHit(ref CharacterMotor.MovementHitInfo hit)
         {
             if (!IsFlying || !motor.hasEffectiveAuthority) return;
-            bool continuous = skillMachines != null && skillMachines.Any(machine =>
-                machine.state is IFlightLandingPolicy policy && policy.KeepFlightOnLanding);
+            bool continuous = skillMachines != null && skillMachines.Any(skillMachine =>
+                skillMachine.state is IFlightLandingPolicy policy && policy.KeepFlightOnLanding);
             // Normal y above 0.65 means a floor sloped up to about 49 degrees, hit while falling
             // faster than 1 m/s; the impact is still reported.
             if (EndOnLanding && !continuous && hit.hitNormal.y > 0.65f && hit.velocity.y < -1f) RequestFlight(false);

@@ -51,7 +51,7 @@ namespace RiskOfInvincible.Flight
             body = GetComponent<CharacterBody>();
             motor = GetComponent<CharacterMotor>();
             input = GetComponent<InputBankTest>();
-            machine = EntityStateMachine.FindByCustomName(gameObject, "ROI_Flight");
+            machine = EntityStateMachine.FindByCustomName(gameObject, FlightSystem.MachineName);
             aiController = GetComponent<FlightAiController>();
             skillMachines = GetComponents<EntityStateMachine>();
             // Only the first component implementing IFlightMotorPolicy is used; any later ones are

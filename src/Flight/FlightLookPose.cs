@@ -68,10 +68,10 @@ public sealed class FlightLookPose : MonoBehaviour
 
     private void LateUpdate()
     {
-        var local = FlightLookMath.Weight(flight && flight.IsFlying, false,
+        var weight = FlightLookMath.Weight(flight && flight.IsFlying, false,
             !managed && Allowed, flight ? flight.NormalizedSpeed : 0f);
         // The wrapper is created lazily, the first time a lean is needed.
-        if (!wrapper && local <= 0f) return;
+        if (!wrapper && weight <= 0f) return;
         if (!wrapper)
         {
             var model = body.GetComponent<ModelLocator>()?.modelTransform;
@@ -84,10 +84,10 @@ public sealed class FlightLookPose : MonoBehaviour
             model.SetParent(wrapper, true);
         }
         var target = Quaternion.identity;
-        if (local > 0f && flight.AimDirection.sqrMagnitude > 0.0001f)
+        if (weight > 0f && flight.AimDirection.sqrMagnitude > 0.0001f)
         {
             var up = wrapper.parent.InverseTransformDirection(flight.AimDirection.normalized).y;
-            target = Quaternion.Euler(FlightLookMath.Pitch(up) * local, 0f, 0f);
+            target = Quaternion.Euler(FlightLookMath.Pitch(up) * weight, 0f, 0f);
         }
         var pivot = wrapper.InverseTransformPoint(body.corePosition);
         wrapper.localRotation = managed ? Quaternion.identity :

@@ -90,12 +90,12 @@ public sealed class FlightVaporEffect : MonoBehaviour
             arc.widthMultiplier = .035f * plasma;
             // The noise seed steps 24 times per second, so the arcs jump at that rate instead of
             // drifting.
-            float alive = Mathf.Floor(Time.time * 24);
+            float noiseSeed = Mathf.Floor(Time.time * 24);
             for (int p = 0; p < 9; p++)
             {
                 // Four arcs sit 90° apart, each jittered by up to ±0.4 rad. They widen from radius
                 // 0.22 to 1.1 over 2.7 units behind the origin.
-                float t = p / 8f, angle = a * Mathf.PI * .5f + (Mathf.PerlinNoise(alive + a * 7, p * 2.7f) - .5f) * .8f;
+                float t = p / 8f, angle = a * Mathf.PI * .5f + (Mathf.PerlinNoise(noiseSeed + a * 7, p * 2.7f) - .5f) * .8f;
                 float radius = Mathf.Lerp(.22f, 1.1f, t);
                 arc.SetPosition(p, new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, -2.7f * t));
             }

@@ -18,9 +18,6 @@ namespace RiskOfInvincible.Flight
         public Vector3 MoveDirection => RemotePresentation ? presentation.Move : input ? input.moveVector : Vector3.zero;
         public bool PresentationSprinting => RemotePresentation ? presentation.Sprinting
             : body && body.isSprinting;
-        // News:
-        // - Two-way lean: BankAngle (yaw) leans across turns, PitchBankAngle (pitch)
-        //   leans vertically on upward/downward motion. Both lerped in the same loop.
         public bool LookPoseAllowed => Mode() == FlightSkillMode.Continue && !Incapacitated();
         // Deliberately does not mutate EntityStateMachine state and does not require
         // hasEffectiveAuthority.
@@ -147,8 +144,8 @@ namespace RiskOfInvincible.Flight
             if (!enabled) { machine.SetNextStateToMain(); return true; }
             if (IsFlying) return true;
             // Equipment/skills that reserve the body veto flight.
-            foreach (var wrapper in GetComponents<MonoBehaviour>())
-                if (wrapper is IFlightResourceGate gate && !gate.CanActivateFlight) return false;
+            foreach (var behaviour in GetComponents<MonoBehaviour>())
+                if (behaviour is IFlightResourceGate gate && !gate.CanActivateFlight) return false;
             var profile = FlightSystem.FindProfile(profileKey);
             if (profile == null || waitForJumpRelease || Mode() == FlightSkillMode.CancelFlight
                 || Incapacitated()) return false;
