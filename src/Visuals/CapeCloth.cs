@@ -24,7 +24,7 @@ public sealed class CapeCloth
     /// <summary>
     /// The -1 makes the first comparison in Step always apply travel.
     /// </summary>
-    float maxTravel = -1;
+    float appliedTravel = -1;
     float easedTravel = 0.3f;
     float appliedFlutter;
     float easedFlutter;
@@ -92,7 +92,7 @@ public sealed class CapeCloth
         var suitTris = new List<int>();
         suitVertices = System.Array.ConvertAll(capeVertex, value => !value);
         var ambiguousTris = new List<int>();
-        var capeUsesBodyEdge = new HashSet<Vector3>();
+        var bodyPositions = new HashSet<Vector3>();
         for (var t = 0; t < triangles.Length; t += 3)
         {
             var a = triangles[t]; var b = triangles[t + 1]; var c = triangles[t + 2];
@@ -106,9 +106,9 @@ public sealed class CapeCloth
                 // This collects every position used by a suit triangle, including cape-weighted
                 // vertices at the edge. HashSet<Vector3> matches exact coordinates, so split
                 // vertices at the same spot count as one position.
-                capeUsesBodyEdge.Add(vertices[a]);
-                capeUsesBodyEdge.Add(vertices[b]);
-                capeUsesBodyEdge.Add(vertices[c]);
+                bodyPositions.Add(vertices[a]);
+                bodyPositions.Add(vertices[b]);
+                bodyPositions.Add(vertices[c]);
             }
         }
 
@@ -119,21 +119,21 @@ public sealed class CapeCloth
         for (var index = 0; index < ambiguousTris.Count; index += 3)
         {
             var a = ambiguousTris[index]; var b = ambiguousTris[index + 1]; var c = ambiguousTris[index + 2];
-            if (capeUsesBodyEdge.Contains(vertices[a]) && capeUsesBodyEdge.Contains(vertices[b])
-                && capeUsesBodyEdge.Contains(vertices[c]))
+            if (bodyPositions.Contains(vertices[a]) && bodyPositions.Contains(vertices[b])
+                && bodyPositions.Contains(vertices[c]))
             {
                 suitTris.Add(a); suitTris.Add(b); suitTris.Add(c);
                 continue;
             }
             // Each source vertex is remapped once to a compact cape index, so shared vertices stay
             // shared.
-            foreach (var index0 in new[] { a, b, c })
+            foreach (var sourceVertex in new[] { a, b, c })
             {
-                if (!capeIndices.TryGetValue(index0, out var mapped))
+                if (!capeIndices.TryGetValue(sourceVertex, out var mapped))
                 {
                     mapped = capeSource.Count;
-                    capeIndices.Add(index0, mapped);
-                    capeSource.Add(index0);
+                    capeIndices.Add(sourceVertex, mapped);
+                    capeSource.Add(sourceVertex);
                 }
                 capeFaces.Add(mapped);
             }
@@ -151,7 +151,7 @@ public sealed class CapeCloth
         bodyMesh.boneWeights = weights;
         // This runs before SetTriangles because it appends seam faces to suitTris and inset
         // vertices to bodyMesh. Submesh 0 is then set from the extended list.
-        AddSeamUnderlap(bodyMesh, suitTris, capeFaces, capeSource, capeUsesBodyEdge, 0.04f, 0.002f);
+        AddSeamUnderlap(bodyMesh, suitTris, capeFaces, capeSource, bodyPositions, 0.04f, 0.002f);
         bodyMesh.SetTriangles(suitTris, 0);
         capeMesh = new Mesh
         {
@@ -191,7 +191,7 @@ public sealed class CapeCloth
         var particles = cloth.vertices;
         if (coefficients.Length == 0 || coefficients.Length != particles.Length)
             throw new System.InvalidOperationException("Unity did not initialize the cape particles.");
-        freedom = MapParticles(particles, capePositions, capeUsesBodyEdge,
+        freedom = MapParticles(particles, capePositions, bodyPositions,
             out var meshParticles);
         // At least one particle must be clearly free (over 0.5) and at least one fully pinned
         // (exactly 0).
@@ -257,11 +257,11 @@ public sealed class CapeCloth
         bool[] capeBones, int chest, Vector3[] capePoints)
     {
         if (chest < 0) throw new System.InvalidOperationException("Cape collar requires the chest joint.");
-        var trailingEdge = float.NegativeInfinity;
-        foreach (var point in capePoints) trailingEdge = Mathf.Max(trailingEdge, point.y);
+        var capeTop = float.NegativeInfinity;
+        foreach (var point in capePoints) capeTop = Mathf.Max(capeTop, point.y);
         for (var vertex = 0; vertex < weights.Length; vertex++)
         {
-            var distance = trailingEdge - vertices[vertex].y;
+            var distance = capeTop - vertices[vertex].y;
             // Vertices within 0.08 below the collar top get full influence, which fades to none at
             // 0.18. A distance of 0.13 gives InverseLerp 0.5, SmoothStep 0.5 and influence 0.5.
             var influence = 1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.08f, 0.18f, distance));
@@ -385,8 +385,8 @@ public sealed class CapeCloth
         HashSet<Vector3> bodyPositions, out int[] meshParticles)
     {
         meshParticles = null;
-        var trailingEdge = float.NegativeInfinity;
-        foreach (var point in capePoints) trailingEdge = Mathf.Max(trailingEdge, point.y);
+        var capeTop = float.NegativeInfinity;
+        foreach (var point in capePoints) capeTop = Mathf.Max(capeTop, point.y);
         var result = new float[particles.Length];
         var transform = root.transform;
         var scale = transform.lossyScale;
@@ -411,7 +411,7 @@ public sealed class CapeCloth
                 }
                 if (source < 0) { matched = false; break; }
                 var point = capePoints[source];
-                result[particle] = FlightPoseMath.CapeMobility(trailingEdge - point.y,
+                result[particle] = FlightPoseMath.CapeMobility(capeTop - point.y,
                     bodyPositions.Contains(point));
             }
             if (!matched) continue;
@@ -419,7 +419,7 @@ public sealed class CapeCloth
             var mappedParticles = System.Array.ConvertAll(particles, p => toMesh(p));
             // Several mesh vertices may resolve to the same particle. Callers rely on this array
             // being indexed by cape vertex.
-            var mesh = new int[capePoints.Length];
+            var vertexParticles = new int[capePoints.Length];
             for (var i = 0; i < capePoints.Length; i++)
             {
                 var found = -1; var bestDistance = 0.004f * 0.004f;
@@ -429,10 +429,10 @@ public sealed class CapeCloth
                     if (distance < bestDistance) { found = j; bestDistance = distance; }
                 }
                 if (found < 0) { matched = false; break; }
-                mesh[i] = found;
+                vertexParticles[i] = found;
             }
             if (!matched) continue;
-            meshParticles = mesh;
+            meshParticles = vertexParticles;
             return result;
         }
         throw new System.InvalidOperationException("Unity cloth particle positions did not match the cape mesh.");
@@ -479,9 +479,9 @@ public sealed class CapeCloth
     {
         // These are triggers on the noCollision layer, so the helper colliders do not take part in
         // gameplay collisions.
-        var object_ = new GameObject(name) { layer = RoR2.LayerIndex.noCollision.intVal };
-        object_.transform.SetParent(root.transform, false);
-        var collider = object_.AddComponent<T>();
+        var colliderObject = new GameObject(name) { layer = RoR2.LayerIndex.noCollision.intVal };
+        colliderObject.transform.SetParent(root.transform, false);
+        var collider = colliderObject.AddComponent<T>();
         collider.isTrigger = true;
         return collider;
     }
@@ -546,7 +546,7 @@ public sealed class CapeCloth
         easedTravel = Mathf.Lerp(easedTravel, travel, easing);
         easedFlutter = Mathf.Lerp(easedFlutter, flutter, easing);
         // The coefficient array is pushed only after a visible change, not every frame.
-        if (Mathf.Abs(easedTravel - maxTravel) > 0.008f || Mathf.Abs(easedFlutter - appliedFlutter) > 0.025f)
+        if (Mathf.Abs(easedTravel - appliedTravel) > 0.008f || Mathf.Abs(easedFlutter - appliedFlutter) > 0.025f)
             SetTravel(easedTravel, easedFlutter);
         // The cape is pushed opposite to velocity at half strength, capped at 11. Wind adds a
         // sideways sway and flutter adds a back-and-forth push driven by phase.
@@ -577,7 +577,7 @@ public sealed class CapeCloth
                 coefficients[i].maxDistance = Mathf.Max(coefficients[i].maxDistance, upperCollisionTravel);
         }
         cloth.coefficients = coefficients;
-        maxTravel = travel;
+        appliedTravel = travel;
         appliedFlutter = flutter;
     }
 

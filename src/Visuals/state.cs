@@ -22,7 +22,7 @@ namespace RiskOfInvincible.Visuals
         /// <summary>Blends a segment toward its target, keeping the blended anchor center and rotating its direction along the arc at the target length.</summary>
         public static void SmoothSegment(ref Vector3 from,ref Vector3 to,Vector3 targetFrom,Vector3 targetTo,float blend)
         {
-            Vector3 AnchorFrom=Vector3.Lerp(from,targetFrom,blend),AnchorTo=Vector3.Lerp(to,targetTo,blend),fromTangent=to-from,toTangent=targetTo-targetFrom;
+            Vector3 anchorFrom=Vector3.Lerp(from,targetFrom,blend),anchorTo=Vector3.Lerp(to,targetTo,blend),fromTangent=to-from,toTangent=targetTo-targetFrom;
             // A collapsed current segment borrows the target's direction so it can still be
             // turned.
             if(fromTangent.LengthSquared()<.000001f)fromTangent=toTangent;
@@ -48,7 +48,7 @@ namespace RiskOfInvincible.Visuals
             }
             // The result has the target's length around the blended midpoint; if both directions
             // are degenerate, both ends collapse onto the center.
-            Vector3 span=fromTangent.LengthSquared()>.000001f?Vector3.Normalize(fromTangent)*toTangent.Length()*.5f:Vector3.Zero,center=(AnchorFrom+AnchorTo)*.5f;
+            Vector3 span=fromTangent.LengthSquared()>.000001f?Vector3.Normalize(fromTangent)*toTangent.Length()*.5f:Vector3.Zero,center=(anchorFrom+anchorTo)*.5f;
             from=center-span;to=center+span;
         }
         private Quaternion rotation=Quaternion.Identity;private Vector3 position,wind;private bool known;private float damping=.4f;

@@ -89,7 +89,7 @@ namespace RiskOfInvincible.Visuals.GtgVfx
         /// random between the two constants, and anything else is the constant maximum. A null
         /// curve gives 0.
         /// </summary>
-        private static ParticleSystem.MinMaxCurve C(Curve c)
+        private static ParticleSystem.MinMaxCurve ToMinMaxCurve(Curve c)
         {
             if (c == null) return new ParticleSystem.MinMaxCurve(0f);
             if (c.mode == 1) return new ParticleSystem.MinMaxCurve(c.maximum, Keys(c.maxKeys));
@@ -101,15 +101,15 @@ namespace RiskOfInvincible.Visuals.GtgVfx
         /// <summary>
         /// Without both colour and alpha keys this returns Unity's default gradient.
         /// </summary>
-        private static Gradient G(GradientKeys k)
+        private static Gradient ToGradient(GradientKeys k)
         {
             Gradient g = new Gradient();
             if (k == null || k.colors == null || k.alphas == null) return g;
-            GradientColorKey[] cs = new GradientColorKey[k.colors.Length];
-            GradientAlphaKey[] aa = new GradientAlphaKey[k.alphas.Length];
-            for (int i = 0; i < cs.Length; i++) cs[i] = new GradientColorKey(k.colors[i].color, k.colors[i].time);
-            for (int i = 0; i < aa.Length; i++) aa[i] = new GradientAlphaKey(k.alphas[i].alpha, k.alphas[i].time);
-            g.SetKeys(cs, aa);
+            GradientColorKey[] colorKeys = new GradientColorKey[k.colors.Length];
+            GradientAlphaKey[] alphaKeys = new GradientAlphaKey[k.alphas.Length];
+            for (int i = 0; i < colorKeys.Length; i++) colorKeys[i] = new GradientColorKey(k.colors[i].color, k.colors[i].time);
+            for (int i = 0; i < alphaKeys.Length; i++) alphaKeys[i] = new GradientAlphaKey(k.alphas[i].alpha, k.alphas[i].time);
+            g.SetKeys(colorKeys, alphaKeys);
             return g;
         }
 
@@ -117,12 +117,12 @@ namespace RiskOfInvincible.Visuals.GtgVfx
         /// Modes: 1 is one gradient, 2 is random between two colours, 3 is random between two
         /// gradients, and anything else is the constant maximum. A null value gives white.
         /// </summary>
-        private static ParticleSystem.MinMaxGradient Col(Colors c)
+        private static ParticleSystem.MinMaxGradient ToMinMaxGradient(Colors c)
         {
             if (c == null) return new ParticleSystem.MinMaxGradient(Color.white);
-            if (c.mode == 1) return new ParticleSystem.MinMaxGradient(G(c.maxGradient));
+            if (c.mode == 1) return new ParticleSystem.MinMaxGradient(ToGradient(c.maxGradient));
             if (c.mode == 2) return new ParticleSystem.MinMaxGradient(c.minimum, c.maximum);
-            if (c.mode == 3) return new ParticleSystem.MinMaxGradient(G(c.minGradient), G(c.maxGradient));
+            if (c.mode == 3) return new ParticleSystem.MinMaxGradient(ToGradient(c.minGradient), ToGradient(c.maxGradient));
             return new ParticleSystem.MinMaxGradient(c.maximum);
         }
 
@@ -199,9 +199,9 @@ namespace RiskOfInvincible.Visuals.GtgVfx
                     children[index].localRotation = l.rotation;
                     children[index].localScale = l.scale;
                     go.SetActive(l.active);
-                    // 5 is ParticleSystemRenderMode.None. Such layers, and layers with neither a
-                    // texture nor a mesh, get no particle system.
-                    if (l.particles && l.renderMode != 5 && (!string.IsNullOrEmpty(l.texture) || !string.IsNullOrEmpty(l.mesh))) Particle(go, l, id);
+                    // Layers rendered as None, and layers with neither a texture nor a mesh, get no
+                    // particle system.
+                    if (l.particles && (ParticleSystemRenderMode)l.renderMode != ParticleSystemRenderMode.None && (!string.IsNullOrEmpty(l.texture) || !string.IsNullOrEmpty(l.mesh))) Particle(go, l, id);
                     if (l.staticMesh)
                     {
                         go.AddComponent<MeshFilter>().sharedMesh = Mesh(l.mesh);
@@ -233,15 +233,15 @@ namespace RiskOfInvincible.Visuals.GtgVfx
             // Clamped to 0.05–6 seconds. Bursts below are filtered against this clamped value, not
             // the raw one.
             main.duration = Mathf.Clamp(l.duration, .05f, 6f);
-            main.startLifetime = C(l.life);
-            main.startSpeed = C(l.speed);
+            main.startLifetime = ToMinMaxCurve(l.life);
+            main.startSpeed = ToMinMaxCurve(l.speed);
             main.startSize3D = l.size3D;
-            if (l.size3D) { main.startSizeX = C(l.size); main.startSizeY = C(l.sizeY); main.startSizeZ = C(l.sizeZ); }
-            else main.startSize = C(l.size);
+            if (l.size3D) { main.startSizeX = ToMinMaxCurve(l.size); main.startSizeY = ToMinMaxCurve(l.sizeY); main.startSizeZ = ToMinMaxCurve(l.sizeZ); }
+            else main.startSize = ToMinMaxCurve(l.size);
             main.startRotation3D = l.rotation3D;
-            if (l.rotation3D) { main.startRotationX = C(l.rotationX); main.startRotationY = C(l.rotationY); main.startRotationZ = C(l.rotationZ); }
-            else main.startRotation = C(l.rotationZ);
-            main.startColor = Col(l.color);
+            if (l.rotation3D) { main.startRotationX = ToMinMaxCurve(l.rotationX); main.startRotationY = ToMinMaxCurve(l.rotationY); main.startRotationZ = ToMinMaxCurve(l.rotationZ); }
+            else main.startRotation = ToMinMaxCurve(l.rotationZ);
+            main.startColor = ToMinMaxGradient(l.color);
             // Caps at 12 for ids starting with "Basic" and 32 for the rest. The floor of 1 turns 0
             // from JSON into 1.
             main.maxParticles = Mathf.Clamp(l.maxParticles, 1, id.StartsWith("Basic", StringComparison.Ordinal) ? 12 : 32);
@@ -250,11 +250,11 @@ namespace RiskOfInvincible.Visuals.GtgVfx
             main.simulationSpace = l.space == 0 ? ParticleSystemSimulationSpace.Local : ParticleSystemSimulationSpace.World;
 
             ParticleSystem.EmissionModule emission = ps.emission;
-            emission.rateOverTime = C(l.rate);
+            emission.rateOverTime = ToMinMaxCurve(l.rate);
             // Caps the rate multiplier at 30. For constant and curve modes that is the maximum, so
             // 50 becomes 30.
             emission.rateOverTimeMultiplier = Mathf.Min(emission.rateOverTimeMultiplier, 30f);
-            emission.rateOverDistance = C(l.rateDistance);
+            emission.rateOverDistance = ToMinMaxCurve(l.rateDistance);
             if (l.bursts != null)
             {
                 List<ParticleSystem.Burst> bursts = new List<ParticleSystem.Burst>();
@@ -278,17 +278,17 @@ namespace RiskOfInvincible.Visuals.GtgVfx
                 shape.rotation = l.shapeRotation;
                 shape.scale = l.shapeScale;
             }
-            ParticleSystem.SizeOverLifetimeModule over = ps.sizeOverLifetime;
-            over.enabled = l.sizeOverLife;
-            if (l.sizeOverLife) over.size = C(l.sizeCurve);
+            ParticleSystem.SizeOverLifetimeModule sizeOverLifetime = ps.sizeOverLifetime;
+            sizeOverLifetime.enabled = l.sizeOverLife;
+            if (l.sizeOverLife) sizeOverLifetime.size = ToMinMaxCurve(l.sizeCurve);
             ParticleSystem.ColorOverLifetimeModule color = ps.colorOverLifetime;
             color.enabled = l.colorOverLife;
-            if (l.colorOverLife) color.color = Col(l.colorGradient);
+            if (l.colorOverLife) color.color = ToMinMaxGradient(l.colorGradient);
             ParticleSystem.VelocityOverLifetimeModule vel = ps.velocityOverLifetime;
             vel.enabled = l.velocityEnabled;
             if (l.velocityEnabled)
             {
-                vel.x = C(l.velocityX); vel.y = C(l.velocityY); vel.z = C(l.velocityZ);
+                vel.x = ToMinMaxCurve(l.velocityX); vel.y = ToMinMaxCurve(l.velocityY); vel.z = ToMinMaxCurve(l.velocityZ);
                 vel.space = l.velocitySpace ? ParticleSystemSimulationSpace.World : ParticleSystemSimulationSpace.Local;
             }
             // Frames run in a single horizontal row of l.tiles cells.
@@ -298,8 +298,8 @@ namespace RiskOfInvincible.Visuals.GtgVfx
                 tex.enabled = true;
                 tex.numTilesX = l.tiles;
                 tex.numTilesY = 1;
-                tex.frameOverTime = C(l.frame);
-                tex.startFrame = C(l.startFrame);
+                tex.frameOverTime = ToMinMaxCurve(l.frame);
+                tex.startFrame = ToMinMaxCurve(l.startFrame);
             }
             ParticleSystemRenderer renderer = ps.GetComponent<ParticleSystemRenderer>();
             renderer.sharedMaterial = Material(l);

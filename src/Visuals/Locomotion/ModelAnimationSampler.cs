@@ -37,13 +37,13 @@ namespace RiskOfInvincible.Visuals.Locomotion {
 			return UnityEngine.Vector3.Lerp(a,b,Blend);
 		}
 		public void Directions(int leg,float phase,UnityEngine.Vector4 weights,out UnityEngine.Vector3 thigh,out UnityEngine.Vector3 shin) {
-			UnityEngine.Vector3 tA,sA,tB,sB;
-			((ILocomotionJointSource)walk).Directions(leg,phase,weights,out tA,out sA);
-			((ILocomotionJointSource)sprint).Directions(leg,phase,weights,out tB,out sB);
+			UnityEngine.Vector3 walkThigh,walkShin,sprintThigh,sprintShin;
+			((ILocomotionJointSource)walk).Directions(leg,phase,weights,out walkThigh,out walkShin);
+			((ILocomotionJointSource)sprint).Directions(leg,phase,weights,out sprintThigh,out sprintShin);
 			// Slerp keeps the direction on the sphere; normalized because source lengths may
 			// differ.
-			thigh=UnityEngine.Vector3.Slerp(tA,tB,Blend).normalized;
-			shin=UnityEngine.Vector3.Slerp(sA,sB,Blend).normalized;
+			thigh=UnityEngine.Vector3.Slerp(walkThigh,sprintThigh,Blend).normalized;
+			shin=UnityEngine.Vector3.Slerp(walkShin,sprintShin,Blend).normalized;
 		}
 	}
 

@@ -78,7 +78,7 @@ namespace RiskOfInvincible.Visuals.Locomotion {
                 var feet = new[] {Bone(falseSon ? "L_Foot" : "foot.l"), Bone(falseSon ? "R_Foot" : "foot.r")};
                 // This is the rest pose. It is restored before each direction so legLength is
                 // measured from the same pose every time.
-                var pose = all.Select(t => t.localPosition).ToArray(); var rotations = all.Select(t => t.localRotation).ToArray(); var scales = all.Select(t => t.localScale).ToArray();
+                var positions = all.Select(t => t.localPosition).ToArray(); var rotations = all.Select(t => t.localRotation).ToArray(); var scales = all.Select(t => t.localScale).ToArray();
                 // Order must match expected: forward, back, left, right.
                 string[] suffixes = commando && sprint ? new[] { "|SprintForward", "|RunBackwards", "|RunLeft", "|RunRight" }
                     : falseSon && sprint ? new[] { "_SprintForward_Footsteps", "|RunBackward", "|RunLeft", "|RunRight" }
@@ -87,7 +87,7 @@ namespace RiskOfInvincible.Visuals.Locomotion {
                 var expected = new Vector3[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right };
                 for (int dir = 0; dir < 4; dir++) {
                     var clip = clips.First(a => a.name.EndsWith(suffixes[dir], StringComparison.OrdinalIgnoreCase)); var cycle = new Cycle(); Cycles[dir] = cycle;
-                    for (int i = 0; i < all.Length; i++) { all[i].localPosition = pose[i]; all[i].localRotation = rotations[i]; all[i].localScale = scales[i]; }
+                    for (int i = 0; i < all.Length; i++) { all[i].localPosition = positions[i]; all[i].localRotation = rotations[i]; all[i].localScale = scales[i]; }
                     // This is the left thigh-to-shin plus shin-to-foot length. Every position and
                     // bounce is divided by it, so cycles from rigs of different sizes are in leg
                     // lengths.
@@ -138,9 +138,9 @@ namespace RiskOfInvincible.Visuals.Locomotion {
                         Quaternion inverse = Quaternion.Inverse(cycle.FootRotations[leg][anchor]);
                         for (int i = 0; i < 64; i++) {
                             Quaternion delta = cycle.FootRotations[leg][i] * inverse;
-                            Vector3 forward = delta * Vector3.forward, up = delta * Vector3.right;
+                            Vector3 forward = delta * Vector3.forward, side = delta * Vector3.right;
                             cycle.Ankles[leg][i] = new Vector2(Mathf.Clamp(Mathf.Atan2(-forward.y, forward.z) * Mathf.Rad2Deg, -22f, 28f),
-                                Mathf.Clamp(Mathf.Atan2(up.y, up.x) * Mathf.Rad2Deg, -8f, 8f));
+                                Mathf.Clamp(Mathf.Atan2(side.y, side.x) * Mathf.Rad2Deg, -8f, 8f));
                         }
                     }
                     // Index 0 becomes the first sample where the left foot lands. If the left foot
@@ -150,8 +150,8 @@ namespace RiskOfInvincible.Visuals.Locomotion {
                     for (int leg = 0; leg < 2; leg++) {
                         // FootRotations is left in its sampled order; only the arrays copied here
                         // and below are shifted.
-                        var feetCopy = (Vector3[])cycle.Feet[leg].Clone(); var contactCopy = (bool[])cycle.Contact[leg].Clone(); var animationCopy = (Vector2[])cycle.Ankles[leg].Clone();
-                        for (int i = 0; i < 64; i++) { cycle.Feet[leg][i] = feetCopy[(i + footfall) % 64]; cycle.Contact[leg][i] = contactCopy[(i + footfall) % 64]; cycle.Ankles[leg][i] = animationCopy[(i + footfall) % 64]; }
+                        var feetCopy = (Vector3[])cycle.Feet[leg].Clone(); var contactCopy = (bool[])cycle.Contact[leg].Clone(); var anklesCopy = (Vector2[])cycle.Ankles[leg].Clone();
+                        for (int i = 0; i < 64; i++) { cycle.Feet[leg][i] = feetCopy[(i + footfall) % 64]; cycle.Contact[leg][i] = contactCopy[(i + footfall) % 64]; cycle.Ankles[leg][i] = anklesCopy[(i + footfall) % 64]; }
                     }
                     var bounce = (float[])cycle.Bounce.Clone(); float average = bounce.Average();
                     // Bounce is also made zero-mean, so it is an offset around the average pelvis

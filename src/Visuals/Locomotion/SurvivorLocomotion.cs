@@ -81,19 +81,19 @@ public sealed class SurvivorLocomotion
         this.profile = profile;
         rest = data.Rest;
         parents = data.Parents;
-        int H(string name)
+        int BoneIndex(string name)
         {
             var index = Array.IndexOf(data.BoneNames, name);
             if (index < 0) throw new ArgumentException("Missing locomotion joint: " + name);
             return index;
         }
-        pelvis = H(profile.Pelvis);
-        spine = H(profile.Spine);
+        pelvis = BoneIndex(profile.Pelvis);
+        spine = BoneIndex(profile.Spine);
         bindHip = root.InverseTransformPoint(bones[pelvis].position);
         bindHipRotation = Quaternion.Inverse(root.rotation) * bones[pelvis].rotation;
         legs = profile.Legs.Select(map =>
         {
-            var thigh = H(map.Thigh); var knee = H(map.Knee); var ankle = H(map.Ankle);
+            var thigh = BoneIndex(map.Thigh); var knee = BoneIndex(map.Knee); var ankle = BoneIndex(map.Ankle);
             if (!bones[knee].IsChildOf(bones[thigh]) || !bones[ankle].IsChildOf(bones[knee])) throw new ArgumentException("Invalid leg hierarchy: " + map.Thigh);
             // Segment lengths are stored in root-local units. Example: 0.9 world units at scale 2
             // gives 0.45.
@@ -111,12 +111,12 @@ public sealed class SurvivorLocomotion
             var min = new Vector3(float.PositiveInfinity, 0, float.PositiveInfinity); var max = new Vector3(float.NegativeInfinity, 0, float.NegativeInfinity);
             for (var i = 0; i < vertices.Length; i++)
             {
-                var weights = weightsByVertex[i]; var local = vertices[i] - leg.RestFoot;
+                var boneWeight = weightsByVertex[i]; var local = vertices[i] - leg.RestFoot;
                 // Only vertices within 8% of leg length above the ankle and more than 15% bound to
                 // the ankle chain form the footprint.
                 if (local.y > length * 0.08f) continue;
                 bool Direct(int index, float value) => value > 0.15f && (index == leg.Ankle || bones[index].IsChildOf(bones[leg.Ankle]));
-                if (!(Direct(weights.boneIndex0, weights.weight0) || Direct(weights.boneIndex1, weights.weight1) || Direct(weights.boneIndex2, weights.weight2) || Direct(weights.boneIndex3, weights.weight3))) continue;
+                if (!(Direct(boneWeight.boneIndex0, boneWeight.weight0) || Direct(boneWeight.boneIndex1, boneWeight.weight1) || Direct(boneWeight.boneIndex2, boneWeight.weight2) || Direct(boneWeight.boneIndex3, boneWeight.weight3))) continue;
                 min = Vector3.Min(min, local); max = Vector3.Max(max, local);
             }
             // With no qualifying vertex, the footprint is ±8% wide and runs from 10% behind to 22%
@@ -145,9 +145,9 @@ public sealed class SurvivorLocomotion
         // Horizontal displacement per call, not per second; zero on the first call.
         var worldVelocity = hasPrevious ? Vector3.ProjectOnPlane(worldPosition - previous, Vector3.up) : Vector3.zero;
         previous = worldPosition; hasPrevious = true;
-        var maximumStep = averageLeg * root.lossyScale.x;
+        var worldLegLength = averageLeg * root.lossyScale.x;
         // More than three leg lengths in one call counts as a teleport.
-        var teleport = worldVelocity.magnitude > maximumStep * 3;
+        var teleport = worldVelocity.magnitude > worldLegLength * 3;
         // Clearing HasTarget stops the feet from easing in from stale positions.
         if (teleport || !grounded) { foreach (var leg in legs) { leg.Planted = false; leg.HasTarget = false; } worldVelocity = Vector3.zero; }
         allowPlant = grounded && allowed && !teleport;
@@ -203,8 +203,8 @@ public sealed class SurvivorLocomotion
                 // Picks the sole corner that sits lowest after the roll. Shifting by (sole - roll
                 // * sole) makes the foot pivot about that corner instead of the ankle, so a rolled
                 // toe or heel stays on the ground.
-                var sole = leg.SoleCorners[0]; var highest = (leg.FootRoll * sole).y;
-                foreach (var candidate in leg.SoleCorners) if ((leg.FootRoll * candidate).y < highest) { sole = candidate; highest = (leg.FootRoll * candidate).y; }
+                var sole = leg.SoleCorners[0]; var lowest = (leg.FootRoll * sole).y;
+                foreach (var candidate in leg.SoleCorners) if ((leg.FootRoll * candidate).y < lowest) { sole = candidate; lowest = (leg.FootRoll * candidate).y; }
                 local += sole - leg.FootRoll * sole;
                 var horizontal = new Vector2(local.x - leg.RestThigh.x, local.z - leg.RestThigh.z);
                 // Vertical drop the hip can cover at 99.2% extension for this horizontal offset.
@@ -252,8 +252,8 @@ public sealed class SurvivorLocomotion
             // The plant point is captured once per stance and then stays fixed in world space.
             if (plantAllowed && !leg.Planted) leg.Plant = target;
             var toeAngle = Quaternion.Slerp(Quaternion.identity, leg.FootRoll, weight);
-            var orientedSole = leg.SoleCorners[0]; var highestSole = (toeAngle * orientedSole).y;
-            foreach (var sole in leg.SoleCorners) if ((toeAngle * sole).y < highestSole) { orientedSole = sole; highestSole = (toeAngle * sole).y; }
+            var orientedSole = leg.SoleCorners[0]; var lowestSole = (toeAngle * orientedSole).y;
+            foreach (var sole in leg.SoleCorners) if ((toeAngle * sole).y < lowestSole) { orientedSole = sole; lowestSole = (toeAngle * sole).y; }
             var columnChange = root.rotation * (orientedSole - toeAngle * orientedSole) * scale;
             if (leg.ContactEnded) target += root.up * (total * 0.12f);
             if (plantAllowed) target = leg.Plant + columnChange; else target += columnChange * contact;
@@ -273,18 +273,18 @@ public sealed class SurvivorLocomotion
             // second and 1.5 times ground speed.
             if (!plantAllowed && leg.HasTarget)
             {
-                var worldTopology = root.localToWorldMatrix.MultiplyPoint3x4(previousRigInverse.MultiplyPoint3x4(leg.LastTarget));
-                target = Vector3.MoveTowards(worldTopology, target, Mathf.Max(total * 6f, worldSpeed * 1.5f) * dt);
+                var carriedTarget = root.localToWorldMatrix.MultiplyPoint3x4(previousRigInverse.MultiplyPoint3x4(leg.LastTarget));
+                target = Vector3.MoveTowards(carriedTarget, target, Mathf.Max(total * 6f, worldSpeed * 1.5f) * dt);
             }
             leg.LastTarget = target; leg.HasTarget = true;
 
             var thigh = bones[leg.Thigh]; var knee = bones[leg.Knee]; var ankle = bones[leg.Ankle];
             var solveTarget = plantAllowed ? target : Vector3.Lerp(ankle.position, target, weight);
-            var solved = LocomotionMath.SolveKnee(N(thigh.position), N(solveTarget), N(root.rotation * leg.Pole), upper, lower, out var newKnee);
+            var solved = LocomotionMath.SolveKnee(ToNumerics(thigh.position), ToNumerics(solveTarget), ToNumerics(root.rotation * leg.Pole), upper, lower, out var newKnee);
             // The thigh must turn first: the knee's aim uses the ankle position after the thigh
             // has moved.
-            thigh.rotation = Quaternion.FromToRotation(knee.position - thigh.position, U(solved) - thigh.position) * thigh.rotation;
-            knee.rotation = Quaternion.FromToRotation(ankle.position - knee.position, U(newKnee) - knee.position) * knee.rotation;
+            thigh.rotation = Quaternion.FromToRotation(knee.position - thigh.position, ToUnity(solved) - thigh.position) * thigh.rotation;
+            knee.rotation = Quaternion.FromToRotation(ankle.position - knee.position, ToUnity(newKnee) - knee.position) * knee.rotation;
             var footRotation = root.rotation * toeAngle * leg.RestFootRotation;
             // The foot tilts to the surface only on slopes under 35°.
             if (Vector3.Angle(root.up, surfaceNormal) < 35) footRotation = Quaternion.FromToRotation(root.up, surfaceNormal) * footRotation;
@@ -300,7 +300,7 @@ public sealed class SurvivorLocomotion
     private void ApplyNative(ILocomotionJointSource source, float dt, bool terrain)
     {
         var spineRotation = bones[spine].rotation;
-        var maximumPelvisDip = float.NegativeInfinity;
+        var requiredPelvisRise = float.NegativeInfinity;
         foreach (var leg in legs)
         {
             source.Directions(leg.Source, phase + leg.PhaseOffset, weights, out leg.NativeThigh, out leg.NativeShin);
@@ -314,13 +314,13 @@ public sealed class SurvivorLocomotion
                 var surfaceY = root.position.y; var length = (leg.Upper + leg.Lower) * root.lossyScale.x;
                 if (terrain && Physics.Raycast(world + Vector3.up * length, Vector3.down, out var surface, length * 2, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) surfaceY = surface.point.y;
                 // The largest upward shift of any sole corner caused by the roll.
-                var width = 0f; foreach (var corner in leg.SoleCorners) width = Mathf.Max(width, (corner - leg.FootRoll * corner).y);
+                var rollLift = 0f; foreach (var corner in leg.SoleCorners) rollLift = Mathf.Max(rollLift, (corner - leg.FootRoll * corner).y);
                 // Pelvis rise, in root units, needed for the foot to clear the ground plus sole
                 // plus roll lift; the highest need across legs wins.
-                maximumPelvisDip = Mathf.Max(maximumPelvisDip, (surfaceY - root.position.y) / root.lossyScale.x + leg.Sole + width - nativeFoot.y);
+                requiredPelvisRise = Mathf.Max(requiredPelvisRise, (surfaceY - root.position.y) / root.lossyScale.x + leg.Sole + rollLift - nativeFoot.y);
             }
         }
-        var pelvisCorrection = Mathf.Clamp(maximumPelvisDip, -averageLeg * 0.25f, averageLeg * 0.25f);
+        var pelvisCorrection = Mathf.Clamp(requiredPelvisRise, -averageLeg * 0.25f, averageLeg * 0.25f);
         if (profile.NativePelvisFromSource)
         {
             var blended = (profile.Source as BlendedStrideSource)?.Blend ?? 0;
@@ -377,8 +377,8 @@ public sealed class SurvivorLocomotion
                         var foot = leg.RestThigh + thigh * leg.Upper + shin * leg.Lower;
                         var angles = profile.Source.FootAngles(leg.Source, sourcePhase + leg.PhaseOffset, input);
                         var footRotation = Quaternion.Euler(Mathf.Clamp(angles.x, -7f, 28f) * profile.NativeFootRollScale, 0, angles.y * profile.NativeFootRollScale);
-                        var width = 0f; foreach (var corner in leg.SoleCorners) width = Mathf.Max(width, (corner - footRotation * corner).y);
-                        required = Mathf.Max(required, leg.Sole + width - foot.y - profile.Source.Pelvis(sourcePhase, input) * averageLeg);
+                        var rollLift = 0f; foreach (var corner in leg.SoleCorners) rollLift = Mathf.Max(rollLift, (corner - footRotation * corner).y);
+                        required = Mathf.Max(required, leg.Sole + rollLift - foot.y - profile.Source.Pelvis(sourcePhase, input) * averageLeg);
                     }
                 pelvisBases[page][direction] = required;
             }
@@ -415,8 +415,8 @@ public sealed class SurvivorLocomotion
                     if (peak > 0.01f) offset += unit[direction] * (axial * (Mathf.Max(peak, 0.42f) / peak - 1));
                     var angles = profile.Source.FootAngles(leg.Source, i / 64f + leg.PhaseOffset, input);
                     var footRotation = Quaternion.Euler(angles.x, 0, angles.y);
-                    var sole = leg.SoleCorners[0]; var highest = (footRotation * sole).y;
-                    foreach (var candidate in leg.SoleCorners) if ((footRotation * candidate).y < highest) { sole = candidate; highest = (footRotation * candidate).y; }
+                    var sole = leg.SoleCorners[0]; var lowest = (footRotation * sole).y;
+                    foreach (var candidate in leg.SoleCorners) if ((footRotation * candidate).y < lowest) { sole = candidate; lowest = (footRotation * candidate).y; }
                     var columnShift = (sole - footRotation * sole) * contact;
                     var foot = leg.RestFoot + offset + columnShift;
                     var horizontal = new Vector3(foot.x - leg.RestThigh.x, 0, foot.z - leg.RestThigh.z);
@@ -455,6 +455,6 @@ public sealed class SurvivorLocomotion
     /// </summary>
     private static Vector3 Sample(BoundLeg leg, float phase, Vector4 weights, out float contact)
     { var x = Mathf.Repeat(phase, 1) * 64; var a = (int)x; var b = (a + 1) % 64; var result = Vector3.zero; contact = 0; for (var i = 0; i < 4; i++) { result += Vector3.Lerp(leg.Strides[i][a], leg.Strides[i][b], x - a) * weights[i]; contact += Mathf.Lerp(leg.Contacts[i][a], leg.Contacts[i][b], x - a) * weights[i]; } return result; }
-    private static System.Numerics.Vector3 N(Vector3 value) => new(value.x, value.y, value.z);
-    private static Vector3 U(System.Numerics.Vector3 value) => new(value.X, value.Y, value.Z);
+    private static System.Numerics.Vector3 ToNumerics(Vector3 value) => new(value.x, value.y, value.z);
+    private static Vector3 ToUnity(System.Numerics.Vector3 value) => new(value.X, value.Y, value.Z);
 }
