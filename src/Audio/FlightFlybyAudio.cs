@@ -71,7 +71,7 @@ public sealed class FlightFlybyAudio : MonoBehaviour
         stale.Clear();
         foreach (var pair in listeners)
             if (!pair.Key) stale.Add(pair.Key);
-        foreach (var gameObject in stale) listeners.Remove(gameObject);
+        foreach (var staleListener in stale) listeners.Remove(staleListener);
     }
     void OnDisable() => listeners.Clear();
 }

@@ -66,22 +66,22 @@ public static class PackAssets
         // returned unchanged.
         if (!fullPath.StartsWith(LegacyRoot, StringComparison.OrdinalIgnoreCase))
             return path;
-        var slash = fullPath.Substring(LegacyRoot.Length).Replace('\\', '/');
+        var relativePath = fullPath.Substring(LegacyRoot.Length).Replace('\\', '/');
         string best = null;
         // The longest matching root wins. Example: PrivateAudio/Sfx/Punch/a.wav maps to the
         // PrivateAudio/Sfx/Punch mount, with remainder a.wav.
         foreach (var logical in mounts.Keys)
         {
-            if ((slash.Equals(logical, StringComparison.OrdinalIgnoreCase) ||
-                 slash.StartsWith(logical + "/", StringComparison.OrdinalIgnoreCase)) &&
+            if ((relativePath.Equals(logical, StringComparison.OrdinalIgnoreCase) ||
+                 relativePath.StartsWith(logical + "/", StringComparison.OrdinalIgnoreCase)) &&
                 (best == null || logical.Length > best.Length))
                 best = logical;
         }
         if (best == null)
             return path;
         // An exact match resolves to the mount directory itself.
-        var remainder = slash.Length == best.Length ? "" :
-            slash.Substring(best.Length + 1).Replace('/', Path.DirectorySeparatorChar);
+        var remainder = relativePath.Length == best.Length ? "" :
+            relativePath.Substring(best.Length + 1).Replace('/', Path.DirectorySeparatorChar);
         return Path.Combine(mounts[best], remainder);
     }
 

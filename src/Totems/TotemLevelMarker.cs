@@ -14,13 +14,13 @@ public sealed class TotemLevelMarker : MaskableGraphic
     /// Level 50 gets 16 points, other multiples of 10 get 4, and everything else gets 28 so it
     /// reads as a circle. Level 0 also gets 28 because of the level&gt;0 guard.
     /// </summary>
-    public static int Sides(int level) => level==50?16:(level>0 && level%10==0?4:28);
+    public static int Sides(int level) => level==TotemProgressRules.MaximumLevel?16:(level>0 && level%10==0?4:28);
     /// <summary>
     /// Only level 50 pulls its odd points in to 77% of the radius, which turns its 16 points into
     /// an 8-pointed star.
     /// </summary>
     public static float RadiusRatio(int level,int point)
-        => level==50 && point%2==1 ? .77f : 1f;
+        => level==TotemProgressRules.MaximumLevel && point%2==1 ? .77f : 1f;
     protected override void OnPopulateMesh(VertexHelper mesh)
     {
         mesh.Clear(); int n=Sides(Level);
@@ -38,9 +38,8 @@ public sealed class TotemLevelMarker : MaskableGraphic
             // The first point sits straight up (90 degrees), so with 4 sides the points land top,
             // left, bottom and right.
             float a=Mathf.PI*.5f+i*Mathf.PI*2f/n;
-            float radiusRatio=RadiusRatio(Level,i);
             Vector2 u=new(Mathf.Cos(a),Mathf.Sin(a));
-            float r=radius*radiusRatio;
+            float r=radius*RadiusRatio(Level,i);
             mesh.AddVert(c+u*r,fill,Vector2.zero);
             // The ring is inset by width pixels, so the outer edge stays at the same size for
             // every state.

@@ -87,7 +87,7 @@ namespace RiskOfInvincible.Totems
                 || primary.Payload(primary.Revision) != backup.Payload(backup.Revision);
         }
 
-        private TotemProgressStore(string profile, string path, bool parsed)
+        private TotemProgressStore(string profile, string path, bool empty)
         {
             ProfileId = profile;
             FilePath = path;

@@ -30,7 +30,7 @@ namespace RiskOfInvincible.Totems
         private Task writer = Task.CompletedTask;
         private readonly ConcurrentQueue<Tuple<TotemProgressStore, Exception>> writeErrors = new ConcurrentQueue<Tuple<TotemProgressStore, Exception>>();
         private float nextPoll;
-        private bool writeWarning;
+        private bool warned;
         /// <summary>
         /// Must run before any Kills call can use a store; until then Kills returns native values.
         /// </summary>
@@ -210,8 +210,8 @@ namespace RiskOfInvincible.Totems
         private void Warn(Exception error)
         {
             // Only the first failure is logged for the lifetime of this component.
-            if (!writeWarning) log.LogError("Independent Totem progress write/observation failed; retaining in-memory progress: " + error.Message);
-            writeWarning = true;
+            if (!warned) log.LogError("Independent Totem progress write/observation failed; retaining in-memory progress: " + error.Message);
+            warned = true;
         }
         private void GameOver(Run run, RunReport report) { Poll(); Flush(); }
         private void RunDestroyed(Run run) { Poll(); Flush(); }

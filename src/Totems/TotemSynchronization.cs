@@ -41,7 +41,7 @@ namespace RiskOfInvincible.Totems
         /// Only one handler can own this ID on the server. StartServer throws instead of replacing
         /// a handler that is already registered.
         /// </summary>
-        private const short MessageId = (short)0x6D31;
+        private const short MessageId = 0x6D31;
 
         /// <summary>
         /// Used on the host: the last accepted level for each user and body name.
@@ -178,9 +178,9 @@ namespace RiskOfInvincible.Totems
             if (Time.unscaledTime < nextPoll)
                 return;
             nextPoll = Time.unscaledTime + 0.25f;
-            NetworkClient active = NetworkManager.singleton ? NetworkManager.singleton.client : null;
-            NetworkConnection connection = active != null && active.isConnected
-                ? active.connection : null;
+            NetworkClient currentClient = NetworkManager.singleton ? NetworkManager.singleton.client : null;
+            NetworkConnection connection = currentClient != null && currentClient.isConnected
+                ? currentClient.connection : null;
             // On a client, a lost or changed connection clears the sent record, so every level is
             // sent again to the new host.
             if (!NetworkServer.active && (connection == null || connection != lastClientConnection))

@@ -133,7 +133,7 @@ namespace RiskOfInvincible.Totems {
         int selectedLevel = -1;
         /// <summary>
         /// These arrays hold levels 0 through 50 inclusive, with 50 as mastery. The code elsewhere
-        /// hard-codes 50 to match this length.
+        /// uses TotemProgressRules.MaximumLevel to match this length.
         /// </summary>
         readonly ViewableTag[] unlockTags = new ViewableTag[51];
         readonly TotemLevelMarker[] markers = new TotemLevelMarker[51];
@@ -293,17 +293,17 @@ namespace RiskOfInvincible.Totems {
             headerNotification.viewableName = TotemUnlockNotifications.FolderName(totem);
             headerNotification.Refresh();
 
-            bool becameVisible = panel.gameObject.activeInHierarchy;
+            bool isOpen = panel.gameObject.activeInHierarchy;
             // Going from closed to open forces a refresh and recentres the track on the current
             // level.
-            if (becameVisible && !wasOpen) refresh = refreshTrackOnOpen = true;
-            wasOpen = becameVisible;
+            if (isOpen && !wasOpen) refresh = refreshTrackOnOpen = true;
+            wasOpen = isOpen;
             if (profile != user.userProfile) {
                 profile = user.userProfile;
                 refresh = true;
                 selectedLevel = -1;
             }
-            if (!becameVisible) return;
+            if (!isOpen) return;
             // The character details transition can briefly measure this child before
             // its parent finishes laying out. Building too early creates a thin,
             // unreadable panel, so wait until the inherited width is usable.
@@ -466,7 +466,7 @@ namespace RiskOfInvincible.Totems {
             var art = Rect("ArtworkFrame", content);
             Place(art, 16f, 14f, 136f, 146f);
             art.gameObject.AddComponent<Image>().color = new Color(0.04f, 0.045f, 0.05f, 0.8f);
-            var image = Rect("SignedSeanceDogIssue", art);
+            var image = Rect("Artwork", art);
             Fill(image);
             image.offsetMin = new Vector2(9f, 8f);
             image.offsetMax = new Vector2(-9f, -8f);
@@ -539,14 +539,13 @@ namespace RiskOfInvincible.Totems {
             // level 50 goes to the next-page button, and up always returns to the equip button.
             for (int i = 0; i < levelButtons.Length; i++) {
                 var selectable = levelButtons[i];
-                var navigation = new UnityEngine.UI.Navigation {
+                selectable.navigation = new UnityEngine.UI.Navigation {
                     mode = UnityEngine.UI.Navigation.Mode.Explicit,
                     selectOnLeft = i > 0 ? levelButtons[i - 1] : previous,
-                    selectOnRight = i < 50 ? levelButtons[i + 1] : next,
+                    selectOnRight = i < TotemProgressRules.MaximumLevel ? levelButtons[i + 1] : next,
                     selectOnUp = equip,
                     selectOnDown = next
                 };
-                selectable.navigation = navigation;
             }
 
             details = Rect("SelectedReward", content);
@@ -572,7 +571,7 @@ namespace RiskOfInvincible.Totems {
             // Mastery nodes are 56 wide, every tenth level is 48 and the rest are 40, each centred
             // in a 56 slot. For level 10: x = 13 + 660 + 4 = 677 and y = 14.
             bool milestone = level > 0 && level % 10 == 0;
-            float size = level == 50 ? 56f : milestone ? 48f : 40f;
+            float size = level == TotemProgressRules.MaximumLevel ? 56f : milestone ? 48f : 40f;
             var node = Rect("Level" + level.ToString(), trackContent);
             Place(node, 13f + level * NodeSpacing + (56f - size) * .5f, 10f + (56f - size) * .5f, size, size);
             var marker = node.gameObject.AddComponent<TotemLevelMarker>();
@@ -595,7 +594,7 @@ namespace RiskOfInvincible.Totems {
             // that.
             if (level > 0) unlockTags[level] = TotemUnlockNotifications.Attach(node.gameObject, ViewableTag.ViewableVisualStyle.Icon);
             levelButtons[level] = selectable;
-            if (level == 50) {
+            if (level == TotemProgressRules.MaximumLevel) {
                 var mastery = Text("Milestone", trackContent, 13f, true);
                 Place(mastery.rectTransform, 4f + level * NodeSpacing, 72f, 74f, 20f);
                 mastery.text = "MASTERY";
@@ -604,23 +603,23 @@ namespace RiskOfInvincible.Totems {
         }
 
         /// <summary>
-        /// The first column starts at x 168, right of the 136-wide artwork. Despite the names,
-        /// rightWidth is the x offset of the progress column and leftWidth is that column's width.
-        /// For width 800: rightWidth = 408, leftWidth = 376, nameWidth = 224.
+        /// The first column starts at x 168, right of the 136-wide artwork. progressX is the x
+        /// offset of the progress column and progressWidth is that column's width.
+        /// For width 800: progressX = 408, progressWidth = 376, nameWidth = 224.
         /// </summary>
         void LayoutPanel(float width) {
-            float rightWidth = width * .5f + 8f;
-            float leftWidth = width - rightWidth - 16f;
-            float nameWidth = Mathf.Max(80f, rightWidth - 184f);
+            float progressX = width * .5f + 8f;
+            float progressWidth = width - progressX - 16f;
+            float nameWidth = Mathf.Max(80f, progressX - 184f);
             Place(nameText.rectTransform, 168f, 14f, nameWidth, 64f);
             Place(levelText.rectTransform, 168f, 90f, nameWidth, 26f);
             Place(equip.transform as RectTransform, 168f, 130f, Mathf.Min(150f, nameWidth), 34f);
 
-            Place(progressTitle.rectTransform, rightWidth, 14f, leftWidth * .56f, 32f);
-            Place(progressNumbers.rectTransform, rightWidth + leftWidth * .56f, 21f, leftWidth * .44f, 26f);
-            Place(progressRail, rightWidth, 56f, leftWidth, 9f);
-            Place(lifetimeText.rectTransform, rightWidth, 79f, leftWidth, 26f);
-            Place(totalBonusesText.rectTransform, rightWidth, 112f, leftWidth, NodeSpacing);
+            Place(progressTitle.rectTransform, progressX, 14f, progressWidth * .56f, 32f);
+            Place(progressNumbers.rectTransform, progressX + progressWidth * .56f, 21f, progressWidth * .44f, 26f);
+            Place(progressRail, progressX, 56f, progressWidth, 9f);
+            Place(lifetimeText.rectTransform, progressX, 79f, progressWidth, 26f);
+            Place(totalBonusesText.rectTransform, progressX, 112f, progressWidth, NodeSpacing);
 
             Place(trackTitle.rectTransform, 16f, 186f, width - 132f, 27f);
             Place(previous.transform as RectTransform, width - 105f, 184f, 40f, 30f);
@@ -669,8 +668,8 @@ namespace RiskOfInvincible.Totems {
             equip.interactable = unlocked;
             equipLabel.text = !unlocked ? "LOCKED" : equipped ? "UNEQUIP" : "EQUIP";
             artwork.color = unlocked && equipped ? Color.white : new Color(.25f, .25f, .25f, 1f);
-            bool mastered = currentLevel == 50;
-            progressTitle.text = "LEVEL " + currentLevel + " / " + 50;
+            bool mastered = currentLevel == TotemProgressRules.MaximumLevel;
+            progressTitle.text = "LEVEL " + currentLevel + " / " + TotemProgressRules.MaximumLevel;
             // Shows kills counted into the current level against the kills the next level needs.
             progressNumbers.text = mastered ? "Mastered" : TotemProgressRules.KillsIntoLevel(kills, goal).ToString("N0") + " / " + TotemProgressRules.RequiredForLevel(currentLevel + 1, goal).ToString("N0");
             // The Progress value becomes the fill's right anchor, so 0.5 fills half the rail.
@@ -681,7 +680,7 @@ namespace RiskOfInvincible.Totems {
 
             // With no level inspected, the next level to earn is shown, capped at 50 once
             // mastered.
-            if (selectedLevel < 0) selectedLevel = Mathf.Min(currentLevel + 1, 50);
+            if (selectedLevel < 0) selectedLevel = Mathf.Min(currentLevel + 1, TotemProgressRules.MaximumLevel);
             SelectLevel(selectedLevel);
             // Recentres only after an open, a character change or a totem change, so a routine
             // refresh does not move a track the player has scrolled.
@@ -710,7 +709,7 @@ namespace RiskOfInvincible.Totems {
         }
 
         void SelectLevel(int level) {
-            if (!shown || totem == null || profile == null || level < 0 || level > 50) return;
+            if (!shown || totem == null || profile == null || level < 0 || level > TotemProgressRules.MaximumLevel) return;
             selectedLevel = level;
             for (int value = 0; value < markers.Length; value++) {
                 // Every marker is restyled on each selection. Level 0 never counts as earned.
@@ -735,7 +734,7 @@ namespace RiskOfInvincible.Totems {
         }
 
         void InspectLevel(int level) {
-            if (!shown || totem == null || profile == null || level < 0 || level > 50) return;
+            if (!shown || totem == null || profile == null || level < 0 || level > TotemProgressRules.MaximumLevel) return;
             // The unlock is acknowledged before SelectLevel refreshes the level tags and before
             // the header tag refreshes, so both show it as seen right away.
             TotemUnlockNotifications.Acknowledge(totem, profile, level);
@@ -748,7 +747,7 @@ namespace RiskOfInvincible.Totems {
                 : level <= currentLevel ? "Earned" : "Locked";
             // Levels more than one past the current level show no Milestone or Mastery label.
             string kind = level > currentLevel + 1 ? ""
-                : level == 50 ? "  •  Mastery"
+                : level == TotemProgressRules.MaximumLevel ? "  •  Mastery"
                 : level > 0 && level % 10 == 0 ? "  •  Milestone" : "";
             return "LEVEL " + level + kind + "  •  " + state;
         }
@@ -759,7 +758,7 @@ namespace RiskOfInvincible.Totems {
             // Levels beyond the next one show only their kill requirement, not their reward.
             if (level > currentLevel + 1) return requirement;
             string description = totem.UpgradeText(level);
-            if (level == 50) description += "\n<style=cIsUtility>" + totem.MasteryName + "</style>: " + totem.MasteryDescription;
+            if (level == TotemProgressRules.MaximumLevel) description += "\n<style=cIsUtility>" + totem.MasteryName + "</style>: " + totem.MasteryDescription;
             return description + "\n" + requirement;
         }
 

@@ -38,11 +38,11 @@ public static class TotemUnlockNotifications
             {
                 // The for variable is shared by every lambda, so without this copy every node
                 // would test level 51.
-                int earnedLevel=level;
+                int nodeLevel=level;
                 ViewablesCatalog.Node node=new("Level"+level,false,folder);
                 // The badge shows only while active, when the level is earned, and when this
                 // profile has not viewed it yet.
-                node.shouldShowUnviewed=profile=>active && profile!=null && earnedLevel<=entry.EarnedLevel(profile) && !profile.HasViewedViewable(node.fullName);
+                node.shouldShowUnviewed=profile=>active && profile!=null && nodeLevel<=entry.EarnedLevel(profile) && !profile.HasViewedViewable(node.fullName);
                 ownLevels[level]=node;
             }
             levels.Add(entry.BodyName,ownLevels);
@@ -110,25 +110,25 @@ public static class TotemUnlockNotifications
             // Seeds the kill stat with the RequiredTotal for level 12, so levels 1 through 12
             // count as earned and 13 does not.
             profile.statSheet.PushStatValue(kills,TotemProgressRules.RequiredTotal(12,entry.MasteryKills!.Value));
-            Func<int,bool> unlocked=level=>levels[entry.BodyName][level].shouldShowUnviewed(profile);
-            Check(unlocked(1) && unlocked(10) && unlocked(12) && !unlocked(13) && !unlocked(50));
+            Func<int,bool> showsBadge=level=>levels[entry.BodyName][level].shouldShowUnviewed(profile);
+            Check(showsBadge(1) && showsBadge(10) && showsBadge(12) && !showsBadge(13) && !showsBadge(50));
             Acknowledge(entry,profile,10);
-            Check(!unlocked(10) && unlocked(9) && unlocked(11) && unlocked(12));
+            Check(!showsBadge(10) && showsBadge(9) && showsBadge(11) && showsBadge(12));
             Acknowledge(entry,profile,0);
             Acknowledge(entry,profile,50);
-            Check(!profile.HasViewedViewable(LevelName(entry,50)) && unlocked(12));
+            Check(!profile.HasViewedViewable(LevelName(entry,50)) && showsBadge(12));
             Acknowledge(entry,profile,12);
             for(int level=1;level<=12;level++)
-                Check(!unlocked(level));
+                Check(!showsBadge(level));
             Check(!profile.HasViewedViewable(LevelName(entry,13)));
             // Adds the kills for level 13; level 13 must then badge while the acknowledged 12
             // stays clear.
             profile.statSheet.PushStatValue(kills,TotemProgressRules.RequiredForLevel(13,entry.MasteryKills.Value));
-            Check(unlocked(13) && !unlocked(12));
+            Check(showsBadge(13) && !showsBadge(12));
             // A fresh profile shows that viewed state is stored per profile, not per node.
-            UserProfile reset=new(){canSave=false,statSheet=StatSheet.New()};
-            reset.statSheet.PushStatValue(kills,TotemProgressRules.RequiredTotal(12,entry.MasteryKills.Value));
-            Check(levels[entry.BodyName][10].shouldShowUnviewed(reset));
+            UserProfile freshProfile=new(){canSave=false,statSheet=StatSheet.New()};
+            freshProfile.statSheet.PushStatValue(kills,TotemProgressRules.RequiredTotal(12,entry.MasteryKills.Value));
+            Check(levels[entry.BodyName][10].shouldShowUnviewed(freshProfile));
         }
         return "TOTEM_UNLOCK_NOTIFICATIONS_PASS "+checks+" native-profile checks across all six Totems";
     }

@@ -14,8 +14,8 @@ public sealed class TotemUnlockOutline : MaskableGraphic
     /// <summary>
     /// Reads the private field holding the badge object spawned by ViewableTag.
     /// </summary>
-    private static readonly FieldInfo Instance=AccessTools.Field(typeof(ViewableTag),"tagInstance");
-    private Graphic nativeColor;
+    private static readonly FieldInfo TagInstanceField=AccessTools.Field(typeof(ViewableTag),"tagInstance");
+    private Graphic nativeTint;
     public int Level;
 
     /// <summary>
@@ -26,7 +26,7 @@ public sealed class TotemUnlockOutline : MaskableGraphic
     {
         TotemLevelMarker marker=__instance.GetComponent<TotemLevelMarker>();
         if(!marker) return;
-        GameObject native=Instance.GetValue(__instance) as GameObject;
+        GameObject native=TagInstanceField.GetValue(__instance) as GameObject;
         if(!native || native.GetComponentInChildren<TotemUnlockOutline>(true)) return;
         // ViewableTag also tints each tier image; do not preserve that native
         // outline. Match a visible tint and hide the stale highlight.
@@ -51,7 +51,7 @@ public sealed class TotemUnlockOutline : MaskableGraphic
         rect.anchorMin=Vector2.zero; rect.anchorMax=Vector2.one; rect.offsetMin=rect.offsetMax=Vector2.zero;
         TotemUnlockOutline outline=child.AddComponent<TotemUnlockOutline>();
         // raycastTarget is off so clicks reach the marker underneath.
-        outline.Level=marker.Level; outline.nativeColor=tint; outline.raycastTarget=false;
+        outline.Level=marker.Level; outline.nativeTint=tint; outline.raycastTarget=false;
         // Falls back to this colour when no visible native graphic was found.
         outline.color=tint ? tint.color : new(1f,.85f,.2f);
         outline.SetVerticesDirty();
@@ -61,8 +61,8 @@ public sealed class TotemUnlockOutline : MaskableGraphic
     {
         // Native styles tint decorations after open; preserve available-vs-earned
         // color by following the visible fill rather than a generic default.
-        if(nativeColor && color!=nativeColor.color)
-            color=nativeColor.color;
+        if(nativeTint && color!=nativeTint.color)
+            color=nativeTint.color;
     }
     protected override void OnPopulateMesh(VertexHelper mesh)
     {
